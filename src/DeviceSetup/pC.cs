@@ -1,0 +1,80 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using DeviceSetup;
+
+namespace DeviceSetup {
+	public sealed partial class AdbController {
+		internal async Task SetEnabledAsync(bool forceRefresh) {
+			DeviceProfile profile = await GetDeviceAsync();
+			bool homeOnly = profile.HomeOnly;
+			for (int attempt = 0; attempt < 15; attempt++) {
+				if (homeOnly) {
+					string desktopStatus = await CallHandoverAsync("desktop-status", new string[0]);
+					string[] args = (await RunAdbAsync(new string[]
+					{
+						"settings",
+						"get",
+						"secure",
+						"enabled_accessibility_services"
+					})).Trim().Split(new char[]
+					{
+						':'
+					});
+					if (ExtractField(desktopStatus, "remoteBound") == "true" && args.Contains("info.lanbera.home/info.lanbera.g2modifier.RemoteKeysService") && !args.Contains("info.lanbera.g2svision/info.lanbera.g2svision.MoviePanelKeysService") && !args.Contains("info.lanbera.g2svision/.MoviePanelKeysService")) {
+						return;
+					}
+				}
+				string accessibilityDump = await RunAdbAsync(new string[]
+				{
+					"dumpsys",
+					"accessibility"
+				});
+				if (!homeOnly && DeviceRules.IsRemoteKeysBound(accessibilityDump, forceRefresh)) {
+					return;
+				}
+				await Task.Delay(1000);
+			}
+			throw new IOException(Localizer.GetMessage("Android не привязал службы пульта. Проверьте специальные возможности и повторите установку."));
+		}
+
+		internal async Task RecoverStockHomeChooserAsync(DeviceProfile profile) {
+			if ((!profile.KeepsStockPackages && !profile.IsTox3 && !profile.NativeUgoos) || this.State == null || this.State.Phase != "preparing") {
+				return;
+			}
+			this.State.Snapshot.a();
+			this.State.Snapshot.A(profile);
+			string currentHome = await ReadHomeStateAsync();
+			if (currentHome != "android/com.android.internal.app.ResolverActivity") {
+				return;
+			}
+			if (profile.ChecksFactoryHomes) {
+				string[] factoryHomes = await ListBackupFilesAsync(profile);
+				if (!factoryHomes.Contains(this.State.Snapshot.Home)) {
+					throw new IOException(Localizer.GetMessage("Factory.SavedMissing"));
+				}
+			}
+			string homePackage = this.State.Snapshot.Home.Split(new char[]
+			{
+				'/'
+			})[0];
+			int packageState = await ReadDeviceIntAsync(homePackage);
+			if (packageState != this.State.Snapshot.State) {
+				throw new IOException("Stock HOME state changed while recovering chooser");
+			}
+			string[] array = new string[6];
+			array[0] = "cmd";
+			array[1] = "package";
+			array[2] = "set-home-activity";
+			array[3] = "--user";
+			array[4] = "0";
+			array[5] = this.State.Snapshot.Home;
+			await RunAdbAsync(array);
+			string restoredHome = await ReadHomeStateAsync();
+			if (restoredHome != this.State.Snapshot.Home) {
+				throw new IOException("Stock HOME chooser recovery failed");
+			}
+		}
+	}
+}

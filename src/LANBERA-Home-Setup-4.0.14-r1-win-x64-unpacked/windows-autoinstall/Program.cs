@@ -1,0 +1,108 @@
+using System;
+using System.IO;
+using System.Linq;
+
+namespace DeviceSetup
+{
+    public sealed partial class AdbController
+    {
+        private async System.Threading.Tasks.Task RunPackageAsync(string package, string action, string activity, string failureMessage)
+        {
+            await this.ApplyPlanAsync(Enumerable.Single<ApkInfo>(this.shell.Manifest.components, (ApkInfo A) => A.packageName == package));
+            string[] source = (await this.RunAdbAsync(new string[]
+            {
+                "cmd",
+                "package",
+                "resolve-activity",
+                "--user",
+                "0",
+                "-a",
+                action,
+                "-n",
+                package + "/." + activity
+            })).Split(new char[]
+            {
+                '\n'
+            });
+            string[] lines = Enumerable.ToArray<string>(Enumerable.Select<string, string>(source, AdbController.TrimField));
+            if (Enumerable.Contains<string>(lines, "name=" + package + "." + activity) && Enumerable.Contains<string>(lines, "packageName=" + package))
+            {
+                if (Enumerable.Any<string>(lines, AdbController.IsExportedEnabled))
+                {
+                    return;
+                }
+            }
+            throw new IOException(Localizer.GetMessage(failureMessage));
+        }
+
+        private async System.Threading.Tasks.Task WaitForRemoteBindingAsync(DeviceProfile config)
+        {
+            await this.PullFileAsync("info.lanbera.home", "SYSTEM_ALERT_WINDOW");
+            await this.PullFileAsync("info.lanbera.g2svision", "SYSTEM_ALERT_WINDOW");
+            await this.RunAdbAsync(new string[]
+            {
+                "appops",
+                "write-settings"
+            });
+            await this.ApplyHomeStateAsync(config, true, true);
+            for (int attempt = 0; attempt < 15; attempt++)
+            {
+                string text = await this.CallHandoverAsync("desktop-status", new string[0]);
+                if (AdbController.ExtractField(text, "remoteBound") == "true")
+                {
+                    return;
+                }
+                await System.Threading.Tasks.Task.Delay(1000);
+            }
+            throw new IOException(Localizer.GetMessage("Android не привязал службы пульта. Проверьте специальные возможности и повторите установку."));
+        }
+
+        private async System.Threading.Tasks.Task ConfigureRemotePanelsAsync()
+        {
+            await this.RunPackageAsync("info.lanbera.g2svision", "info.lanbera.g2svision.TOGGLE_PANEL", "MoviePanelEntryActivity", "Ugoos.VisionPanel");
+            await this.PullFileAsync("info.lanbera.g2svision", "SYSTEM_ALERT_WINDOW");
+            await this.RunPackageAsync("ua.tvsearch.app", "ua.tvsearch.app.action.START_VOICE", "MainActivity", "Ugoos.Stesh");
+            await this.RunAdbAsync(new string[]
+            {
+                "appops",
+                "write-settings"
+            });
+        }
+
+        private async System.Threading.Tasks.Task CaptureBaseSnapshotAsync(DeviceProfile config, string homeScreen)
+        {
+            string directory = Path.GetDirectoryName(this.GetStateFilePath(config));
+            Directory.CreateDirectory(directory);
+            string text = Path.Combine(directory, "ugoos-base-before.json");
+            if (File.Exists(text))
+            {
+                RecoveryJournal saved = RecoveryJournal.Load(text);
+                saved.Snapshot.RequireSameDevice(config);
+                if (saved.Snapshot.UgoosAtv != config.UgoosAtv)
+                {
+                    throw new IOException(Localizer.GetMessage("Ugoos.BaseUnknown"));
+                }
+                return;
+            }
+            else
+            {
+                config.Home = homeScreen;
+                RecoveryJournal journal = new RecoveryJournal();
+                journal.Snapshot = config;
+                journal.Phase = "ugoos-base-snapshot";
+                journal.StartedUtc = DateTime.UtcNow.ToString("o");
+                string text2 = (await this.RunAdbAsync(new string[]
+                {
+                    "settings",
+                    "--user",
+                    "0",
+                    "get",
+                    "secure",
+                    "enabled_accessibility_services"
+                })).Trim();
+                journal.PreviousServices = text2;
+                journal.Save(text);
+            }
+        }
+    }
+}

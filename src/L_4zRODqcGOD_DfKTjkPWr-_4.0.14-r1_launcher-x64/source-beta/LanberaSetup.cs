@@ -1,0 +1,95 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Xml.Serialization;
+
+namespace DeviceSetup
+{
+public sealed partial class AdbController
+{
+private async Task RestoreStockHomeAsync()
+{
+DeviceProfile f=await GetDeviceAsync();
+if (f.UsesUgoosModule)await ComponentNames(f);
+else
+{
+if (State==null)
+{
+Status=GetStateFilePath(f);
+if(!File.Exists(Status))throw new IOException(Localizer.GetMessage("На этом ПК нет журнала данного бокса. Используйте возврат HOME в меню бокса или исходный ПК."));
+State=RecoveryJournal.Load(Status);
+}
+State.Snapshot.RequireStockHome();
+State.Snapshot.RequireSameDevice(f);
+if(f.ChecksFactoryHomes&&!(await ListBackupFilesAsync(f)).Contains(State.Snapshot.Home))throw new IOException(Localizer.GetMessage("Factory.SavedMissing"));
+State.Phase="recovery-required";
+try{State.Save(Status);}catch(IOException){}
+logger(Localizer.GetMessage("Возвращаю штатный главный экран…"));
+DeviceProfile snapshot=State.Snapshot;
+await RunAdbAsync("pm","enable","--user","0",snapshot.Home.Split('/')[0]);
+if(snapshot.RecoveryState==0 || snapshot.RecoveryState==1)await RunAdbAsync("pm",snapshot.RecoveryState==0?"default-state":"enable","--user","0","com.google.android.tungsten.setupwraith");
+await RunAdbAsync("cmd","package","set-home-activity","--user","0",snapshot.Home);
+await WakeDeviceAsync();
+string z=await GetHomeSettingAsync(snapshot.Home);
+if(!z.Contains("Status: ok"))throw new IOException(Localizer.GetMessage("Штатный экран не запустился: ")+z);
+await RunAdbAsync("pm",snapshot.State==0?"default-state":"enable","--user","0",snapshot.Home.Split('/')[0]);
+string[] hv=snapshot.Home.Split('/');
+string w=hv[1].StartsWith(".")?hv[0]+hv[1]:hv[1];
+string focusPattern="mCurrentFocus=.*"+Regex.Escape(hv[0]+"/"+w)+"[\\s}]";
+int fp=0;
+for(int l=0;l<16;l++){
+await Task.Delay(500);
+if(await ReadHomeStateAsync()==snapshot.Home && Regex.IsMatch(await RunAdbAsync("dumpsys","window"),focusPattern))fp++;
+else fp=0;
+if(fp>=3)break;
+}
+if(fp<3)throw new IOException(Localizer.GetMessage("Штатный HOME выбран, но не остаётся на экране. Восстановление не подтверждено."));
+if(await ReadDeviceIntAsync(snapshot.Home.Split('/')[0])!=snapshot.State || await ReadDeviceIntAsync("com.google.android.tungsten.setupwraith")!=snapshot.RecoveryState)throw new IOException(Localizer.GetMessage("Состояния системных пакетов после отката отличаются."));
+if(f.IsTanixW2)await ForceStopAsync();
+if(f.G2||f.X11||f.KeepsStockPackages||f.NativeUgoos)await CallHandoverAsync("restore-remotes",new string[0]);
+await PrepareAsync();
+State.Phase="restored";State.Error="";State.Save(Status);
+logger(Localizer.GetMessage("Штатный HOME восстановлен. LANBERA Home и данные приложений сохранены."));
+}
+}
+private async Task<bool> IsHomeInstalledAsync()
+{
+string p=await RunAdbAsync("pm","list","packages","--user","0","info.lanbera.home");
+string[] lines=p.Split(new char[]{'\n'},StringSplitOptions.RemoveEmptyEntries).Select(TrimOutput).ToArray();if(lines.Any(IsNotPackageName))throw new IOException("Invalid Ugoos14 package list");
+return lines.Contains("package:info.lanbera.home");
+}
+private async Task<bool> TryApplyAsync(bool hasArchive,bool rollbackPending)
+{
+if(!hasArchive)return false;
+string vp=await adb.ExecuteAsync(15000,"shell","su -c 'set -eu; umask 077; vault=/data/adb/lanbera-home-user0; "+
+"app=/data/user/0/info.lanbera.home; prefs=$app/shared_prefs; names=\"home-v1.xml home-language.xml home-saver.xml additional-remotes-v1.xml\"; "+
+"test ! -L $vault; mkdir -p $vault; test -d $vault; "+
+"test \"$(stat -c %u $vault)\" = 0; chmod 700 $vault; archive=$vault/pending.tar; ready=$vault/reinstall.tar; "+
+"test ! -L $archive; test ! -L $ready; "+
+(rollbackPending?"if test -f $vault/rollback-update-removal && test -f $archive; then mv -f $archive $ready; fi; ":"if test -f $archive; then mv -f $archive $ready; fi; ")+
+"if test -f $ready; then echo TZ_PREFS_READY; else echo TZ_PREFS_NONE; fi' 2>&1");
+string st=GetLastLine(vp);
+if(st=="TZ_PREFS_READY")return true;if(st=="TZ_PREFS_NONE")return false;
+throw new IOException("Unable to check Ugoos14 restore state");
+}
+private async Task VerifyInstalledHomeSignerAsync()
+{
+string p=(await RunAdbAsync("pm","path","--user","0","info.lanbera.home")).Trim();
+string sp=p.StartsWith("package:")?p.Substring(8):"";
+ if(!IsHomeApkPath(sp))throw new IOException("Unexpected Ugoos14 Home package path");
+string t=Path.GetTempFileName();
+try
+{
+await adb.ExecuteAsync(180000,"pull",sp,t);
+ if(ApkSignatureReader.ReadApkSignerSha256(t)!="A4B666B45CF1A747297B0E9F9D51772F040FD0B7180FABCE60CACF9115875C8E")throw new IOException("Unexpected Ugoos14 Home signer");
+}
+finally{File.Delete(t);}
+}
+}
+}

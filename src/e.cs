@@ -1,0 +1,97 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace DeviceSetup {
+	public sealed partial class AdbController {
+		async Task VerifyUgoos14Async(DeviceProfile info, bool forceCheck) {
+			DeviceProfile o = await GetDeviceAsync();
+			info.RequireSameDevice(o);
+			if (!o.IsUgoos14 ||
+				await ExportHomeStateAsync("ro.build.version.release") != "14" ||
+				await ExportHomeStateAsync("ro.board.platform") != (o.IsAm9Pro ? "s6" : "s7d") ||
+				(o.IsAm9Pro && await ExportHomeStateAsync("ro.product.cpu.abi") != "arm64-v8a"))
+				throw new IOException(Localizer.GetMessage("Ugoos.Model"));
+			if (!(await adb.A(25000, "shell",
+				"timeout 20 su -c id </dev/null || echo TZ_NO_ROOT")).Contains("uid=0(")) throw new NotReadyException();
+			string v = await adb.A(15000, "shell",
+				"timeout 10 su -c 'magisk -V' </dev/null || echo TZ_NO_MAGISK");
+			int vv;
+			if (!int.TryParse(v.Trim(), out vv) || vv < 26000) throw new NotReadyException();
+			string baseRaw = await adb.A(25000, "shell", "timeout 20 su -c '" +
+				"echo TZ_BASE_V1;\n" +
+				"for d in /data/adb/modules_update/*; do\n" +
+				" [ -d \"$d\" ] || continue;\n" +
+				" [ \"${d##*/}\" = lanbera_ugoos14_home ] || echo conflict:${d##*/};\n" +
+				"done;\n" +
+				"for d in /data/adb/modules/*; do\n" +
+				" [ -d \"$d\" ] || continue;\n" +
+				" case \"${d##*/}\" in\n" +
+				" lanbera_ugoos14_home) continue;;\n" +
+				" ugoos-atv) for flag in disable remove skip_mount update; do" +
+				" [ ! -e \"$d/$flag\" ] || echo conflict:ugoos-atv; done;;\n" +
+				" *) [ -f \"$d/disable\" ] || echo conflict:${d##*/};;\n" +
+				" esac;\n" +
+				"done;\n" +
+				"if [ -d /data/adb/modules/ugoos-atv ]; then\n" +
+				" echo atv29;\n" +
+				" for f in /data/adb/modules/ugoos-atv/module.prop /data/adb/modules/ugoos-atv/service.sh /data/adb/modules/ugoos-atv/system.prop /data/adb/service.d/ugoos-aosp-reset.sh; do\n" +
+				"  if [ -f \"$f\" ] && [ ! -L \"$f\" ]; then set -- $(sha256sum \"$f\"); echo \"$1\"; else echo missing; fi;\n" +
+				" done;\n" +
+				"else\n" +
+				" [ ! -e /data/adb/service.d/ugoos-aosp-reset.sh ] || echo orphan-reset;\n" +
+				" echo native;\n" +
+				"fi;\n" +
+				"echo TZ_BASE_END".Replace("\r", "") + "' </dev/null");
+			string v_ = baseRaw;
+			o.UgoosAtv = ProbeValidator.ValidateProbeOutput(v_);
+			if (o.UgoosAtv && !o.IsX5m) throw new IOException(Localizer.GetMessage("Ugoos.BaseUnknown"));
+			string rootHome = o.StockHome.Split('/')[0];
+			if (!o.UgoosAtv && (o.IsSk4 || o.IsX5m)) {
+				string rootPackages = await RunAdbAsync("pm", "list", "packages", "-s", "--user", "0", rootHome);
+				v_ = rootPackages;
+				string pkg = await RunAdbAsync("dumpsys", "package", rootHome);
+				string pkgRaw = pkg;
+				if (!v_.Split('\n').Any(l => l.Trim().Split(':').Any(x => x.Trim() == rootHome)) ||
+					!pkgRaw.Split('\n').Any(IsUlauncherCodePath))
+					throw new IOException(Localizer.GetMessage("Ugoos.Stock"));
+			} else {
+				string stockPackages = await RunAdbAsync("pm", "list", "packages", "-s", "--user", "0", rootHome);
+				v_ = stockPackages;
+				if (!v_.Split('\n').Any(l => l.Trim().Split(':').Any(x => x.Trim() == rootHome)))
+					throw new IOException(Localizer.GetMessage("Ugoos.Stock") + " [stock_not_system]");
+			}
+			if (!await IsSupportedAsync(o)) throw new IOException(Localizer.GetMessage("Ugoos.Stock") + " [stock_home_not_resolved]");
+			if (forceCheck && o.UgoosAtv && !await HasPlayBackupAsync()) throw new IOException(Localizer.GetMessage("Ugoos.AtvStore"));
+			info.UgoosAtv = o.UgoosAtv;
+			logger(o.UgoosLabel + " · " + Localizer.GetMessage(o.UgoosAtv ? "Ugoos.BaseAtv" : "Ugoos.BaseNative"));
+		}
+		async Task RebootAndReconnectAsync(DeviceProfile f, string address) {
+			string bootNow = (await RunAdbAsync("cat", "/proc/sys/kernel/random/boot_id")).Trim();
+			Guid before;
+			if (!Guid.TryParse(bootNow, out before)) throw new IOException("Missing boot ID");
+			logger(Localizer.GetMessage("Ugoos.Reboot"));
+			Installed = true;
+			try { await adb.A(12000, "reboot"); } catch (IOException) { }
+			DateTime deadline = DateTime.UtcNow.AddMinutes(4);
+			await Task.Delay(3000);
+			while (true) {
+				try {
+					await adb.A(7000, "connect", address);
+					string reconnectNow = (await RunAdbAsync("cat", "/proc/sys/kernel/random/boot_id")).Trim();
+					Guid after;
+					if (Guid.TryParse(reconnectNow, out after) && after != before &&
+						await ExportHomeStateAsync("sys.boot_completed") == "1") {
+						DeviceProfile fPriv = await GetDeviceAsync();
+						f.RequireSameDevice(fPriv);
+						Installed = false;
+						break;
+					}
+				} catch (IOException) { }
+				if (DateTime.UtcNow >= deadline) throw new IOException(Localizer.GetMessage("Ugoos.Reconnect"));
+				await Task.Delay(3000);
+			}
+		}
+	}
+}

@@ -1,0 +1,181 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Drawing.Drawing2D;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Security.Permissions;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System.Runtime.CompilerServices;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+
+namespace DeviceSetup
+{
+    public sealed partial class AdbController
+    {
+        private async Task RestorePlayStoreAsync(DeviceProfile profile)
+        {
+            if (!profile.UgoosAtv)
+            {
+                string text = this.GetBackupDirectory(profile);
+                bool flag = File.Exists(Path.Combine(text, "sha256.txt"));
+                if (flag)
+                {
+                    string[] array = AdbController.ReadBackupHashes(text);
+                    string installOutput = await this.adb.ExecuteAsync(240000, Enumerable.Concat<string>(new string[]
+                    {
+                        (array.Length == 1) ? "install" : "install-multiple",
+                        "-r",
+                        "-d"
+                    }, array).ToArray<string>());
+                    bool flag2 = !installOutput.Contains("Success");
+                    if (flag2)
+                    {
+                        throw new IOException("Play Store: " + installOutput);
+                    }
+                    string[] collection = (await this.RunAdbAsync(new string[]
+                    {
+                        "pm",
+                        "path",
+                        "com.android.vending"
+                    })).Split(new char[]
+                    {
+                        '\n'
+                    }, StringSplitOptions.RemoveEmptyEntries);
+                    List<string> expectedPlayPaths = new List<string>();
+                    foreach (string line in collection)
+                    {
+                        Match match = Regex.Match(line.Trim(), "^package:(/[A-Za-z0-9_~=/+.\\-]+\\.apk)$");
+                        bool flag3 = !match.Success;
+                        if (flag3)
+                        {
+                            throw new IOException("Unexpected restored Play path");
+                        }
+                        expectedPlayPaths.Add(await this.ReadPropertyAsync(match.Groups[1].Value));
+                    }
+                    bool flag5 = !expectedPlayPaths.OrderBy((string checksum) => checksum).SequenceEqual(array.Select(new Func<string, string>(PayloadInstaller.ComputeFileSha256)).OrderBy((string checksum) => checksum));
+                    if (flag5)
+                    {
+                        throw new IOException("Restored Play checksums differ");
+                    }
+                    File.Move(Path.Combine(text, "sha256.txt"), Path.Combine(text, "restored-" + Guid.NewGuid().ToString("N") + ".txt"));
+                }
+            }
+        }
+
+        private async Task<bool> ProbeAsync()
+        {
+            string output = await this.adb.ExecuteAsync(15000, new string[]
+            {
+                "shell",
+                "su -c 'set -eu; umask 077; vault=/data/adb/lanbera-home-user0; app=/data/user/0/info.lanbera.home; prefs=$app/shared_prefs; names=\"home-v1.xml home-language.xml home-saver.xml additional-remotes-v1.xml\"; test ! -L $vault; mkdir -p $vault; test -d $vault; test \"$(stat -c %u $vault)\" = 0; chmod 700 $vault; archive=$vault/pending.tar; ready=$vault/reinstall.tar; test ! -L $archive; test ! -L $ready; f=$vault/atv-home-component; test ! -L $f; if test -f $f; then case \"$(cat $f)\" in 0|1) echo TZ_OWNED;; *) exit 1;; esac; fi' </dev/null"
+            });
+            return output.Trim() == "TZ_OWNED";
+        }
+
+        private async Task DisableStockLauncherAsync(DeviceProfile profile)
+        {
+            if (!profile.UgoosAtv)
+            {
+                return;
+            }
+            bool owned = await this.ProbeAsync();
+            if (!owned)
+            {
+                string dump = await this.RunAdbAsync(new string[]
+                {
+                    "dumpsys",
+                    "package",
+                    "com.google.android.tvlauncher"
+                });
+                int componentState = AdbController.ParseHomeEnabledState(dump);
+                if (componentState < 0)
+                {
+                    throw new IOException(Localizer.GetMessage("Ugoos.Stock"));
+                }
+                await this.adb.ExecuteAsync(15000, new string[]
+                {
+                    "shell",
+                    "su -c 'set -eu; umask 077; vault=/data/adb/lanbera-home-user0; app=/data/user/0/info.lanbera.home; prefs=$app/shared_prefs; names=\"home-v1.xml home-language.xml home-saver.xml additional-remotes-v1.xml\"; test ! -L $vault; mkdir -p $vault; test -d $vault; test \"$(stat -c %u $vault)\" = 0; chmod 700 $vault; archive=$vault/pending.tar; ready=$vault/reinstall.tar; test ! -L $archive; test ! -L $ready; f=$vault/atv-home-component; test ! -e $f; test ! -L $f; test ! -L $f.tmp; printf " + componentState + " > $f.tmp; chmod 600 $f.tmp; mv $f.tmp $f; sync' </dev/null"
+                });
+            }
+            await this.adb.ExecuteAsync(15000, new string[]
+            {
+                "shell",
+                "su -c 'pm disable --user 0 com.google.android.tvlauncher/.MainActivity' </dev/null"
+            });
+        }
+
+        private async Task RestoreStockHomeAsync(DeviceProfile profile)
+        {
+            if (!profile.UgoosAtv)
+            {
+                return;
+            }
+            bool owned = await this.ProbeAsync();
+            if (!owned)
+            {
+                return;
+            }
+            string output = await this.adb.ExecuteAsync(20000, new string[]
+            {
+                "shell",
+                "su -c 'sh /data/adb/service.d/lanbera-atv-home-recovery.sh --restore-now' </dev/null"
+            });
+            if (!output.Contains("TZ_ATV_HOME_RESTORED") || await this.ProbeAsync())
+            {
+                throw new IOException(Localizer.GetMessage("Ugoos.Stock"));
+            }
+        }
+
+        private async Task<bool> IsStockHomeResolvedAsync(DeviceProfile profile)
+        {
+            string expected = profile.StockHome;
+            string output = await this.RunAdbAsync(new string[]
+            {
+                "cmd",
+                "package",
+                "resolve-activity",
+                "--brief",
+                "--user",
+                "0",
+                "-a",
+                "android.intent.action.MAIN",
+                "-c",
+                "android.intent.category.HOME",
+                "-p",
+                expected.Split(new char[] { '/' })[0]
+            });
+            if (output.Split(new char[] { '\n' }).Count((string line) => DeviceRules.NormalizeComponent(line.Trim()) == expected) == 1)
+            {
+                return true;
+            }
+            if (!profile.UgoosAtv || !await this.ProbeAsync())
+            {
+                return false;
+            }
+            output = await this.RunAdbAsync(new string[]
+            {
+                "cmd",
+                "package",
+                "resolve-activity",
+                "--brief",
+                "--query-flags",
+                "512",
+                "--user",
+                "0",
+                "-a",
+                "android.intent.action.MAIN",
+                "-c",
+                "android.intent.category.HOME",
+                "-p",
+                expected.Split(new char[] { '/' })[0]
+            });
+            return output.Split(new char[] { '\n' }).Count((string line) => DeviceRules.NormalizeComponent(line.Trim()) == expected) == 1;
+        }
+    }
+}
