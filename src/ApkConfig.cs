@@ -12,8 +12,8 @@ namespace DeviceSetup {
             if (usageMode != "allow") {
                 State.W2PreviousUsageMode = usageMode;
                 State.W2UsageGrantPending = true;
-                State.a(Status);
-                await ClearHomeDataAsync("allow");
+                State.Save(Status);
+                await SetUsageAccessAsync("allow");
             }
         }
 
@@ -23,7 +23,7 @@ namespace DeviceSetup {
             }
             string currentMode = await ReadHomeVersionAsync();
             if (currentMode == "allow") {
-                await ClearHomeDataAsync(State.W2PreviousUsageMode);
+                await SetUsageAccessAsync(State.W2PreviousUsageMode);
             }
             State.W2PreviousUsageMode = null;
             State.W2UsageGrantPending = false;
@@ -76,7 +76,7 @@ namespace DeviceSetup {
                     && !sourceApkPath.Contains("/../")
                     && !sourceApkPath.Contains("/./")) {
                     try {
-                        string remoteHash = await ReadPropertyAsync(sourceApkPath);
+                        string remoteHash = await ComputeChecksumAsync(sourceApkPath);
                         hashMatches = string.Equals(remoteHash, request.Sha256, StringComparison.OrdinalIgnoreCase);
                     } catch (IOException) {
                     }
@@ -85,7 +85,7 @@ namespace DeviceSetup {
                     string localApkPath = Path.Combine(stateDirectory, "verify", request.packageName + "-" + Guid.NewGuid().ToString("N") + ".apk");
                     Directory.CreateDirectory(Path.GetDirectoryName(localApkPath));
                     try {
-                        await adb.ExecuteAsync(600000, new string[] { "pull", sourceApkPath, localApkPath });
+                        await adb.RunAsync(600000, new string[] { "pull", sourceApkPath, localApkPath });
                         if (ApkSignatureReader.ReadApkSignerSha256(localApkPath) != request.signerSha256) {
                             throw new IOException(Localizer.GetMessage("У ") + request.label + Localizer.GetMessage(" другая подпись. Автоматическое удаление запрещено: данные сохранены."));
                         }
@@ -116,7 +116,7 @@ namespace DeviceSetup {
             }
             logger(Localizer.GetMessage("Устанавливаю ") + request.label + "…");
             string installOutput = await WaitForResultAsync(
-                adb.ExecuteAsync(180000, new string[] { "install", "--user", "0", "-r", installApkPath }),
+                adb.RunAsync(180000, new string[] { "install", "--user", "0", "-r", installApkPath }),
                 new Func<Task<string>>(GetFocusedWindowAsync),
                 logger,
                 request.label,

@@ -250,7 +250,7 @@ namespace DeviceSetup {
                         if(device.IsTanixW2)diagnostics.LogStage("TANIX_W2");
                         Log(Localizer.GetMessage("Purchase.Target")+device.DisplayName+" · "+pairedAddress);
                         if(!restore&&device.UsesUgoosModule&&!ugoosModuleReady){if(!ConfirmUgoosModule(device,false))return;ugoosModuleReady=true;}
-                        if(restore)await installer.FinishAsync();else await installer.EnsureAppEnabledAsync(pairedAddress);
+                        if(restore)await installer.RestoreStockHomeAsync();else await installer.InstallAsync(pairedAddress);
                         installCompleted=true;
                         break;
                     }catch(NotReadyException ex){Log(ex.Message);if(restore||!ConfirmUgoosModule(device,true))return;continue;}

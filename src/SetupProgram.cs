@@ -79,8 +79,8 @@ namespace DeviceSetup {
     else if (args[0] == "--scan") {
      DeviceProfile device = await controller.GetDeviceAsync(); string folder = Path.Combine(root, "logs"); Directory.CreateDirectory(folder);
      IocScanner.RunAudit(pack.ResolvePayloadPath("adb/adb.exe"), DeviceRules.ParseAdbEndpoint(args[1]), folder, line, CancellationToken.None, true, device, null, null, false, adb.ConnectedSerial);
-    } else if (args[0] == "--install") await controller.EnsureAppEnabledAsync(DeviceRules.ParseAdbEndpoint(args[1]));
-    else if (args[0] == "--restore") await controller.FinishAsync();
+    } else if (args[0] == "--install") await controller.InstallAsync(DeviceRules.ParseAdbEndpoint(args[1]));
+    else if (args[0] == "--restore") await controller.RestoreStockHomeAsync();
     else throw new ArgumentException(Localizer.GetMessage("Unknown mode"));
     return 0;
    } catch (Exception x) { diag.LogFailure(x); line("FAILED: " + x); return 1; }

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 namespace DeviceSetup {
 	public sealed partial class AdbController {
-		async Task VerifyUgoos14Async(DeviceProfile info, bool forceCheck) {
+		internal async Task ConfigureAsync(DeviceProfile info, bool forceCheck = true) {
 			DeviceProfile o = await GetDeviceAsync();
 			info.RequireSameDevice(o);
 			if (!o.IsUgoos14 ||
@@ -13,13 +13,13 @@ namespace DeviceSetup {
 				await ExportHomeStateAsync("ro.board.platform") != (o.IsAm9Pro ? "s6" : "s7d") ||
 				(o.IsAm9Pro && await ExportHomeStateAsync("ro.product.cpu.abi") != "arm64-v8a"))
 				throw new IOException(Localizer.GetMessage("Ugoos.Model"));
-			if (!(await adb.A(25000, "shell",
+			if (!(await adb.RunAsync(25000, "shell",
 				"timeout 20 su -c id </dev/null || echo TZ_NO_ROOT")).Contains("uid=0(")) throw new NotReadyException();
-			string v = await adb.A(15000, "shell",
+			string v = await adb.RunAsync(15000, "shell",
 				"timeout 10 su -c 'magisk -V' </dev/null || echo TZ_NO_MAGISK");
 			int vv;
 			if (!int.TryParse(v.Trim(), out vv) || vv < 26000) throw new NotReadyException();
-			string baseRaw = await adb.A(25000, "shell", "timeout 20 su -c '" +
+			string baseRaw = await adb.RunAsync(25000, "shell", "timeout 20 su -c '" +
 				"echo TZ_BASE_V1;\n" +
 				"for d in /data/adb/modules_update/*; do\n" +
 				" [ -d \"$d\" ] || continue;\n" +
@@ -63,22 +63,22 @@ namespace DeviceSetup {
 					throw new IOException(Localizer.GetMessage("Ugoos.Stock") + " [stock_not_system]");
 			}
 			if (!await IsSupportedAsync(o)) throw new IOException(Localizer.GetMessage("Ugoos.Stock") + " [stock_home_not_resolved]");
-			if (forceCheck && o.UgoosAtv && !await HasPlayBackupAsync()) throw new IOException(Localizer.GetMessage("Ugoos.AtvStore"));
+			if (forceCheck && o.UgoosAtv && !await HasLeanbackLauncherAsync()) throw new IOException(Localizer.GetMessage("Ugoos.AtvStore"));
 			info.UgoosAtv = o.UgoosAtv;
 			logger(o.UgoosLabel + " · " + Localizer.GetMessage(o.UgoosAtv ? "Ugoos.BaseAtv" : "Ugoos.BaseNative"));
 		}
-		async Task RebootAndReconnectAsync(DeviceProfile f, string address) {
+		async Task WriteSetupAsync(DeviceProfile f, string address) {
 			string bootNow = (await RunAdbAsync("cat", "/proc/sys/kernel/random/boot_id")).Trim();
 			Guid before;
 			if (!Guid.TryParse(bootNow, out before)) throw new IOException("Missing boot ID");
 			logger(Localizer.GetMessage("Ugoos.Reboot"));
 			Installed = true;
-			try { await adb.A(12000, "reboot"); } catch (IOException) { }
+			try { await adb.RunAsync(12000, "reboot"); } catch (IOException) { }
 			DateTime deadline = DateTime.UtcNow.AddMinutes(4);
 			await Task.Delay(3000);
 			while (true) {
 				try {
-					await adb.A(7000, "connect", address);
+					await adb.RunAsync(7000, "connect", address);
 					string reconnectNow = (await RunAdbAsync("cat", "/proc/sys/kernel/random/boot_id")).Trim();
 					Guid after;
 					if (Guid.TryParse(reconnectNow, out after) && after != before &&

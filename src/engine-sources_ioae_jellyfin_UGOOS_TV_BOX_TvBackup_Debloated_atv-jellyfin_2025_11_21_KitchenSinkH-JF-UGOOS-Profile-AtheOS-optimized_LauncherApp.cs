@@ -26,7 +26,7 @@ namespace DeviceSetup
                 if (flag)
                 {
                     string[] array = AdbController.ReadBackupHashes(text);
-                    string installOutput = await this.adb.ExecuteAsync(240000, Enumerable.Concat<string>(new string[]
+                    string installOutput = await this.adb.RunAsync(240000, Enumerable.Concat<string>(new string[]
                     {
                         (array.Length == 1) ? "install" : "install-multiple",
                         "-r",
@@ -55,7 +55,7 @@ namespace DeviceSetup
                         {
                             throw new IOException("Unexpected restored Play path");
                         }
-                        expectedPlayPaths.Add(await this.ReadPropertyAsync(match.Groups[1].Value));
+                        expectedPlayPaths.Add(await this.ComputeChecksumAsync(match.Groups[1].Value));
                     }
                     bool flag5 = !expectedPlayPaths.OrderBy((string checksum) => checksum).SequenceEqual(array.Select(new Func<string, string>(PayloadInstaller.ComputeFileSha256)).OrderBy((string checksum) => checksum));
                     if (flag5)
@@ -69,7 +69,7 @@ namespace DeviceSetup
 
         private async Task<bool> ProbeAsync()
         {
-            string output = await this.adb.ExecuteAsync(15000, new string[]
+            string output = await this.adb.RunAsync(15000, new string[]
             {
                 "shell",
                 "su -c 'set -eu; umask 077; vault=/data/adb/lanbera-home-user0; app=/data/user/0/info.lanbera.home; prefs=$app/shared_prefs; names=\"home-v1.xml home-language.xml home-saver.xml additional-remotes-v1.xml\"; test ! -L $vault; mkdir -p $vault; test -d $vault; test \"$(stat -c %u $vault)\" = 0; chmod 700 $vault; archive=$vault/pending.tar; ready=$vault/reinstall.tar; test ! -L $archive; test ! -L $ready; f=$vault/atv-home-component; test ! -L $f; if test -f $f; then case \"$(cat $f)\" in 0|1) echo TZ_OWNED;; *) exit 1;; esac; fi' </dev/null"
@@ -77,7 +77,7 @@ namespace DeviceSetup
             return output.Trim() == "TZ_OWNED";
         }
 
-        private async Task DisableStockLauncherAsync(DeviceProfile profile)
+        private async Task Strings(DeviceProfile profile)
         {
             if (!profile.UgoosAtv)
             {
@@ -97,20 +97,20 @@ namespace DeviceSetup
                 {
                     throw new IOException(Localizer.GetMessage("Ugoos.Stock"));
                 }
-                await this.adb.ExecuteAsync(15000, new string[]
+                await this.adb.RunAsync(15000, new string[]
                 {
                     "shell",
                     "su -c 'set -eu; umask 077; vault=/data/adb/lanbera-home-user0; app=/data/user/0/info.lanbera.home; prefs=$app/shared_prefs; names=\"home-v1.xml home-language.xml home-saver.xml additional-remotes-v1.xml\"; test ! -L $vault; mkdir -p $vault; test -d $vault; test \"$(stat -c %u $vault)\" = 0; chmod 700 $vault; archive=$vault/pending.tar; ready=$vault/reinstall.tar; test ! -L $archive; test ! -L $ready; f=$vault/atv-home-component; test ! -e $f; test ! -L $f; test ! -L $f.tmp; printf " + componentState + " > $f.tmp; chmod 600 $f.tmp; mv $f.tmp $f; sync' </dev/null"
                 });
             }
-            await this.adb.ExecuteAsync(15000, new string[]
+            await this.adb.RunAsync(15000, new string[]
             {
                 "shell",
                 "su -c 'pm disable --user 0 com.google.android.tvlauncher/.MainActivity' </dev/null"
             });
         }
 
-        private async Task RestoreStockHomeAsync(DeviceProfile profile)
+        private async Task ResetAsync(DeviceProfile profile)
         {
             if (!profile.UgoosAtv)
             {
@@ -121,7 +121,7 @@ namespace DeviceSetup
             {
                 return;
             }
-            string output = await this.adb.ExecuteAsync(20000, new string[]
+            string output = await this.adb.RunAsync(20000, new string[]
             {
                 "shell",
                 "su -c 'sh /data/adb/service.d/lanbera-atv-home-recovery.sh --restore-now' </dev/null"
@@ -132,7 +132,7 @@ namespace DeviceSetup
             }
         }
 
-        private async Task<bool> IsStockHomeResolvedAsync(DeviceProfile profile)
+        private async Task<bool> IsSupportedAsync(DeviceProfile profile)
         {
             string expected = profile.StockHome;
             string output = await this.RunAdbAsync(new string[]

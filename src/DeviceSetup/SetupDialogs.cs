@@ -104,7 +104,7 @@ namespace DeviceSetup
         {
             if (!(failure is IOException)) return false;
             if (allowRetry) return true;
-            try { return (await connection.ExecuteAsync(3000, new[] { "get-state" })).Trim() == "offline"; }
+            try { return (await connection.RunAsync(3000, new[] { "get-state" })).Trim() == "offline"; }
             catch (IOException error) { return error.Message.IndexOf("unauthorized", StringComparison.OrdinalIgnoreCase) < 0; }
         }
     }

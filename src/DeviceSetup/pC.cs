@@ -43,8 +43,8 @@ namespace DeviceSetup {
 			if ((!profile.KeepsStockPackages && !profile.IsTox3 && !profile.NativeUgoos) || this.State == null || this.State.Phase != "preparing") {
 				return;
 			}
-			this.State.Snapshot.a();
-			this.State.Snapshot.A(profile);
+			this.State.Snapshot.RequireStockHome();
+			this.State.Snapshot.RequireSameDevice(profile);
 			string currentHome = await ReadHomeStateAsync();
 			if (currentHome != "android/com.android.internal.app.ResolverActivity") {
 				return;

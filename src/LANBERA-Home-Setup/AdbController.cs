@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 public sealed partial class AdbController {
 	async Task SwitchHomeAsync() {
 	var device = await GetDeviceAsync();
-	await CaptureBackupAsync(device);
+	await RecoverStockHomeChooserAsync(device);
 	State.Snapshot.RequireStockHome();
 	var snapshot = State.Snapshot;
 	snapshot.RequireSameDevice(await DetectDeviceAsync());
@@ -21,7 +21,7 @@ public sealed partial class AdbController {
 	var windowDump = await RunAdbAsync(new[] { "dumpsys", "window" });
 	if (!Regex.IsMatch(windowDump, "mCurrentFocus=.*info\\.lanbera\\.home/info\\.lanbera\\.home\\.MainActivity")) {throw new IOException(Localizer.GetMessage("LANBERA Home не появился на экране."));}
 	State.Phase = "switching";
-	State.a(Status);
+	State.Save(Status);
 	logger(Localizer.GetMessage("Переключаю главный экран. Журнал восстановления сохранён."));
 	var profile = State.Snapshot;
 	await CallHandoverAsync("prepare-rollback", new[] { "--extra", "home:s:" + profile.Home, "--extra", "state:i:" + profile.State, "--extra", "recovery:i:" + profile.RecoveryState });

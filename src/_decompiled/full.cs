@@ -10,7 +10,7 @@ namespace DeviceSetup
 {
 	public sealed partial class AdbController
 	{
-		private async Task RestoreStockHomeAsync(DeviceProfile initialInfo)
+		internal async Task RestoreAsync(DeviceProfile initialInfo)
 		{
 			DeviceProfile info = await GetDeviceAsync();
 			initialInfo.RequireSameDevice(info);
@@ -66,7 +66,7 @@ namespace DeviceSetup
 			}
 		}
 
-		private async Task RestoreScreensaverAsync()
+		internal async Task DisableLauncherAsync()
 		{
 			string snapshotXml = (await adb.RunAsync(15000, new string[2]
 			{

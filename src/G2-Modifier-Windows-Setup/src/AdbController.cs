@@ -14,109 +14,33 @@ namespace DeviceSetup
 	{
 		private readonly IRemoteCall adb;
 
-		private Task<bool> ProbeAsync()
+		internal Task<string> RunAdbAsync(params string[] args)
 		{
-			OwnershipCheckStateMachine stateMachine = default(OwnershipCheckStateMachine);
+			ShellRunState stateMachine = default(ShellRunState);
 			stateMachine.Owner = this;
-			stateMachine.Builder = AsyncTaskMethodBuilder<bool>.Create();
+			stateMachine.Arguments = args;
+			stateMachine.Builder = AsyncTaskMethodBuilder<string>.Create();
 			stateMachine.State = -1;
-			AsyncTaskMethodBuilder<bool> builder = stateMachine.Builder;
+			AsyncTaskMethodBuilder<string> builder = stateMachine.Builder;
 			builder.Start(ref stateMachine);
 			return stateMachine.Builder.Task;
 		}
 
-		private Task Strings(DeviceProfile profile)
+		internal Task<string> ExportHomeStateAsync(string property)
 		{
-			DisableLauncherStateMachine stateMachine = default(DisableLauncherStateMachine);
+			GetPropState stateMachine = default(GetPropState);
 			stateMachine.Owner = this;
-			stateMachine.Profile = profile;
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
+			stateMachine.Property = property;
+			stateMachine.Builder = AsyncTaskMethodBuilder<string>.Create();
 			stateMachine.State = -1;
-			AsyncTaskMethodBuilder builder = stateMachine.Builder;
+			AsyncTaskMethodBuilder<string> builder = stateMachine.Builder;
 			builder.Start(ref stateMachine);
 			return stateMachine.Builder.Task;
 		}
 
-		private Task ResetAsync(DeviceProfile profile)
+		internal Task WaitForBootAsync()
 		{
-			RestoreHomeStateMachine stateMachine = default(RestoreHomeStateMachine);
-			stateMachine.Owner = this;
-			stateMachine.Profile = profile;
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.State = -1;
-			AsyncTaskMethodBuilder builder = stateMachine.Builder;
-			builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
-		}
-
-		private Task<bool> IsSupportedAsync(DeviceProfile profile)
-		{
-			ResolveStockHomeStateMachine stateMachine = default(ResolveStockHomeStateMachine);
-			stateMachine.Owner = this;
-			stateMachine.Profile = profile;
-			stateMachine.Builder = AsyncTaskMethodBuilder<bool>.Create();
-			stateMachine.State = -1;
-			AsyncTaskMethodBuilder<bool> builder = stateMachine.Builder;
-			builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
-		}
-
-		internal Task ConfigureAsync(DeviceProfile profile, bool forceCheck = true)
-		{
-			PackageVerificationStateMachine stateMachine = default(PackageVerificationStateMachine);
-			stateMachine.Owner = this;
-			stateMachine.Info = profile;
-			stateMachine.ForceCheck = forceCheck;
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.State = -1;
-			AsyncTaskMethodBuilder builder = stateMachine.Builder;
-			builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
-		}
-
-		private Task WriteSetupAsync(DeviceProfile profile, string address)
-		{
-			RebootWaiter stateMachine = default(RebootWaiter);
-			stateMachine.Owner = this;
-			stateMachine.Info = profile;
-			stateMachine.Address = address;
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.State = -1;
-			AsyncTaskMethodBuilder builder = stateMachine.Builder;
-			builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
-		}
-
-		private Task SyncAsync(DeviceProfile profile)
-		{
-			ReadinessWaiter stateMachine = default(ReadinessWaiter);
-			stateMachine.Owner = this;
-			stateMachine.Config = profile;
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.State = -1;
-			AsyncTaskMethodBuilder builder = stateMachine.Builder;
-			builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
-		}
-
-		private Task RunPackageAsync(string package, string action, string componentName, string failureMessage)
-		{
-			ActivityResolveChecker stateMachine = default(ActivityResolveChecker);
-			stateMachine.Owner = this;
-			stateMachine.Package = package;
-			stateMachine.Action = action;
-			stateMachine.ComponentName = componentName;
-			stateMachine.FailureMessage = failureMessage;
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.State = -1;
-			AsyncTaskMethodBuilder builder = stateMachine.Builder;
-			builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
-		}
-
-		internal Task StartAsync()
-		{
-			PanelLaunchRunner stateMachine = default(PanelLaunchRunner);
+			FirmwareCheckState stateMachine = default(FirmwareCheckState);
 			stateMachine.Owner = this;
 			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
 			stateMachine.State = -1;
@@ -140,82 +64,9 @@ namespace DeviceSetup
 			}
 		}
 
-		private Task ApplyPropAsync(DeviceProfile profile, string homeScreen)
-		{
-			BaseSnapshotCapturer stateMachine = default(BaseSnapshotCapturer);
-			stateMachine.Owner = this;
-			stateMachine.Config = profile;
-			stateMachine.HomeScreen = homeScreen;
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.State = -1;
-			AsyncTaskMethodBuilder builder = stateMachine.Builder;
-			builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
-		}
-
-		private Task ApplyFlagAsync(DeviceProfile profile, string homeName)
-		{
-			InstallStateMachine stateMachine = default(InstallStateMachine);
-			stateMachine.Owner = this;
-			stateMachine.Config = profile;
-			stateMachine.HomeName = homeName;
-			stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.State = -1;
-			AsyncTaskMethodBuilder builder = stateMachine.Builder;
-			builder.Start(ref stateMachine);
-			return stateMachine.Builder.Task;
-		}
-
-		internal Task RestoreAsync(DeviceProfile profile)
-		{
-			HomeActivityStateMachine stateMachine = default(HomeActivityStateMachine);
-			stateMachine.owner = this;
-			stateMachine.initialInfo = profile;
-			stateMachine.builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.State = -1;
-			AsyncTaskMethodBuilder builder = stateMachine.builder;
-			builder.Start(ref stateMachine);
-			return stateMachine.builder.Task;
-		}
-
 		internal static bool IsHomeDreamService(string component)
 		{
 			return component == "info.lanbera.home/info.lanbera.home.HomeDreamService" || component == "info.lanbera.home/.HomeDreamService";
-		}
-
-		internal Task DisableLauncherAsync()
-		{
-			ScreensaverStateMachine stateMachine = default(ScreensaverStateMachine);
-			stateMachine.owner = this;
-			stateMachine.builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.State = -1;
-			AsyncTaskMethodBuilder builder = stateMachine.builder;
-			builder.Start(ref stateMachine);
-			return stateMachine.builder.Task;
-		}
-
-		private Task ComponentNames(DeviceProfile profile)
-		{
-			PendingOperationState stateMachine = default(PendingOperationState);
-			stateMachine.owner = this;
-			stateMachine.info = profile;
-			stateMachine.builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.State = -1;
-			AsyncTaskMethodBuilder builder = stateMachine.builder;
-			builder.Start(ref stateMachine);
-			return stateMachine.builder.Task;
-		}
-
-		internal Task ClearCacheAsync(DeviceProfile profile)
-		{
-			NetworkFixStateMachine stateMachine = default(NetworkFixStateMachine);
-			stateMachine.owner = this;
-			stateMachine.settings = profile;
-			stateMachine.builder = AsyncTaskMethodBuilder.Create();
-			stateMachine.State = -1;
-			AsyncTaskMethodBuilder builder = stateMachine.builder;
-			builder.Start(ref stateMachine);
-			return stateMachine.builder.Task;
 		}
 
 		private static string TrimValue(string value)
@@ -295,7 +146,7 @@ namespace DeviceSetup
 
 		private Task<string> GetFocusedWindowAsync()
 		{
-			return adb.A(3000, new string[2]
+			return adb.RunAsync(3000, new string[2]
 			{
 				"shell",
 				"dumpsys window | grep mCurrentFocus"
@@ -376,7 +227,7 @@ namespace DeviceSetup
 						TaskAwaiter<string> taskAwaiter;
 						if (State != 0)
 						{
-							taskAwaiter = Owner.currentAdb.A(20000, Enumerable.Concat(new string[1]
+							taskAwaiter = Owner.currentAdb.RunAsync(20000, Enumerable.Concat(new string[1]
 							{
 								"shell"
 							}, Arguments).ToArray()).GetAwaiter();
@@ -564,27 +415,6 @@ namespace DeviceSetup
 			{
 				Builder.SetStateMachine(stateMachine);
 			}
-		}
-
-		private partial struct LoadDeviceInfoStateMachine : IAsyncStateMachine
-		{
-			public int State;
-
-			public AsyncTaskMethodBuilder<DeviceProfile> Builder;
-
-			public AdbController Owner;
-
-			public DeviceProfile Device;
-
-			public bool IsTargetModel;
-
-			public string Name;
-
-			public DeviceProfile NewInfo;
-
-			private TaskAwaiter<string> Awaiter;
-
-			private object PendingState;
 		}
 	}
 }

@@ -35,16 +35,16 @@ namespace DeviceSetup
             throw new IOException(Localizer.GetMessage(failureMessage));
         }
 
-        private async System.Threading.Tasks.Task WaitForRemoteBindingAsync(DeviceProfile config)
+        private async System.Threading.Tasks.Task SyncAsync(DeviceProfile config)
         {
-            await this.PullFileAsync("info.lanbera.home", "SYSTEM_ALERT_WINDOW");
-            await this.PullFileAsync("info.lanbera.g2svision", "SYSTEM_ALERT_WINDOW");
+            await this.AllowAppOpAsync("info.lanbera.home", "SYSTEM_ALERT_WINDOW");
+            await this.AllowAppOpAsync("info.lanbera.g2svision", "SYSTEM_ALERT_WINDOW");
             await this.RunAdbAsync(new string[]
             {
                 "appops",
                 "write-settings"
             });
-            await this.ApplyHomeStateAsync(config, true, true);
+            await this.EnableAccessibilityAsync(config, true, true);
             for (int attempt = 0; attempt < 15; attempt++)
             {
                 string text = await this.CallHandoverAsync("desktop-status", new string[0]);
@@ -57,10 +57,10 @@ namespace DeviceSetup
             throw new IOException(Localizer.GetMessage("Android не привязал службы пульта. Проверьте специальные возможности и повторите установку."));
         }
 
-        private async System.Threading.Tasks.Task ConfigureRemotePanelsAsync()
+        internal async System.Threading.Tasks.Task StartAsync()
         {
             await this.RunPackageAsync("info.lanbera.g2svision", "info.lanbera.g2svision.TOGGLE_PANEL", "MoviePanelEntryActivity", "Ugoos.VisionPanel");
-            await this.PullFileAsync("info.lanbera.g2svision", "SYSTEM_ALERT_WINDOW");
+            await this.AllowAppOpAsync("info.lanbera.g2svision", "SYSTEM_ALERT_WINDOW");
             await this.RunPackageAsync("ua.tvsearch.app", "ua.tvsearch.app.action.START_VOICE", "MainActivity", "Ugoos.Stesh");
             await this.RunAdbAsync(new string[]
             {
@@ -69,7 +69,7 @@ namespace DeviceSetup
             });
         }
 
-        private async System.Threading.Tasks.Task CaptureBaseSnapshotAsync(DeviceProfile config, string homeScreen)
+        private async System.Threading.Tasks.Task ApplyPropAsync(DeviceProfile config, string homeScreen)
         {
             string directory = Path.GetDirectoryName(this.GetStateFilePath(config));
             Directory.CreateDirectory(directory);

@@ -20,6 +20,7 @@ using System.Windows.Forms;
 [assembly: AssemblyTitle(".")]
 [assembly: AssemblyTrademark("")]
 [assembly: AssemblyVersion("4.0.14.1")]
+[assembly: InternalsVisibleTo("LANBERA-Home-Setup.Tests")]
 namespace DeviceSetup
 {
 	public sealed class DeviceProfile

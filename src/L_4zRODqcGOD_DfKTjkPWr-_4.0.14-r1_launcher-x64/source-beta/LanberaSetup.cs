@@ -13,7 +13,7 @@ namespace DeviceSetup
 {
 public sealed partial class AdbController
 {
-private async Task RestoreStockHomeAsync()
+internal async Task RestoreStockHomeAsync()
 {
 DeviceProfile f=await GetDeviceAsync();
 if (f.UsesUgoosModule)await ComponentNames(f);
@@ -51,9 +51,9 @@ if(fp>=3)break;
 }
 if(fp<3)throw new IOException(Localizer.GetMessage("Штатный HOME выбран, но не остаётся на экране. Восстановление не подтверждено."));
 if(await ReadDeviceIntAsync(snapshot.Home.Split('/')[0])!=snapshot.State || await ReadDeviceIntAsync("com.google.android.tungsten.setupwraith")!=snapshot.RecoveryState)throw new IOException(Localizer.GetMessage("Состояния системных пакетов после отката отличаются."));
-if(f.IsTanixW2)await ForceStopAsync();
+if(f.IsTanixW2)await RevokeUsageAsync();
 if(f.G2||f.X11||f.KeepsStockPackages||f.NativeUgoos)await CallHandoverAsync("restore-remotes",new string[0]);
-await PrepareAsync();
+await EnableAutomaticTimeAsync();
 State.Phase="restored";State.Error="";State.Save(Status);
 logger(Localizer.GetMessage("Штатный HOME восстановлен. LANBERA Home и данные приложений сохранены."));
 }
@@ -67,7 +67,7 @@ return lines.Contains("package:info.lanbera.home");
 private async Task<bool> TryApplyAsync(bool hasArchive,bool rollbackPending)
 {
 if(!hasArchive)return false;
-string vp=await adb.ExecuteAsync(15000,"shell","su -c 'set -eu; umask 077; vault=/data/adb/lanbera-home-user0; "+
+string vp=await adb.RunAsync(15000,"shell","su -c 'set -eu; umask 077; vault=/data/adb/lanbera-home-user0; "+
 "app=/data/user/0/info.lanbera.home; prefs=$app/shared_prefs; names=\"home-v1.xml home-language.xml home-saver.xml additional-remotes-v1.xml\"; "+
 "test ! -L $vault; mkdir -p $vault; test -d $vault; "+
 "test \"$(stat -c %u $vault)\" = 0; chmod 700 $vault; archive=$vault/pending.tar; ready=$vault/reinstall.tar; "+
@@ -86,7 +86,7 @@ string sp=p.StartsWith("package:")?p.Substring(8):"";
 string t=Path.GetTempFileName();
 try
 {
-await adb.ExecuteAsync(180000,"pull",sp,t);
+await adb.RunAsync(180000,"pull",sp,t);
  if(ApkSignatureReader.ReadApkSignerSha256(t)!="A4B666B45CF1A747297B0E9F9D51772F040FD0B7180FABCE60CACF9115875C8E")throw new IOException("Unexpected Ugoos14 Home signer");
 }
 finally{File.Delete(t);}

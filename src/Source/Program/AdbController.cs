@@ -82,15 +82,15 @@ namespace DeviceSetup
                 if (State.Phase == "switching" || State.Phase == "recovery-required")
                 {
                     logger(Localizer.GetMessage("Найдена прерванная замена HOME. Сначала восстанавливаю штатный экран…"));
-                    await FinishAsync();
+                    await RestoreStockHomeAsync();
                 }
                 else if (startInfo.IsTanixW2 && State.W2UsageGrantPending)
                 {
-                    await ForceStopAsync();
+                    await RevokeUsageAsync();
                     State.Save(Status);
                 }
             }
-            await CaptureBackupAsync(startInfo);
+            await RecoverStockHomeChooserAsync(startInfo);
             currentInfo = await DetectDeviceAsync();
             ok2 = currentInfo.Home == "info.lanbera.home/.MainActivity";
             commands = null;
@@ -126,7 +126,7 @@ namespace DeviceSetup
                     packageLabel = await RunAdbAsync(new[] { "pm", "list", "packages", "-s", "--user", "0", "com.uapplication.launcher" });
                     if (!packageLabel.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Any(IsUappLauncherPackage)) throw new IOException(Localizer.GetMessage("Ugoos.Stock") + " [stock_not_system]");
                 } }
-            await options.PrepareAsync(adb, logger);
+            await options.ExecuteAsync(adb, logger);
             currentInfo.RequireSameDevice(await GetDeviceAsync());
             await ClearCacheAsync(currentInfo);
             if (!ok2)
@@ -140,15 +140,15 @@ namespace DeviceSetup
             cancelled = false;
             try
             {
-                await InstallComponentAsync(shell.Manifest.home);
-                await options.ConnectAsync(currentAdb, logger);
+                await ApplyPlanAsync(shell.Manifest.home);
+                await options.ExecuteAlternateAsync(currentAdb, logger);
                 logger(Localizer.GetMessage("Установка компонентов. Новые версии и данные остаются на месте…"));
                 var records = shell.Manifest.components;
                 for (Int32 count = 0; count < records.Length; count++)
                 {
                     var item = records[count];
                     if (currentInfo.HomeOnly && item.packageName == "info.lanbera.g2svision") continue;
-                    await InstallComponentAsync(item);
+                    await ApplyPlanAsync(item);
                 }
                 logger(Localizer.GetMessage("Настройка разрешений и кнопок пульта…"));
                 Boolean grantListings = true;
@@ -157,19 +157,19 @@ namespace DeviceSetup
                     String permissions = await RunAdbAsync(new[] { "pm", "list", "permissions" });
                     grantListings = permissions.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Any(IsReadTvListingsPermission);
                 }
-                if (grantListings) await PushFileAsync("info.lanbera.home", "android.permission.READ_TV_LISTINGS");
-                await PushFileAsync("info.lanbera.home", "android.permission.WRITE_SECURE_SETTINGS");
-                if (!currentInfo.HomeOnly) await PushFileAsync("info.lanbera.g2svision", "android.permission.WRITE_SECURE_SETTINGS");
+                if (grantListings) await GrantPermissionAsync("info.lanbera.home", "android.permission.READ_TV_LISTINGS");
+                await GrantPermissionAsync("info.lanbera.home", "android.permission.WRITE_SECURE_SETTINGS");
+                if (!currentInfo.HomeOnly) await GrantPermissionAsync("info.lanbera.g2svision", "android.permission.WRITE_SECURE_SETTINGS");
                 String[] items = currentInfo.HomeOnly
                     ? new[] { "info.lanbera.home" }
                     : new[] { "info.lanbera.home", "info.lanbera.g2svision" };
                 for (Int32 index = 0; index < items.Length; index++)
                 {
                     focusLine = items[index];
-                    await PullFileAsync(focusLine, "SYSTEM_ALERT_WINDOW");
-                    if (ParseDeviceInt(await ExportHomeStateAsync("ro.build.version.sdk")) >= 33) await PullFileAsync(focusLine, "ACCESS_RESTRICTED_SETTINGS");
+                    await AllowAppOpAsync(focusLine, "SYSTEM_ALERT_WINDOW");
+                    if (ParseDeviceInt(await ExportHomeStateAsync("ro.build.version.sdk")) >= 33) await AllowAppOpAsync(focusLine, "ACCESS_RESTRICTED_SETTINGS");
                 }
-                await PullFileAsync("info.lanbera.home", "REQUEST_INSTALL_PACKAGES");
+                await AllowAppOpAsync("info.lanbera.home", "REQUEST_INSTALL_PACKAGES");
                 await RunAdbAsync(new[] { "appops", "write-settings" });
                 await WakeDeviceAsync();
                 if (!currentInfo.IsSk1 || !IsUsbDebuggingPrompt(await RunAdbAsync(new[] { "dumpsys", "window" })))
@@ -192,15 +192,15 @@ namespace DeviceSetup
                     }
                 }
                 flagA = currentInfo.HomeOnly || ExtractField(target, "nativeBlue") == "true";
-                await ApplyHomeStateAsync(currentInfo, flagA, false);
+                await EnableAccessibilityAsync(currentInfo, flagA, false);
                 await SetEnabledAsync(flagA);
-                if (ok2) { logger(Localizer.GetMessage("Лаунчер обновлён; исходный журнал восстановления сохранён.")); await ResetDeviceAsync(); } else await StartAsync2();
+                if (ok2) { logger(Localizer.GetMessage("Лаунчер обновлён; исходный журнал восстановления сохранён.")); await ResetDeviceAsync(); } else await SwitchHomeAsync();
                 if (await ReadHomeStateAsync() != "info.lanbera.home/.MainActivity") throw new IOException(Localizer.GetMessage("Android не сохранил LANBERA Home главным экраном."));
                 await SetEnabledAsync(flagA);
                 detail = await CallHandoverAsync("desktop-status", new String[0]);
                 flagB = currentInfo.IsTanixW2 ? ExtractField(detail, "overlay") == "true" && ExtractField(detail, "remoteBound") == "true" && ExtractField(detail, "activated") == "true" : ExtractField(detail, "watcher") == "true";
                 if (ExtractField(detail, "state") != "ready" || ExtractField(detail, "service") != "true" || !flagB) throw new IOException(Localizer.GetMessage("Служба локального управления потеряла соединение. ") + ExtractField(detail, "detail"));
-                if (currentInfo.IsTanixW2) await WaitForScreenAsync();
+                if (currentInfo.IsTanixW2) await AllowUsageAsync();
                 extra = State.Phase;
                 flagC = State.W2UsageGrantPending;
                 State.Phase = "confirmed";
@@ -216,9 +216,9 @@ namespace DeviceSetup
             }
             if (error != null)
             {
-                if (currentInfo.IsTanixW2 && ok2 && State.W2UsageGrantPending) { await VerifyArchiveAsync(serial); currentInfo.RequireSameDevice(await GetDeviceAsync()); await ForceStopAsync(); State.Save(Status); }
+                if (currentInfo.IsTanixW2 && ok2 && State.W2UsageGrantPending) { await ReconnectAdbAsync(serial); currentInfo.RequireSameDevice(await GetDeviceAsync()); await RevokeUsageAsync(); State.Save(Status); }
                 if (currentInfo.G2 || currentInfo.X11) if (cancelled && !ok2 && State != null && State.Phase == "preparing") State.Phase = "recovery-required";
-                if (State != null && (State.Phase == "switching" || State.Phase == "recovery-required")) { State.Error = error.Message; State.Phase = "recovery-required"; try { State.Save(Status); } catch (IOException) { } try { await VerifyArchiveAsync(serial); await FinishAsync(); } catch (Exception failure) { throw new IOException(Localizer.GetMessage("Установка прервана. Автоматический откат не завершён. Подключите бокс и нажмите «Вернуть штатный HOME» на этом ПК. ") + failure.Message, error); } }
+                if (State != null && (State.Phase == "switching" || State.Phase == "recovery-required")) { State.Error = error.Message; State.Phase = "recovery-required"; try { State.Save(Status); } catch (IOException) { } try { await ReconnectAdbAsync(serial); await RestoreStockHomeAsync(); } catch (Exception failure) { throw new IOException(Localizer.GetMessage("Установка прервана. Автоматический откат не завершён. Подключите бокс и нажмите «Вернуть штатный HOME» на этом ПК. ") + failure.Message, error); } }
                 throw error;
             }
         }

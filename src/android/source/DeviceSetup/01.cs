@@ -19,9 +19,9 @@ namespace DeviceSetup
 			{
 				return;
 			}
-			await this.RestoreHomeAsync();
+			await this.VerifyInstalledHomeSignerAsync();
 			string backupScript = "set -eu; umask 077; vault=/data/adb/lanbera-home-user0; app=/data/user/0/info.lanbera.home; prefs=$app/shared_prefs; names=\"home-v1.xml home-language.xml home-saver.xml additional-remotes-v1.xml\"; test ! -L $vault; mkdir -p $vault; test -d $vault; test \"$(stat -c %u $vault)\" = 0; chmod 700 $vault; archive=$vault/pending.tar; ready=$vault/reinstall.tar; test ! -L $archive; test ! -L $ready; if test -f $vault/rollback-update-removal; then test -s $archive; echo TZ_PREFS_SAVED; exit 0; fi; test \"$(am get-started-user-state 0)\" = RUNNING_UNLOCKED; am force-stop --user 0 info.lanbera.home; test -d $app; test ! -L $app; test ! -L $prefs; uid=$(stat -c %u $app); test $uid -ge 10000; test $uid -lt 100000; gid=$(stat -c %g $app); work=$(mktemp -d $vault/work.XXXXXXXX); trap \"rm -rf -- $work\" EXIT; cd $work; : > hashes; for name in $names; do src=$prefs/$name; test ! -L $src; test ! -L $src.bak; if test -f $src.bak; then src=$src.bak; fi; if ! test -e $src; then continue; fi; test -f $src; test -s $src; test \"$(stat -c %u $src)\" = $uid; test \"$(stat -c %s $src)\" -le 8388608; cp $src $name; cmp -s $src $name; sha256sum $name >> hashes; done; tar -cf stage.tar hashes $(for n in $names; do if test -f $n; then echo $n; fi; done); mkdir check; (cd check; tar -xf ../stage.tar; cmp -s hashes ../hashes; if test -s hashes; then sha256sum -c hashes >/dev/null; fi); mv -f stage.tar $archive; rm -f $ready $vault/dream-reinstall; sync; echo TZ_PREFS_SAVED";
-			string output = await this.adb.ExecuteAsync(30000, new string[]
+			string output = await this.adb.RunAsync(30000, new string[]
 			{
 				"shell",
 				"su -c '" + backupScript + "' 2>&1"
@@ -35,9 +35,9 @@ namespace DeviceSetup
 
 		private async Task RestorePrefsAsync()
 		{
-			await this.RestoreHomeAsync();
+			await this.VerifyInstalledHomeSignerAsync();
 			string restoreScript = "set -eu; umask 077; vault=/data/adb/lanbera-home-user0; app=/data/user/0/info.lanbera.home; prefs=$app/shared_prefs; names=\"home-v1.xml home-language.xml home-saver.xml additional-remotes-v1.xml\"; test ! -L $vault; mkdir -p $vault; test -d $vault; test \"$(stat -c %u $vault)\" = 0; chmod 700 $vault; archive=$vault/pending.tar; ready=$vault/reinstall.tar; test ! -L $archive; test ! -L $ready; test -f $ready; test \"$(am get-started-user-state 0)\" = RUNNING_UNLOCKED; am force-stop --user 0 info.lanbera.home; test -d $app; test ! -L $app; test ! -L $prefs; uid=$(stat -c %u $app); test $uid -ge 10000; test $uid -lt 100000; gid=$(stat -c %g $app); work=$(mktemp -d $vault/work.XXXXXXXX); trap \"rm -rf -- $work\" EXIT; cd $work; tar -xf $ready; test -f hashes; if test -s hashes; then sha256sum -c hashes >/dev/null; fi; if ! test -d $prefs; then mkdir $prefs; chown $uid:$gid $prefs; chmod 770 $prefs; restorecon -F $prefs; fi; for name in $names; do if ! test -f $name; then continue; fi; test ! -L $name; dst=$prefs/$name; test ! -L $dst; test ! -L $dst.bak; tmp=$(mktemp $prefs/.tzrestore.XXXXXXXX); cp $name $tmp; cmp -s $name $tmp; chown $uid:$gid $tmp; chmod 600 $tmp; restorecon -F $tmp; mv -f $tmp $dst; restorecon -F $dst; rm -f $dst.bak; cmp -s $name $dst; test \"$(stat -c %u:%g:%a $dst)\" = $uid:$gid:600; test \"$(ls -Zd $dst | cut -d \" \" -f1)\" = \"$(ls -Zd $app | cut -d \" \" -f1)\"; done; touch $vault/dream-reinstall; sync; rm -f $ready $vault/rollback-update-removal; echo TZ_PREFS_RESTORED";
-			string output = await this.adb.ExecuteAsync(30000, new string[]
+			string output = await this.adb.RunAsync(30000, new string[]
 			{
 				"shell",
 				"su -c '" + restoreScript + "' 2>&1"
@@ -54,7 +54,7 @@ namespace DeviceSetup
 			string checksum;
 			try
 			{
-				checksum = await this.adb.ExecuteAsync(180000, new string[]
+				checksum = await this.adb.RunAsync(180000, new string[]
 				{
 					"shell",
 					"sha256sum",
@@ -67,7 +67,7 @@ namespace DeviceSetup
 			}
 			if (checksum == null)
 			{
-				checksum = await this.adb.ExecuteAsync(180000, new string[]
+				checksum = await this.adb.RunAsync(180000, new string[]
 				{
 					"shell",
 					"sha256sum",
@@ -141,14 +141,14 @@ namespace DeviceSetup
 				string packagePath = pathMatch.Groups[1].Value;
 				string apkName = pathMatch.Groups[2].Value;
 				string localPath = Path.Combine(outputDirectory, apkName);
-				await this.adb.ExecuteAsync(120000, new string[]
+				await this.adb.RunAsync(120000, new string[]
 				{
 					"pull",
 					packagePath,
 					localPath
 				});
 				string expectedChecksum = PayloadInstaller.ComputeFileSha256(localPath);
-				string remoteChecksum = await this.ReadPropertyAsync(packagePath);
+				string remoteChecksum = await this.ComputeChecksumAsync(packagePath);
 				if (remoteChecksum != expectedChecksum)
 				{
 					throw new IOException("Play backup checksum mismatch");
@@ -182,7 +182,7 @@ namespace DeviceSetup
 
 		private async Task InstallTvPlayStoreAsync(DeviceProfile profile)
 		{
-			if (await this.HasPlayBackupAsync())
+			if (await this.HasLeanbackLauncherAsync())
 			{
 				return;
 			}
@@ -196,16 +196,16 @@ namespace DeviceSetup
 				throw new IOException("TV Play Store checksum mismatch");
 			}
 			this.logger(Localizer.GetMessage("Ugoos.Market"));
-			await this.ExportBackupAsync(profile);
+			await this.PullPlayApksAsync(profile);
 			profile.RequireSameDevice(await this.GetDeviceAsync());
-			string output = await this.adb.ExecuteAsync(180000, new string[]
+			string output = await this.adb.RunAsync(180000, new string[]
 			{
 				"install",
 				"-r",
 				"-d",
 				installerPath
 			});
-			if (!output.Contains("Success") || !await this.HasPlayBackupAsync())
+			if (!output.Contains("Success") || !await this.HasLeanbackLauncherAsync())
 			{
 				throw new IOException("TV Play Store: " + output);
 			}

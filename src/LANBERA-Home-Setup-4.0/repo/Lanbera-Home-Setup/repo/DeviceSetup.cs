@@ -88,7 +88,7 @@ namespace DeviceSetup
 			return DeviceRules.NormalizeComponent(candidates[0]);
 		}
 
-		internal async Task<string[]> ComponentNames(DeviceProfile info)
+		internal async Task<string[]> ListBackupFilesAsync(DeviceProfile info)
 		{
 			string resolveOutput = await RunAdbAsync(new string[]
 			{

@@ -8,7 +8,7 @@ namespace DeviceSetup
 {
  public sealed partial class AdbController
  {
-  private async Task RestoreStockHomeAsync(DeviceProfile profile)
+  private async Task ComponentNames(DeviceProfile profile)
   {
    await ConfigureAsync(profile, false);
    VerifyBaseSnapshot(profile);
@@ -58,7 +58,7 @@ namespace DeviceSetup
      }
     }
    }
-   await ReinstallHomeAsync();
+   await BackupPrefsAsync();
    await DisableLauncherAsync();
    string homePath = (await RunAdbAsync(new string[]
    {
@@ -70,7 +70,7 @@ namespace DeviceSetup
    })).Trim();
    if (homePath.StartsWith("package:/data/app/"))
    {
-    await RestoreHomeAsync();
+    await VerifyInstalledHomeSignerAsync();
     await adb.RunAsync(15000, new string[]
     {
      "shell",
@@ -152,12 +152,12 @@ namespace DeviceSetup
    }
    await WriteSetupAsync(profile, client.Serial);
    await RestoreAsync(profile);
-   await ImportPlayBackupAsync(profile);
-   await PrepareAsync();
+   await RestorePlayStoreAsync(profile);
+   await EnableAutomaticTimeAsync();
    logger(profile.UgoosLabel + " · " + Localizer.GetMessage("Ugoos.Restored"));
   }
 
-  private async Task FixNetworkAsync(DeviceProfile profile)
+  internal async Task ClearCacheAsync(DeviceProfile profile)
   {
    if (!profile.X11 && !profile.IsUgoos14)
    {
