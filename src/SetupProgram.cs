@@ -50,7 +50,7 @@ namespace DeviceSetup {
    try {
     if (!RiskNotice.IsAllowed(args[0], args)) { line(RiskNotice.GetText("body")); line("Required: --accept-risk=" + RiskNotice.Version); return 3; }
     PayloadInstaller pack = PayloadInstaller.Install(root);
-    line("Payload verified: A4372768BDD510B36E03D09DFC3DB146C982085F4565FE50868BE103039B12F7");
+    line("Payload verified: F044EC00C85D43B11BBAE6F7BACCA91A9784BCB51D890BE248A0E470577A4D9B");
     if (args[0] == "--self-test") { line("SELF-TEST PASS"); return 0; }
     if (args.Length < 2) throw new ArgumentException(Localizer.GetMessage("Missing device"));
     AdbClient adb = new AdbClient(pack.ResolvePayloadPath("adb/adb.exe")) {

@@ -17,6 +17,28 @@ namespace DeviceSetup.Tests
             return home;
         }
 
+        public static readonly string Repo = FindRepo();
+
+        /// <summary>The kit's stand-in adb.exe, extracted once by the program's own PayloadInstaller.</summary>
+        public static readonly string AdbExe = PayloadInstaller.Install(NewHome()).ResolvePayloadPath("adb/adb.exe");
+
+        static string FindRepo()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "stubs", "boxes"))) dir = Path.GetDirectoryName(dir);
+            return dir;
+        }
+
+        /// <summary>Copies a sample box (cp -a keeps its /sys symlinks) into home and plugs it in: LANBERA_TVBOX names it.</summary>
+        public static string Box(string home, string name, Func<string, string> edit = null)
+        {
+            string box = Path.Combine(home, "box");
+            System.Diagnostics.Process.Start("cp", "-a \"" + Path.Combine(Repo, "stubs", "boxes", name) + "\" \"" + box + "\"").WaitForExit();
+            if (edit != null) File.WriteAllText(Path.Combine(box, "box.ini"), edit(File.ReadAllText(Path.Combine(box, "box.ini"))));
+            Environment.SetEnvironmentVariable("LANBERA_TVBOX", box);
+            return box;
+        }
+
         /// <summary>The program's data folder for a HOME (LocalApplicationData under Mono).</summary>
         public static string DataRoot(string home)
         {

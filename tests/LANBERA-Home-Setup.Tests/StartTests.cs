@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Xunit;
 
@@ -8,6 +9,7 @@ namespace DeviceSetup.Tests
         [Fact]
         public void InstallAndRestoreStopAtTheRiskNoticeUntilItsVersionIsAccepted()
         {
+            Environment.SetEnvironmentVariable("LANBERA_TVBOX", null);
             string home = Run.NewHome();
             string report;
             Assert.Equal(3, Run.Program(home, out report, null, "--install", "10.0.0.2"));

@@ -29,7 +29,7 @@ public sealed class PayloadManifest
 }
 public sealed class PayloadInstaller
 {
-    private const string ExpectedArchiveSha256 = "A4372768BDD510B36E03D09DFC3DB146C982085F4565FE50868BE103039B12F7";
+    private const string ExpectedArchiveSha256 = "F044EC00C85D43B11BBAE6F7BACCA91A9784BCB51D890BE248A0E470577A4D9B";
     public string InstallRoot; public static string ComputeFileSha256(string path)
     {
         using (var sha = SHA256.Create())

@@ -87,7 +87,7 @@ string t=Path.GetTempFileName();
 try
 {
 await adb.RunAsync(180000,"pull",sp,t);
- if(ApkSignatureReader.ReadApkSignerSha256(t)!="A4B666B45CF1A747297B0E9F9D51772F040FD0B7180FABCE60CACF9115875C8E")throw new IOException("Unexpected Ugoos14 Home signer");
+ if(ApkSignatureReader.ReadApkSignerSha256(t)!="BC173CE0518098229A86EF757842CD4B1B7D08674DA9B70BE8847E09AC6E25E3")throw new IOException("Unexpected Ugoos14 Home signer");
 }
 finally{File.Delete(t);}
 }
