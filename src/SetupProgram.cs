@@ -50,7 +50,7 @@ namespace DeviceSetup {
    try {
     if (!RiskNotice.IsAllowed(args[0], args)) { line(RiskNotice.GetText("body")); line("Required: --accept-risk=" + RiskNotice.Version); return 3; }
     PayloadInstaller pack = PayloadInstaller.Install(root);
-    line("Payload verified: F044EC00C85D43B11BBAE6F7BACCA91A9784BCB51D890BE248A0E470577A4D9B");
+    line("Payload verified: C847317A6E72FD612595FB93C2DD67C5C951815863EC7F9BA0422CECF473B114");
     if (args[0] == "--self-test") { line("SELF-TEST PASS"); return 0; }
     if (args.Length < 2) throw new ArgumentException(Localizer.GetMessage("Missing device"));
     AdbClient adb = new AdbClient(pack.ResolvePayloadPath("adb/adb.exe")) {

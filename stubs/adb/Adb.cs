@@ -16,7 +16,11 @@ namespace TvBox
 
         static int Fail(string message) { Console.Error.WriteLine(message); return 1; }
 
-        static int Main(string[] args)
+        // Mono 6.8 now and then hangs after Main returns (waiting on threads, after a shell command's child process
+        // and relay tasks); Environment.Exit ends the process without that wait.
+        static void Main(string[] args) { Environment.Exit(Execute(args)); }
+
+        static int Execute(string[] args)
         {
             Console.OutputEncoding = new UTF8Encoding(false);
             Box box = Box.Open();

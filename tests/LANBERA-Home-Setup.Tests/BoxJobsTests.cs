@@ -35,14 +35,14 @@ namespace DeviceSetup.Tests
         [Fact]
         public void SelfTestVerifiesTheKit()
         {
-            Assert.Contains("SELF-TEST PASS", Job(0, "--self-test"));
+            Run.Reports("SELF-TEST PASS", Job(0, "--self-test"));
         }
 
         [Fact]
         public void DiagnoseNamesTheBox()
         {
             Box("g2");
-            Assert.Contains("RockTek RT-G2 / SEI804RT / YYJ / info.lanbera.home/.MainActivity", Job(0, "--diagnose", G2));
+            Run.Reports("RockTek RT-G2 / SEI804RT / YYJ / info.lanbera.home/.MainActivity", Job(0, "--diagnose", G2));
         }
 
         [Fact]
@@ -50,8 +50,18 @@ namespace DeviceSetup.Tests
         {
             Box("g2");
             string report = Job(1, "--check-purchase", G2);
-            Assert.Contains(Localizer.GetMessage("Purchase.Checking"), report);
-            Assert.Contains(Localizer.GetMessage("Purchase.Unavailable"), report);
+            Run.Reports(Localizer.GetMessage("Purchase.Checking"), report);
+            Run.Reports(Localizer.GetMessage("Purchase.Unavailable"), report);
+        }
+
+        [Fact]
+        public void InstallOnTheUsbBoxStopsAtTheLicenceServerBeforeTouchingTheBox()
+        {
+            string box = Box("w2");
+            string report = Job(1, "--install", W2, "--accept-risk=" + RiskNotice.Version);
+            Run.Reports(Localizer.GetMessage("Purchase.Checking"), report);
+            Run.Reports(Localizer.GetMessage("Purchase.Unavailable"), report);
+            Assert.DoesNotContain("lanbera", File.ReadAllText(Path.Combine(box, "box.ini")));
         }
 
         [Fact]
@@ -59,7 +69,7 @@ namespace DeviceSetup.Tests
         {
             string box = Box("g2");
             G2Journal("RTG2A1B2C3D4");
-            Assert.Contains(Localizer.GetMessage("Штатный HOME восстановлен. LANBERA Home и данные приложений сохранены."), Job(0, "--restore", G2, "--accept-risk=" + RiskNotice.Version));
+            Run.Reports(Localizer.GetMessage("Штатный HOME восстановлен. LANBERA Home и данные приложений сохранены."), Job(0, "--restore", G2, "--accept-risk=" + RiskNotice.Version));
             Assert.Contains("home=com.google.android.apps.tv.launcherx/.home.HomeActivity", File.ReadAllText(Path.Combine(box, "box.ini")));
         }
 
@@ -67,7 +77,7 @@ namespace DeviceSetup.Tests
         public void RestoreWithoutJournalSaysThereIsNone()
         {
             Box("g2");
-            Assert.Contains(Localizer.GetMessage("На этом ПК нет журнала данного бокса. Используйте возврат HOME в меню бокса или исходный ПК."), Job(1, "--restore", G2, "--accept-risk=" + RiskNotice.Version));
+            Run.Reports(Localizer.GetMessage("На этом ПК нет журнала данного бокса. Используйте возврат HOME в меню бокса или исходный ПК."), Job(1, "--restore", G2, "--accept-risk=" + RiskNotice.Version));
         }
 
         [Fact]
@@ -75,7 +85,7 @@ namespace DeviceSetup.Tests
         {
             string box = Box("g2");
             G2Journal("RTG2FFFFFFFF");
-            Assert.Contains(Localizer.GetMessage("Это другой бокс. Журнал восстановления ему не подходит."), Job(1, "--restore", G2, "--accept-risk=" + RiskNotice.Version));
+            Run.Reports(Localizer.GetMessage("Это другой бокс. Журнал восстановления ему не подходит."), Job(1, "--restore", G2, "--accept-risk=" + RiskNotice.Version));
             Assert.Contains("home=info.lanbera.home/.MainActivity", File.ReadAllText(Path.Combine(box, "box.ini")));
         }
 
@@ -83,7 +93,7 @@ namespace DeviceSetup.Tests
         public void UgoosRestoreDisablesTheModuleAndRebootsToTheStockLauncher()
         {
             string box = Box("sk4");
-            Assert.Contains(Localizer.GetMessage("Ugoos.Restored"), Job(0, "--restore", Sk4, "--accept-risk=" + RiskNotice.Version));
+            Run.Reports(Localizer.GetMessage("Ugoos.Restored"), Job(0, "--restore", Sk4, "--accept-risk=" + RiskNotice.Version));
             Assert.True(File.Exists(Path.Combine(box, "fs/data/adb/modules/lanbera_ugoos14_home/disable")));
             Assert.False(File.Exists(Path.Combine(box, "fs/system/app/LanberaUgoosHome/LanberaUgoosHome.apk")));
             Assert.Contains("home=com.uapplication.launcher/.LauncherActivity", File.ReadAllText(Path.Combine(box, "box.ini")));
@@ -101,14 +111,14 @@ namespace DeviceSetup.Tests
         public void UnsupportedBoxIsRefused()
         {
             Box("g2", ini => ini.Replace("ro.product.model=RT-G2", "ro.product.model=RT-G3"));
-            Assert.Contains(Localizer.GetMessage("Device.Unsupported"), Job(1, "--diagnose", G2));
+            Run.Reports(Localizer.GetMessage("Device.Unsupported"), Job(1, "--diagnose", G2));
         }
 
         [Fact]
         public void OfflineBoxIsReportedUnreachable()
         {
             Box("g2", ini => ini.Replace("power=on", "power=off"));
-            Assert.Contains(Localizer.GetMessage("ADB недоступен. Включите USB/сетевую отладку на боксе и проверьте IP. "), Job(1, "--diagnose", G2));
+            Run.Reports(Localizer.GetMessage("ADB недоступен. Включите USB/сетевую отладку на боксе и проверьте IP. "), Job(1, "--diagnose", G2));
         }
     }
 }

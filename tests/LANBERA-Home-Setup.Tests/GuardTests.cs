@@ -39,10 +39,10 @@ namespace DeviceSetup.Tests
         public void ScanJobListsPackagesAndHashesAndFindsNothingOnTheG2()
         {
             string report;
-            Assert.Equal(0, Run.Program(logs, out report, null, "--scan", "10.0.0.2"));
-            Assert.Contains("TV Box Guard 1.0.4 · ", report);
+            Assert.True(0 == Run.Program(logs, out report, null, "--scan", "10.0.0.2"), report);
+            Run.Reports("TV Box Guard 1.0.4 · ", report);
             Assert.Matches(@"(?m)^Packages: [1-9][0-9]*; hashes computed: [1-9][0-9]*; matches: 0; skipped checks: 0\.\r?$", report);
-            Assert.Contains(Localizer.GetMessage("Guard.None"), report);
+            Run.Reports(Localizer.GetMessage("Guard.None"), report);
         }
 
         [Fact]

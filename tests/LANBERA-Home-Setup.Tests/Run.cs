@@ -45,6 +45,12 @@ namespace DeviceSetup.Tests
             return Path.Combine(home, ".local", "share", "LANBERA", "HomeSetup");
         }
 
+        /// <summary>Assert.Contains for a report, with the whole report in the failure message.</summary>
+        public static void Reports(string expected, string report)
+        {
+            Assert.True(report.Contains(expected), "Expected: " + expected + "\nReport:\n" + report);
+        }
+
         public static int Program(string home, out string report, string stdin, params string[] args)
         {
             string exe = typeof(AdbController).Assembly.Location;

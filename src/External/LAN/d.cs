@@ -29,7 +29,7 @@ public sealed class PayloadManifest
 }
 public sealed class PayloadInstaller
 {
-    private const string ExpectedArchiveSha256 = "F044EC00C85D43B11BBAE6F7BACCA91A9784BCB51D890BE248A0E470577A4D9B";
+    private const string ExpectedArchiveSha256 = "C847317A6E72FD612595FB93C2DD67C5C951815863EC7F9BA0422CECF473B114";
     public string InstallRoot; public static string ComputeFileSha256(string path)
     {
         using (var sha = SHA256.Create())
