@@ -33,7 +33,7 @@ namespace DeviceSetup {
                           "put",
                           "secure",
                           key,
-                          desiredValue
+                          "'" + desiredValue.Replace("'", "'\\''") + "'"
         }).ToArray());
         return;
       } catch (IOException ex) when (ex.InnerException is ShellException) {

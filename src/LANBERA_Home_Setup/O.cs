@@ -57,7 +57,7 @@ public sealed class DiagnosticsReporter {
         if (s[1] == "cmd") return s.Length >= 4 && s[2] == "package" && s[3] == "resolve-activity";
         if (s[1] == "pm") return s.Length >= 3 && (s[2] == "path" || s[2] == "list" && s.Contains("packages"));
         if (s[1] == "am") return s.Length == 3 && s[2] == "get-current-user";
-        return s.Length == 2 && (s[1] == @"su -c id || echo TZ_NO_ROOT" || s[1] == @"su -c 'magisk -V' || echo TZ_NO_MAGISK");
+        return s.Length == 2 && (s[1] == @"timeout 20 su -c id </dev/null || echo TZ_NO_ROOT" || s[1] == @"timeout 10 su -c 'magisk -V' </dev/null || echo TZ_NO_MAGISK");
     }
     static string SummarizeErrors(string s) {
         var filter = new MarkerFilter { text = s };

@@ -65,6 +65,20 @@ namespace DeviceSetup.Tests
         }
 
         [Fact]
+        public void UsbBoxWithRootAdbdStaysOnTheShellUserAcrossDeviceChecks()
+        {
+            Box("w2");
+            var adb = new AdbClient(Run.AdbExe);
+            adb.ConnectAsync(W2, line => { }).GetAwaiter().GetResult();
+            var controller = new AdbController(adb, null, Run.DataRoot(home), line => { }, null);
+            for (int check = 0; check < 3; check++)
+            {
+                Assert.True(controller.GetDeviceAsync().GetAwaiter().GetResult().IsTanixW2);
+                Assert.Equal("2000", controller.RunAdbAsync("id", "-u").GetAwaiter().GetResult());
+            }
+        }
+
+        [Fact]
         public void RestoreBringsBackTheStockHomeFromTheJournal()
         {
             string box = Box("g2");
@@ -92,11 +106,16 @@ namespace DeviceSetup.Tests
         [Fact]
         public void UgoosRestoreDisablesTheModuleAndRebootsToTheStockLauncher()
         {
-            string box = Box("sk4");
+            const string reader = "com.example.reader/com.example.reader.Reader$Service";
+            string box = Box("sk4", ini => ini.Replace("enabled_accessibility_services=", "enabled_accessibility_services=" + reader + ":"));
             Run.Reports(Localizer.GetMessage("Ugoos.Restored"), Job(0, "--restore", Sk4, "--accept-risk=" + RiskNotice.Version));
             Assert.True(File.Exists(Path.Combine(box, "fs/data/adb/modules/lanbera_ugoos14_home/disable")));
             Assert.False(File.Exists(Path.Combine(box, "fs/system/app/LanberaUgoosHome/LanberaUgoosHome.apk")));
             Assert.Contains("home=com.uapplication.launcher/.LauncherActivity", File.ReadAllText(Path.Combine(box, "box.ini")));
+            Assert.Contains("enabled_accessibility_services=" + reader + "\n", File.ReadAllText(Path.Combine(box, "box.ini")));
+            string diagnostics = File.ReadAllText(Path.Combine(home, "report.txt.diagnostic.json"));
+            Run.Reports("\"stdout\":\"uid=0(root)", diagnostics);
+            Run.Reports("\"stdout\":\"27000", diagnostics);
         }
 
         [Fact]

@@ -39,6 +39,7 @@ namespace DeviceSetup
 			device.RequireSupportedDevice();
 			if (device.IsTanixW2)
 			{
+				currentAdb = adb;
 				string name = (await RunAdbAsync(new string[] { "id", "-u" })).Trim();
 				if (name != "0" && name != "2000")
 				{

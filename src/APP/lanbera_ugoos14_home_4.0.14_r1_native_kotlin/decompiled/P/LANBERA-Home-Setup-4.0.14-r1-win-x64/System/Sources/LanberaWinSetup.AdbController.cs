@@ -146,7 +146,7 @@ namespace DeviceSetup
       "put",
       "secure",
       "enabled_accessibility_services",
-      remaining
+      "'" + remaining.Replace("'", "'\\''") + "'"
      });
     }
    }
