@@ -21,7 +21,7 @@ namespace DeviceSetup {
             if (State.W2PreviousUsageMode == null) {
                 return;
             }
-            string currentMode = await ReadHomeVersionAsync();
+            string currentMode = await IsHomeInstalledAsync() ? await ReadHomeVersionAsync() : null;
             if (currentMode == "allow") {
                 await SetUsageAccessAsync(State.W2PreviousUsageMode);
             }

@@ -69,7 +69,7 @@ namespace DeviceSetup {
    string text = (address ?? "").Trim();
    string[] p;
    IPAddress endpoint;
-   if ((p = text.Split(':')).Length > 2 || p.Length == 2 && p[1] != "5555" && p[1] != "1325" || !IPAddress.TryParse(p[0], out endpoint) || endpoint.AddressFamily != AddressFamily.InterNetwork) throw new ArgumentException(Localizer.GetMessage("Укажите локальный IPv4 адрес бокса, например 192.168.1.100. Порт ADB — 5555, для X11 — 1325."));
+   if ((p = text.Split(':')).Length > 2 || p.Length == 2 && p[1] != "5555" && p[1] != "1325" || !IPAddress.TryParse(p[0], out endpoint) || endpoint.AddressFamily != AddressFamily.InterNetwork || endpoint.ToString() != p[0]) throw new ArgumentException(Localizer.GetMessage("Укажите локальный IPv4 адрес бокса, например 192.168.1.100. Порт ADB — 5555, для X11 — 1325."));
    byte[] w = endpoint.GetAddressBytes();
    if (w[0] != 10 && (w[0] != 172 || w[1] < 16 || w[1] > 31) && (w[0] != 192 || w[1] != 168) || w[3] == 255) throw new ArgumentException(Localizer.GetMessage("Нужен адрес бокса в вашей локальной сети."));
    return endpoint + ":" + (p.Length == 2 ? p[1] : "5555");

@@ -88,6 +88,24 @@ namespace DeviceSetup.Tests
         }
 
         [Fact]
+        public void RestoreEndsTheJournalWhenTheHomeAppIsGone()
+        {
+            Box("g2", ini => ini.Substring(0, ini.IndexOf("[package info.lanbera.home]")).Replace("=info.lanbera.home/.MainActivity", "=com.google.android.apps.tv.launcherx/.home.HomeActivity"));
+            G2Journal("RTG2A1B2C3D4");
+            Run.Reports(Localizer.GetMessage("Штатный HOME восстановлен. LANBERA Home и данные приложений сохранены."), Job(0, "--restore", G2, "--accept-risk=" + RiskNotice.Version));
+        }
+
+        [Fact]
+        public void UsbBoxRestoreEndsTheJournalWhenTheHomeAppIsGone()
+        {
+            Box("w2");
+            var w2 = new DeviceProfile { Brand = "Google", Model = "W2", Product = "p281", Hardware = "p281", Serial = "W2A1B2C3D4E5", Sdk = 30, Fingerprint = DeviceRules.BuildFingerprint, Home = DeviceProfile.W2StockHome, RecoveryState = -1 };
+            new RecoveryJournal { Snapshot = w2, Phase = "confirmed", W2PreviousUsageMode = "default" }
+                .Save(new AdbController(null, null, Run.DataRoot(home), null, null).GetStateFilePath(w2));
+            Run.Reports(Localizer.GetMessage("Штатный HOME восстановлен. LANBERA Home и данные приложений сохранены."), Job(0, "--restore", W2, "--accept-risk=" + RiskNotice.Version));
+        }
+
+        [Fact]
         public void RestoreWithoutJournalSaysThereIsNone()
         {
             Box("g2");
@@ -116,6 +134,7 @@ namespace DeviceSetup.Tests
             string diagnostics = File.ReadAllText(Path.Combine(home, "report.txt.diagnostic.json"));
             Run.Reports("\"stdout\":\"uid=0(root)", diagnostics);
             Run.Reports("\"stdout\":\"27000", diagnostics);
+            Run.Reports(Localizer.GetMessage("Ugoos.Restored"), Job(0, "--restore", Sk4, "--accept-risk=" + RiskNotice.Version));
         }
 
         [Fact]
@@ -131,6 +150,15 @@ namespace DeviceSetup.Tests
         {
             Box("g2", ini => ini.Replace("ro.product.model=RT-G2", "ro.product.model=RT-G3"));
             Run.Reports(Localizer.GetMessage("Device.Unsupported"), Job(1, "--diagnose", G2));
+        }
+
+        [Fact]
+        public void ZeroPaddedAddressIsRefusedRatherThanReadAsOctal()
+        {
+            Box("g2", ini => ini.Replace("eth0=10.0.0.2/24", "eth0=10.0.0.8/24"));
+            string report = Job(1, "--diagnose", "10.0.0.010");
+            Run.Reports(Localizer.GetMessage("Укажите локальный IPv4 адрес бокса, например 192.168.1.100. Порт ADB — 5555, для X11 — 1325."), report);
+            Assert.DoesNotContain("10.0.0.8", report);
         }
 
         [Fact]

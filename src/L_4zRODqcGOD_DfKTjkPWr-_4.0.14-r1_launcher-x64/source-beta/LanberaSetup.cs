@@ -52,7 +52,7 @@ if(fp>=3)break;
 if(fp<3)throw new IOException(Localizer.GetMessage("Штатный HOME выбран, но не остаётся на экране. Восстановление не подтверждено."));
 if(await ReadDeviceIntAsync(snapshot.Home.Split('/')[0])!=snapshot.State || await ReadDeviceIntAsync("com.google.android.tungsten.setupwraith")!=snapshot.RecoveryState)throw new IOException(Localizer.GetMessage("Состояния системных пакетов после отката отличаются."));
 if(f.IsTanixW2)await RevokeUsageAsync();
-if(f.G2||f.X11||f.KeepsStockPackages||f.NativeUgoos)await CallHandoverAsync("restore-remotes",new string[0]);
+if((f.G2||f.X11||f.KeepsStockPackages||f.NativeUgoos)&&await IsHomeInstalledAsync())await CallHandoverAsync("restore-remotes",new string[0]);
 await EnableAutomaticTimeAsync();
 State.Phase="restored";State.Error="";State.Save(Status);
 logger(Localizer.GetMessage("Штатный HOME восстановлен. LANBERA Home и данные приложений сохранены."));

@@ -60,7 +60,7 @@ namespace DeviceSetup
    }
    await BackupPrefsAsync();
    await DisableLauncherAsync();
-   string homePath = (await RunAdbAsync(new string[]
+   string homePath = !await IsHomeInstalledAsync() ? "" : (await RunAdbAsync(new string[]
    {
     "pm",
     "path",
