@@ -94,7 +94,7 @@ public sealed class DiagnosticsReporter {
         if (s.Length >= 7 && s[0] == "shell" && s[1] == "content" && s[2] == "call" && s[3] == "--uri" && s[4] == "content://info.lanbera.home.handover" && s[5] == "--method" && HandoverMethods.Contains(s[6])) { Record("adb", "shell content call " + s[6], t, u, SummarizeBundle(v), SummarizeErrors(w)); return; }
         var safe = IsAllowedCommand(s);
         var cmd = safe ? string.Join(" ", s) : string.Join(" ", s.Take(s.Length > 1 && s[0] == "shell" ? 2 : 1).Select(delegate(string value) { return SanitizeScriptToken(value); }));
-        Record("adb", cmd, t, u, safe ? v : SummarizeErrors(v), safe ? w : SummarizeErrors(w));
+        Record("adb", cmd, t, u, safe ? v : SummarizeErrors(v), SummarizeErrors(w));
     }
     public void LogFailure(Exception s) {
         var m = Regex.Match(s.Message ?? "", @"\[(?:mibox9_(?:profile|topology|firmware|boot|wifi|permanent|address)|w2_stock_home|stock_not_system|stock_setup_incomplete|stock_home_not_resolved|unexpected_default_home|x11_firmware_missing|x11_firmware_unreadable|x11_firmware_unverified 20[0-9]{2}-[0-9]{2}-[0-9]{2}T[0-9]{2}:[0-9]{2}:[0-9]{2})\]");

@@ -79,6 +79,17 @@ namespace DeviceSetup.Tests
         }
 
         [Fact]
+        public void ReportKeepsTheSerialOfAnUnpluggedUsbBoxOut()
+        {
+            Box("w2", ini => ini.Replace("usb=1", "usb=0"));
+            var diag = new DiagnosticsReporter(Path.Combine(home, "diagnostic.json"));
+            var adb = new AdbClient(Run.AdbExe) { Serial = "W2A1B2C3D4E5", CommandCompleted = diag.LogCommand };
+            Assert.ThrowsAny<IOException>(() => adb.RunAsync(5000, "get-state").GetAwaiter().GetResult());
+            Assert.Contains("not found", diag.SerializeLog());
+            Assert.DoesNotContain("W2A1B2C3D4E5", diag.SerializeLog());
+        }
+
+        [Fact]
         public void RestoreBringsBackTheStockHomeFromTheJournal()
         {
             string box = Box("g2");
