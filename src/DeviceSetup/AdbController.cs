@@ -1,130 +1,215 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using DeviceAuth;
 
-namespace DeviceSetup {
-  public sealed partial class AdbController {
-    private async Task EnableAccessibilityAsync(DeviceProfile device, bool legacyKey, bool secureLookup) {
-      string[] array;
-      if (!secureLookup) {
-        array = new string[1] { "settings" };
-      } else {
-        string[] obj = new string[3] { "settings", "--user", "0" };
-        array = obj;
-      }
-      string[] command = array;
-      await RestoreBackupAsync(device, command, "enabled_accessibility_services", (string rawValue) => (!secureLookup) ? DeviceRules.ApplyComponentFilter(rawValue, legacyKey) : DeviceRules.AppendComponent(rawValue, "info.lanbera.home/info.lanbera.g2modifier.RemoteKeysService"));
-      await RestoreBackupAsync(device, command, "accessibility_enabled", EnabledValue);
-    }
+namespace DeviceSetup
+{
+	public sealed partial class AdbController
+	{
+		private readonly PayloadInstaller shell;
 
-    private async Task RestoreBackupAsync(DeviceProfile info, string[] baseArgs, string key, Func<string, string> normalize) {
-      string[] fullArgs = baseArgs.Concat(new string[3] { "get", "secure", key }).ToArray();
-      string value = (await RunAdbAsync(fullArgs)).Trim();
-      string desiredValue = normalize(value);
-      if (value == desiredValue) {
-        return;
-      }
-      IOException ioError;
-      try {
-        await RunAdbAsync(baseArgs.Concat(new string[4]
-        {
-                          "put",
-                          "secure",
-                          key,
-                          "'" + desiredValue.Replace("'", "'\\''") + "'"
-        }).ToArray());
-        return;
-      } catch (IOException ex) when (ex.InnerException is ShellException) {
-        ioError = ex;
-      }
-      info.RequireSameDevice(await GetDeviceAsync());
-      string verificationValue = (await RunAdbAsync(fullArgs)).Trim();
-      if (verificationValue == desiredValue) {
-        return;
-      }
-      if (key == "enabled_accessibility_services" && normalize(verificationValue) == verificationValue && !desiredValue.Split(':').Except(verificationValue.Split(':')).Any()) {
-        return;
-      }
-      throw ioError;
-    }
+		private readonly string stateDirectory;
 
-    private async Task ReconnectAdbAsync(string serial) {
-      serial = DeviceRules.ParseAdbEndpoint(serial);
-      try {
-        if ((await adb.RunAsync(3000, new string[1] { "get-state" })).Trim() == "device") {
-          return;
-        }
-      } catch (IOException) {
-      }
-      Installed = true;
-      logger(Localizer.GetMessage("Reconnect.Hint"));
-      logger(Localizer.GetMessage("Связь ADB потеряна. Переподключаю этот бокс для безопасного отката…"));
-      AdbClient client = adb as AdbClient;
-      bool wasConnected = client != null && client.ConnectedSerial != null;
-      for (int i = 0; i < 8; i++) {
-        if (!wasConnected) {
-          try {
-            await adb.RunAsync(3000, new string[2] { "disconnect", serial });
-          } catch (IOException) {
-          }
-        }
-        try {
-          if (!wasConnected) {
-            await adb.RunAsync(3000, new string[2] { "connect", serial });
-          }
-          string state = (await adb.RunAsync(3000, new string[1] { "get-state" })).Trim();
-          if (state == "device") {
-            logger(Localizer.GetMessage("Связь восстановлена. Проверяю бокс перед откатом…"));
-            return;
-          }
-        } catch (IOException) {
-        }
-        if (i < 7) {
-          await DelayAsync(2000);
-        }
-      }
-      throw new IOException(Localizer.GetMessage("ADB остаётся недоступен. Проверьте IP, сеть и разрешение отладки на телевизоре."));
-    }
+		private readonly Action<string> logger;
 
-    private async Task GrantPermissionAsync(string packageName, string permission) {
-      await RunAdbAsync(new string[4] { "pm", "grant", packageName, permission });
-      string output = await RunAdbAsync(new string[3] { "dumpsys", "package", packageName });
-      if (!Regex.IsMatch(output, Regex.Escape(permission) + ": granted=true")) {
-        throw new IOException(Localizer.GetMessage("Разрешение не выдано: ") + permission);
-      }
-    }
+		private readonly IOperationRunner options;
 
-    private async Task AllowAppOpAsync(string packageName, string appOp) {
-      await RunAdbAsync(new string[5] { "appops", "set", packageName, appOp, "allow" });
-      string output = await RunAdbAsync(new string[4] { "appops", "get", packageName, appOp });
-      bool flag = DeviceRules.IsPermissionAllowed(output, appOp);
-      if (!flag) {
-        throw new IOException(Localizer.GetMessage("Android запретил ") + appOp + Localizer.GetMessage(" для ") + packageName);
-      }
-    }
+		private IRemoteCall currentAdb;
 
-    private async Task SetUsageAccessAsync(string access) {
-      Match match = Regex.Match(access ?? "", "\\A(?:allow|default|ignore|deny|foreground)\\z");
-      if (!match.Success) {
-        throw new IOException(Localizer.GetMessage("W2.UsageAccess"));
-      }
-      await RunAdbAsync(new string[7] { "appops", "set", "--user", "0", "info.lanbera.home", "GET_USAGE_STATS", access });
-      await RunAdbAsync(new string[2] { "appops", "write-settings" });
-      string raw = await ReadHomeVersionAsync();
-      if (raw != access) {
-        throw new IOException(Localizer.GetMessage("W2.UsageAccess"));
-      }
-    }
+		/// <summary>The box's recovery journal, once loaded or started.</summary>
+		internal RecoveryJournal State;
 
-    private async Task<string> ReadHomeVersionAsync() {
-      string raw = (await RunAdbAsync(new string[6] { "appops", "get", "--user", "0", "info.lanbera.home", "GET_USAGE_STATS" })).Trim();
-      Match match = Regex.Match(raw, "\\A(?:GET_USAGE_STATS:\\s*(allow|default|ignore|deny|foreground)(?:;[^\\r\\n]*)?|No operations\\.\\s+Default mode:\\s*(allow|default|ignore|deny|foreground))\\z");
-      if (!match.Success) {
-        throw new IOException(Localizer.GetMessage("W2.UsageAccess"));
-      }
-      return match.Groups[1].Success ? match.Groups[1].Value : match.Groups[2].Value;
-    }
-  }
+		/// <summary>Path of the journal file.</summary>
+		internal string Status;
+
+		/// <summary>True while a reboot or reconnect is under way.</summary>
+		internal bool Installed;
+
+		/// <summary>Auto-keep the new HOME (--auto-keep-home).</summary>
+		internal bool Enabled;
+
+		public AdbController(IRemoteCall adb, PayloadInstaller shell, string stateDirectory, Action<string> logger, IOperationRunner options)
+		{
+			this.adb = adb;
+			this.currentAdb = adb;
+			this.shell = shell;
+			this.stateDirectory = stateDirectory;
+			this.logger = logger;
+			// Without a runner of its own the purchase check still runs, with no prompts.
+			this.options = options ?? new DeviceActivator(new PurchaseClient(), null);
+		}
+
+		internal string GetStateFilePath(DeviceProfile profile)
+		{
+			string name = Regex.Replace(profile.Product + "-" + profile.Serial, "[^A-Za-z0-9_.-]", "_");
+			return Path.Combine(stateDirectory, "devices", name, "recovery.json");
+		}
+
+		internal string GetBackupDirectory(DeviceProfile profile)
+		{
+			return Path.Combine(Path.GetDirectoryName(GetStateFilePath(profile)), "play-backup");
+		}
+
+		internal Task<string> CallHandoverAsync(string method, string[] args)
+		{
+			return RunAdbAsync(new[] { "content", "call", "--uri", "content://info.lanbera.home.handover", "--method", method }.Concat(args).ToArray());
+		}
+
+		internal static string ExtractField(string bundle, string name)
+		{
+			Match match = Regex.Match(bundle ?? "", "(?:\\{|,\\s*)" + Regex.Escape(name) + "=([^,}]*)");
+			return match.Success ? match.Groups[1].Value.Trim() : null;
+		}
+
+		internal static int ParseDeviceInt(string text)
+		{
+			int value;
+			if (!int.TryParse((text ?? "").Trim(), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out value))
+			{
+				throw new IOException("Unexpected number from the box: " + text);
+			}
+			return value;
+		}
+
+		/// <summary>The package's enabled state for user 0: 0 default, 1 enabled, 2-4 disabled, -1 not installed.</summary>
+		internal async Task<int> ReadDeviceIntAsync(string package)
+		{
+			string dump = await RunAdbAsync("dumpsys", "package", package);
+			if (!dump.Contains("Package [" + package + "]"))
+			{
+				return -1;
+			}
+			Match user = Regex.Match(dump, "(?m)^\\s*User 0:[^\\r\\n]*");
+			if (!user.Success || user.Value.Contains("installed=false"))
+			{
+				return -1;
+			}
+			Match enabled = Regex.Match(user.Value, "\\benabled=(-?\\d+)");
+			if (!enabled.Success)
+			{
+				throw new IOException("Missing enabled state of " + package);
+			}
+			return ParseDeviceInt(enabled.Groups[1].Value);
+		}
+
+		/// <summary>The state of the ATV launcher's HOME activity: 1 enabled, 0 default, below 0 disabled or unreadable.</summary>
+		internal static int ParseHomeEnabledState(string dump)
+		{
+			if (!(dump ?? "").Contains("Package [com.google.android.tvlauncher]"))
+			{
+				return -1;
+			}
+			string section = null;
+			foreach (string raw in dump.Split('\n'))
+			{
+				string line = raw.Trim();
+				if (line == "disabledComponents:" || line == "enabledComponents:")
+				{
+					section = line;
+				}
+				else if (line == "com.google.android.tvlauncher.MainActivity" && section != null)
+				{
+					return section == "disabledComponents:" ? -1 : 1;
+				}
+				else if (line.Contains(":") || line.Length == 0)
+				{
+					section = null;
+				}
+			}
+			return 0;
+		}
+
+		private Task<string> GetHomeSettingAsync(string component)
+		{
+			return RunAdbAsync("am", "start", "-W", "-a", "android.intent.action.MAIN", "-c", "android.intent.category.HOME", "-n", component);
+		}
+
+		private Task<string> WakeDeviceAsync()
+		{
+			return RunAdbAsync("input", "keyevent", "KEYCODE_WAKEUP");
+		}
+
+		private Task<string> ResetDeviceAsync()
+		{
+			return GetHomeSettingAsync(DeviceRules.HomeActivityComponent);
+		}
+
+		private Task DelayAsync(int milliseconds)
+		{
+			return Task.Delay(milliseconds);
+		}
+
+		internal static string GetLastLine(string text)
+		{
+			return (text ?? "").Split('\n').Select(TrimLine).Where(IsNonEmpty).LastOrDefault() ?? "";
+		}
+
+		internal static bool IsHomeApkPath(string path)
+		{
+			return path == "/system/app/LanberaUgoosHome/LanberaUgoosHome.apk"
+				|| (Regex.IsMatch(path ?? "", "\\A/data/app/(?:[A-Za-z0-9_~=+.-]+/){1,2}base\\.apk\\z") && !path.Contains("/../") && !path.Contains("/./"));
+		}
+
+		internal static bool IsUsbDebuggingPrompt(string windowDump)
+		{
+			return Regex.IsMatch(windowDump ?? "", "(?m)^\\s*mCurrentFocus=[^\\r\\n]*UsbDebuggingActivity");
+		}
+
+		internal static bool IsPlayProtectPrompt(string focus)
+		{
+			return Regex.IsMatch(focus ?? "", "mCurrentFocus=[^\\r\\n]*com\\.android\\.vending/[^\\s}]*(?:[Vv]erifier|PackageWarningDialog)");
+		}
+
+		internal static string[] ReadBackupHashes(string directory)
+		{
+			PlayBackupVerifier verifier = new PlayBackupVerifier { backupDirectory = directory };
+			string[] paths = File.ReadAllLines(Path.Combine(directory, "sha256.txt")).Where(IsNonEmpty).Select(verifier.ResolveVerifiedPath).ToArray();
+			if (paths.Length == 0)
+			{
+				throw new IOException("Invalid Play backup");
+			}
+			return paths;
+		}
+
+		/// <summary>UGOOS Android 14 through the Magisk module: the install that the module removal undoes.</summary>
+		private async Task ApplyFlagAsync(DeviceProfile profile, string address)
+		{
+			await ConfigureAsync(profile);
+			await ApplyPropAsync(profile, await ReadHomeStateAsync());
+			await options.ExecuteAsync(adb, logger);
+			profile.RequireSameDevice(await GetDeviceAsync());
+			await InstallTvPlayStoreAsync(profile);
+			await Strings(profile);
+			logger(Localizer.GetMessage("Ugoos.Stage"));
+			string module = shell.ResolvePayloadPath("ugoos14.zip");
+			string remote = "/data/local/tmp/lanbera-ugoos14-" + Guid.NewGuid().ToString("N") + ".zip";
+			await adb.RunAsync(120000, "push", module, remote);
+			try
+			{
+				await adb.RunAsync(120000, "shell", "su -c 'magisk --install-module " + remote + "' </dev/null");
+			}
+			finally
+			{
+				await adb.RunAsync(15000, "shell", "rm", "-f", remote);
+			}
+			await WriteSetupAsync(profile, address);
+			if (await TryApplyAsync(true, false))
+			{
+				await RestorePrefsAsync();
+			}
+			await StartAsync();
+			await SyncAsync(profile);
+			await RunAdbAsync("cmd", "package", "set-home-activity", "--user", "0", DeviceRules.HomeActivityComponent);
+			if (await ReadHomeStateAsync() != DeviceRules.HomeActivityComponent)
+			{
+				throw new IOException(Localizer.GetMessage("Новый HOME не закрепился."));
+			}
+			await options.ExecuteAlternateAsync(currentAdb, logger);
+			logger(profile.UgoosLabel + " · " + Localizer.GetMessage("Ugoos.Done"));
+		}
+	}
 }
