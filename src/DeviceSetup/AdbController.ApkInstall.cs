@@ -8,28 +8,28 @@ using System.Threading.Tasks;
 namespace DeviceSetup {
     public sealed partial class AdbController {
         internal async Task AllowUsageAsync() {
-            string usageMode = await ReadHomeVersionAsync();
+            string usageMode = await ReadUsageModeAsync();
             if (usageMode != "allow") {
-                State.W2PreviousUsageMode = usageMode;
-                State.W2UsageGrantPending = true;
-                State.Save(Status);
+                Journal.W2PreviousUsageMode = usageMode;
+                Journal.W2UsageGrantPending = true;
+                Journal.Save(JournalPath);
                 await SetUsageAccessAsync("allow");
             }
         }
 
         internal async Task RevokeUsageAsync() {
-            if (State.W2PreviousUsageMode == null) {
+            if (Journal.W2PreviousUsageMode == null) {
                 return;
             }
-            string currentMode = await IsHomeInstalledAsync() ? await ReadHomeVersionAsync() : null;
+            string currentMode = await IsHomeInstalledAsync() ? await ReadUsageModeAsync() : null;
             if (currentMode == "allow") {
-                await SetUsageAccessAsync(State.W2PreviousUsageMode);
+                await SetUsageAccessAsync(Journal.W2PreviousUsageMode);
             }
-            State.W2PreviousUsageMode = null;
-            State.W2UsageGrantPending = false;
+            Journal.W2PreviousUsageMode = null;
+            Journal.W2UsageGrantPending = false;
         }
 
-        internal static async Task<string> WaitForResultAsync(Task<string> task, Func<Task<string>> scanFactory, Action<string> progressCallback, string label, int delayMs) {
+        internal static async Task<string> WaitForResultAsync(Task<string> task, Func<Task<string>> readFocus, Action<string> progress, string label, int delayMs) {
             bool warned = false;
             while (!task.IsCompleted) {
                 Task finished = await Task.WhenAny(task, Task.Delay(delayMs));
@@ -37,10 +37,10 @@ namespace DeviceSetup {
                     break;
                 }
                 try {
-                    string scanResult = await scanFactory();
-                    if (!task.IsCompleted && !warned && IsPlayProtectPrompt(scanResult)) {
+                    string focus = await readFocus();
+                    if (!task.IsCompleted && !warned && IsPlayProtectPrompt(focus)) {
                         warned = true;
-                        progressCallback(label + ": " + Localizer.GetMessage("Install.PlayProtect"));
+                        progress(label + ": " + Localizer.GetMessage("Install.PlayProtect"));
                     }
                 } catch (IOException) {
                 }
@@ -48,7 +48,7 @@ namespace DeviceSetup {
             return await task;
         }
 
-        internal async Task ApplyPlanAsync(ApkInfo request) {
+        internal async Task InstallApkAsync(ApkInfo request) {
             string packageListOutput = await RunAdbAsync(new string[] { "pm", "list", "packages", "--user", "0", request.packageName });
             string[] packageLines = packageListOutput.Split('\n').Select(TrimLine).Where(IsNonEmpty).ToArray();
             if (packageLines.Any(IsNotPackageLine)) {
@@ -101,7 +101,7 @@ namespace DeviceSetup {
                 logger(request.label + Localizer.GetMessage(": уже установлена такая же или более новая версия."));
                 return;
             }
-            string installApkPath = shell.ResolvePayloadPath(request.file);
+            string installApkPath = kit.ResolvePayloadPath(request.file);
             if (PayloadInstaller.ComputeFileSha256(installApkPath) != request.Sha256) {
                 throw new IOException(Localizer.GetMessage("Контрольная сумма APK не совпала: ") + request.label);
             }

@@ -67,7 +67,7 @@ namespace DeviceSetup
             }
         }
 
-        private async Task<bool> ProbeAsync()
+        private async Task<bool> HasSavedLauncherStateAsync()
         {
             string output = await this.adb.RunAsync(15000, new string[]
             {
@@ -77,13 +77,13 @@ namespace DeviceSetup
             return output.Trim() == "TZ_OWNED";
         }
 
-        private async Task Strings(DeviceProfile profile)
+        private async Task DisableStockLauncherAsync(DeviceProfile profile)
         {
             if (!profile.UgoosAtv)
             {
                 return;
             }
-            bool owned = await this.ProbeAsync();
+            bool owned = await this.HasSavedLauncherStateAsync();
             if (!owned)
             {
                 string dump = await this.RunAdbAsync(new string[]
@@ -110,13 +110,13 @@ namespace DeviceSetup
             });
         }
 
-        private async Task ResetAsync(DeviceProfile profile)
+        private async Task RestoreStockLauncherAsync(DeviceProfile profile)
         {
             if (!profile.UgoosAtv)
             {
                 return;
             }
-            bool owned = await this.ProbeAsync();
+            bool owned = await this.HasSavedLauncherStateAsync();
             if (!owned)
             {
                 return;
@@ -126,13 +126,13 @@ namespace DeviceSetup
                 "shell",
                 "su -c 'sh /data/adb/service.d/lanbera-atv-home-recovery.sh --restore-now' </dev/null"
             });
-            if (!output.Contains("TZ_ATV_HOME_RESTORED") || await this.ProbeAsync())
+            if (!output.Contains("TZ_ATV_HOME_RESTORED") || await this.HasSavedLauncherStateAsync())
             {
                 throw new IOException(Localizer.GetMessage("Ugoos.Stock"));
             }
         }
 
-        private async Task<bool> IsSupportedAsync(DeviceProfile profile)
+        private async Task<bool> IsStockHomeResolvedAsync(DeviceProfile profile)
         {
             string expected = profile.StockHome;
             string output = await this.RunAdbAsync(new string[]
@@ -154,7 +154,7 @@ namespace DeviceSetup
             {
                 return true;
             }
-            if (!profile.UgoosAtv || !await this.ProbeAsync())
+            if (!profile.UgoosAtv || !await this.HasSavedLauncherStateAsync())
             {
                 return false;
             }

@@ -190,7 +190,7 @@ namespace DeviceSetup
 			{
 				throw new IOException(Localizer.GetMessage("Ugoos.AtvStore"));
 			}
-			string installerPath = this.shell.ResolvePayloadPath("ugoos-tv-store.apk");
+			string installerPath = this.kit.ResolvePayloadPath("ugoos-tv-store.apk");
 			if (PayloadInstaller.ComputeFileSha256(installerPath) != "15D6A50CF48A640DEB5EEC3CCEC123EEF6E939B2BBBB84A56B539485224B40D7")
 			{
 				throw new IOException("TV Play Store checksum mismatch");

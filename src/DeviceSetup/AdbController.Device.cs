@@ -10,30 +10,30 @@ namespace DeviceSetup
 		internal async Task<DeviceProfile> GetDeviceAsync()
 		{
 			DeviceProfile info = new DeviceProfile();
-			info.Brand = await ExportHomeStateAsync("ro.product.brand");
-			info.Model = await ExportHomeStateAsync("ro.product.model");
-			info.Product = await ExportHomeStateAsync("ro.product.name");
-			info.Hardware = await ExportHomeStateAsync("ro.product.device");
-			info.Serial = await ExportHomeStateAsync("ro.serialno");
-			info.Fingerprint = await ExportHomeStateAsync("ro.build.fingerprint");
+			info.Brand = await GetPropAsync("ro.product.brand");
+			info.Model = await GetPropAsync("ro.product.model");
+			info.Product = await GetPropAsync("ro.product.name");
+			info.Hardware = await GetPropAsync("ro.product.device");
+			info.Serial = await GetPropAsync("ro.serialno");
+			info.Fingerprint = await GetPropAsync("ro.build.fingerprint");
 			info.User = 0;
 			DeviceProfile device = info;
 			bool isTargetModel = device.Brand == "Model" && device.Model == "Model-X2";
 			if (isTargetModel)
 			{
-				device.Platform = await ExportHomeStateAsync("ro.board.platform");
+				device.Platform = await GetPropAsync("ro.board.platform");
 			}
 			if (isTargetModel || (device.Brand == "TOX" && device.Model == "TOX1"))
 			{
-				device.Manufacturer = await ExportHomeStateAsync("ro.product.manufacturer");
-				device.Board = await ExportHomeStateAsync("ro.product.board");
-				device.Release = await ExportHomeStateAsync("ro.build.version.release");
+				device.Manufacturer = await GetPropAsync("ro.product.manufacturer");
+				device.Board = await GetPropAsync("ro.product.board");
+				device.Release = await GetPropAsync("ro.build.version.release");
 			}
 			if (device.Brand == "KINHANK" && device.Model == "G1")
 			{
-				device.Release = await ExportHomeStateAsync("ro.build.version.release");
+				device.Release = await GetPropAsync("ro.build.version.release");
 			}
-			device.Sdk = ParseDeviceInt(await ExportHomeStateAsync("ro.build.version.sdk"));
+			device.Sdk = ParseDeviceInt(await GetPropAsync("ro.build.version.sdk"));
 			device.RequireSupportedDevice();
 			device.User = ParseDeviceInt(await RunAdbAsync(new string[] { "am", "get-current-user" }));
 			device.RequireSupportedDevice();
@@ -57,13 +57,13 @@ namespace DeviceSetup
 		internal async Task<DeviceProfile> DetectDeviceAsync()
 		{
 			DeviceProfile info = await GetDeviceAsync();
-			info.Home = await ReadHomeStateAsync();
-			info.State = await ReadDeviceIntAsync(info.Home.Split(new char[] { '/' })[0]);
-			info.RecoveryState = await ReadDeviceIntAsync("com.google.android.tungsten.setupwraith");
+			info.Home = await ReadCurrentHomeAsync();
+			info.State = await ReadPackageStateAsync(info.Home.Split(new char[] { '/' })[0]);
+			info.RecoveryState = await ReadPackageStateAsync("com.google.android.tungsten.setupwraith");
 			return info;
 		}
 
-		internal async Task<string> ReadHomeStateAsync()
+		internal async Task<string> ReadCurrentHomeAsync()
 		{
 			string output = await RunAdbAsync(new string[]
 			{
@@ -89,7 +89,7 @@ namespace DeviceSetup
 			return DeviceRules.NormalizeComponent(candidates[0]);
 		}
 
-		internal async Task<string[]> ListBackupFilesAsync(DeviceProfile info)
+		internal async Task<string[]> ListFactoryHomesAsync(DeviceProfile info)
 		{
 			string resolveOutput = await RunAdbAsync(new string[]
 			{

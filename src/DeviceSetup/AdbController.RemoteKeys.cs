@@ -6,7 +6,7 @@ using DeviceSetup;
 
 namespace DeviceSetup {
 	public sealed partial class AdbController {
-		internal async Task SetEnabledAsync(bool forceRefresh) {
+		internal async Task WaitForRemoteKeysAsync(bool homeServiceOnly) {
 			DeviceProfile profile = await GetDeviceAsync();
 			bool homeOnly = profile.HomeOnly;
 			for (int attempt = 0; attempt < 15; attempt++) {
@@ -31,7 +31,7 @@ namespace DeviceSetup {
 					"dumpsys",
 					"accessibility"
 				});
-				if (!homeOnly && DeviceRules.IsRemoteKeysBound(accessibilityDump, forceRefresh)) {
+				if (!homeOnly && DeviceRules.IsRemoteKeysBound(accessibilityDump, homeServiceOnly)) {
 					return;
 				}
 				await Task.Delay(1000);
@@ -40,27 +40,27 @@ namespace DeviceSetup {
 		}
 
 		internal async Task RecoverStockHomeChooserAsync(DeviceProfile profile) {
-			if ((!profile.KeepsStockPackages && !profile.IsTox3 && !profile.NativeUgoos) || this.State == null || this.State.Phase != "preparing") {
+			if ((!profile.KeepsStockPackages && !profile.IsTox3 && !profile.NativeUgoos) || this.Journal == null || this.Journal.Phase != "preparing") {
 				return;
 			}
-			this.State.Snapshot.RequireStockHome();
-			this.State.Snapshot.RequireSameDevice(profile);
-			string currentHome = await ReadHomeStateAsync();
+			this.Journal.Snapshot.RequireStockHome();
+			this.Journal.Snapshot.RequireSameDevice(profile);
+			string currentHome = await ReadCurrentHomeAsync();
 			if (currentHome != "android/com.android.internal.app.ResolverActivity") {
 				return;
 			}
 			if (profile.ChecksFactoryHomes) {
-				string[] factoryHomes = await ListBackupFilesAsync(profile);
-				if (!factoryHomes.Contains(this.State.Snapshot.Home)) {
+				string[] factoryHomes = await ListFactoryHomesAsync(profile);
+				if (!factoryHomes.Contains(this.Journal.Snapshot.Home)) {
 					throw new IOException(Localizer.GetMessage("Factory.SavedMissing"));
 				}
 			}
-			string homePackage = this.State.Snapshot.Home.Split(new char[]
+			string homePackage = this.Journal.Snapshot.Home.Split(new char[]
 			{
 				'/'
 			})[0];
-			int packageState = await ReadDeviceIntAsync(homePackage);
-			if (packageState != this.State.Snapshot.State) {
+			int packageState = await ReadPackageStateAsync(homePackage);
+			if (packageState != this.Journal.Snapshot.State) {
 				throw new IOException("Stock HOME state changed while recovering chooser");
 			}
 			string[] array = new string[6];
@@ -69,10 +69,10 @@ namespace DeviceSetup {
 			array[2] = "set-home-activity";
 			array[3] = "--user";
 			array[4] = "0";
-			array[5] = this.State.Snapshot.Home;
+			array[5] = this.Journal.Snapshot.Home;
 			await RunAdbAsync(array);
-			string restoredHome = await ReadHomeStateAsync();
-			if (restoredHome != this.State.Snapshot.Home) {
+			string restoredHome = await ReadCurrentHomeAsync();
+			if (restoredHome != this.Journal.Snapshot.Home) {
 				throw new IOException("Stock HOME chooser recovery failed");
 			}
 		}

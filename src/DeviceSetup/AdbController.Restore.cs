@@ -16,27 +16,27 @@ public sealed partial class AdbController
 internal async Task RestoreStockHomeAsync()
 {
 DeviceProfile f=await GetDeviceAsync();
-if (f.UsesUgoosModule)await ComponentNames(f);
+if (f.UsesUgoosModule)await RemoveUgoosModuleAsync(f);
 else
 {
-if (State==null)
+if (Journal==null)
 {
-Status=GetStateFilePath(f);
-if(!File.Exists(Status))throw new IOException(Localizer.GetMessage("На этом ПК нет журнала данного бокса. Используйте возврат HOME в меню бокса или исходный ПК."));
-State=RecoveryJournal.Load(Status);
+JournalPath=GetStateFilePath(f);
+if(!File.Exists(JournalPath))throw new IOException(Localizer.GetMessage("На этом ПК нет журнала данного бокса. Используйте возврат HOME в меню бокса или исходный ПК."));
+Journal=RecoveryJournal.Load(JournalPath);
 }
-State.Snapshot.RequireStockHome();
-State.Snapshot.RequireSameDevice(f);
-if(f.ChecksFactoryHomes&&!(await ListBackupFilesAsync(f)).Contains(State.Snapshot.Home))throw new IOException(Localizer.GetMessage("Factory.SavedMissing"));
-State.Phase="recovery-required";
-try{State.Save(Status);}catch(IOException){}
+Journal.Snapshot.RequireStockHome();
+Journal.Snapshot.RequireSameDevice(f);
+if(f.ChecksFactoryHomes&&!(await ListFactoryHomesAsync(f)).Contains(Journal.Snapshot.Home))throw new IOException(Localizer.GetMessage("Factory.SavedMissing"));
+Journal.Phase="recovery-required";
+try{Journal.Save(JournalPath);}catch(IOException){}
 logger(Localizer.GetMessage("Возвращаю штатный главный экран…"));
-DeviceProfile snapshot=State.Snapshot;
+DeviceProfile snapshot=Journal.Snapshot;
 await RunAdbAsync("pm","enable","--user","0",snapshot.Home.Split('/')[0]);
 if(snapshot.RecoveryState==0 || snapshot.RecoveryState==1)await RunAdbAsync("pm",snapshot.RecoveryState==0?"default-state":"enable","--user","0","com.google.android.tungsten.setupwraith");
 await RunAdbAsync("cmd","package","set-home-activity","--user","0",snapshot.Home);
 await WakeDeviceAsync();
-string z=await GetHomeSettingAsync(snapshot.Home);
+string z=await StartHomeActivityAsync(snapshot.Home);
 if(!z.Contains("Status: ok"))throw new IOException(Localizer.GetMessage("Штатный экран не запустился: ")+z);
 await RunAdbAsync("pm",snapshot.State==0?"default-state":"enable","--user","0",snapshot.Home.Split('/')[0]);
 string[] hv=snapshot.Home.Split('/');
@@ -45,16 +45,16 @@ string focusPattern="mCurrentFocus=.*"+Regex.Escape(hv[0]+"/"+w)+"[\\s}]";
 int fp=0;
 for(int l=0;l<16;l++){
 await Task.Delay(500);
-if(await ReadHomeStateAsync()==snapshot.Home && Regex.IsMatch(await RunAdbAsync("dumpsys","window"),focusPattern))fp++;
+if(await ReadCurrentHomeAsync()==snapshot.Home && Regex.IsMatch(await RunAdbAsync("dumpsys","window"),focusPattern))fp++;
 else fp=0;
 if(fp>=3)break;
 }
 if(fp<3)throw new IOException(Localizer.GetMessage("Штатный HOME выбран, но не остаётся на экране. Восстановление не подтверждено."));
-if(await ReadDeviceIntAsync(snapshot.Home.Split('/')[0])!=snapshot.State || await ReadDeviceIntAsync("com.google.android.tungsten.setupwraith")!=snapshot.RecoveryState)throw new IOException(Localizer.GetMessage("Состояния системных пакетов после отката отличаются."));
+if(await ReadPackageStateAsync(snapshot.Home.Split('/')[0])!=snapshot.State || await ReadPackageStateAsync("com.google.android.tungsten.setupwraith")!=snapshot.RecoveryState)throw new IOException(Localizer.GetMessage("Состояния системных пакетов после отката отличаются."));
 if(f.IsTanixW2)await RevokeUsageAsync();
 if((f.G2||f.X11||f.KeepsStockPackages||f.NativeUgoos)&&await IsHomeInstalledAsync())await CallHandoverAsync("restore-remotes",new string[0]);
 await EnableAutomaticTimeAsync();
-State.Phase="restored";State.Error="";State.Save(Status);
+Journal.Phase="restored";Journal.Error="";Journal.Save(JournalPath);
 logger(Localizer.GetMessage("Штатный HOME восстановлен. LANBERA Home и данные приложений сохранены."));
 }
 }
@@ -64,7 +64,7 @@ string p=await RunAdbAsync("pm","list","packages","--user","0","info.lanbera.hom
 string[] lines=p.Split(new char[]{'\n'},StringSplitOptions.RemoveEmptyEntries).Select(TrimOutput).ToArray();if(lines.Any(IsNotPackageName))throw new IOException("Invalid Ugoos14 package list");
 return lines.Contains("package:info.lanbera.home");
 }
-private async Task<bool> TryApplyAsync(bool hasArchive,bool rollbackPending)
+private async Task<bool> StagePrefsArchiveAsync(bool hasArchive,bool rollbackPending)
 {
 if(!hasArchive)return false;
 string vp=await adb.RunAsync(15000,"shell","su -c 'set -eu; umask 077; vault=/data/adb/lanbera-home-user0; "+

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace DeviceSetup {
   public sealed partial class AdbController {
-    private async Task EnableAccessibilityAsync(DeviceProfile device, bool legacyKey, bool secureLookup) {
+    private async Task EnableAccessibilityAsync(DeviceProfile device, bool homeOnly, bool secureLookup) {
       string[] array;
       if (!secureLookup) {
         array = new string[1] { "settings" };
@@ -15,11 +15,11 @@ namespace DeviceSetup {
         array = obj;
       }
       string[] command = array;
-      await RestoreBackupAsync(device, command, "enabled_accessibility_services", (string rawValue) => (!secureLookup) ? DeviceRules.ApplyComponentFilter(rawValue, legacyKey) : DeviceRules.AppendComponent(rawValue, "info.lanbera.home/info.lanbera.g2modifier.RemoteKeysService"));
-      await RestoreBackupAsync(device, command, "accessibility_enabled", EnabledValue);
+      await UpdateSecureSettingAsync(device, command, "enabled_accessibility_services", (string rawValue) => (!secureLookup) ? DeviceRules.ApplyComponentFilter(rawValue, homeOnly) : DeviceRules.AppendComponent(rawValue, "info.lanbera.home/info.lanbera.g2modifier.RemoteKeysService"));
+      await UpdateSecureSettingAsync(device, command, "accessibility_enabled", EnabledValue);
     }
 
-    private async Task RestoreBackupAsync(DeviceProfile info, string[] baseArgs, string key, Func<string, string> normalize) {
+    private async Task UpdateSecureSettingAsync(DeviceProfile info, string[] baseArgs, string key, Func<string, string> normalize) {
       string[] fullArgs = baseArgs.Concat(new string[3] { "get", "secure", key }).ToArray();
       string value = (await RunAdbAsync(fullArgs)).Trim();
       string desiredValue = normalize(value);
@@ -58,7 +58,7 @@ namespace DeviceSetup {
         }
       } catch (IOException) {
       }
-      Installed = true;
+      Reconnecting = true;
       logger(Localizer.GetMessage("Reconnect.Hint"));
       logger(Localizer.GetMessage("Связь ADB потеряна. Переподключаю этот бокс для безопасного отката…"));
       AdbClient client = adb as AdbClient;
@@ -112,13 +112,13 @@ namespace DeviceSetup {
       }
       await RunAdbAsync(new string[7] { "appops", "set", "--user", "0", "info.lanbera.home", "GET_USAGE_STATS", access });
       await RunAdbAsync(new string[2] { "appops", "write-settings" });
-      string raw = await ReadHomeVersionAsync();
+      string raw = await ReadUsageModeAsync();
       if (raw != access) {
         throw new IOException(Localizer.GetMessage("W2.UsageAccess"));
       }
     }
 
-    private async Task<string> ReadHomeVersionAsync() {
+    private async Task<string> ReadUsageModeAsync() {
       string raw = (await RunAdbAsync(new string[6] { "appops", "get", "--user", "0", "info.lanbera.home", "GET_USAGE_STATS" })).Trim();
       Match match = Regex.Match(raw, "\\A(?:GET_USAGE_STATS:\\s*(allow|default|ignore|deny|foreground)(?:;[^\\r\\n]*)?|No operations\\.\\s+Default mode:\\s*(allow|default|ignore|deny|foreground))\\z");
       if (!match.Success) {

@@ -26,7 +26,7 @@ namespace DeviceSetup
 			return stateMachine.Builder.Task;
 		}
 
-		internal Task<string> ExportHomeStateAsync(string property)
+		internal Task<string> GetPropAsync(string property)
 		{
 			GetPropState stateMachine = default(GetPropState);
 			stateMachine.Owner = this;
@@ -38,7 +38,7 @@ namespace DeviceSetup
 			return stateMachine.Builder.Task;
 		}
 
-		internal Task WaitForBootAsync()
+		internal Task CheckX11FirmwareAsync()
 		{
 			FirmwareCheckState stateMachine = default(FirmwareCheckState);
 			stateMachine.Owner = this;
@@ -362,7 +362,7 @@ namespace DeviceSetup
 					TaskAwaiter<string> taskAwaiter;
 					if (State != 0)
 					{
-						taskAwaiter = Owner.ExportHomeStateAsync("ro.build.version.incremental").GetAwaiter();
+						taskAwaiter = Owner.GetPropAsync("ro.build.version.incremental").GetAwaiter();
 						if (!taskAwaiter.IsCompleted)
 						{
 							State = 0;

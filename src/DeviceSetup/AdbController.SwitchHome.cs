@@ -8,35 +8,35 @@ public sealed partial class AdbController {
 	async Task SwitchHomeAsync() {
 	var device = await GetDeviceAsync();
 	await RecoverStockHomeChooserAsync(device);
-	State.Snapshot.RequireStockHome();
-	var snapshot = State.Snapshot;
+	Journal.Snapshot.RequireStockHome();
+	var snapshot = Journal.Snapshot;
 	snapshot.RequireSameDevice(await DetectDeviceAsync());
-	if (State.Snapshot.ChecksFactoryHomes) {
-	var homes = await ListBackupFilesAsync(State.Snapshot);
-	if (!homes.Contains(State.Snapshot.Home)) {throw new IOException(Localizer.GetMessage("Factory.SavedMissing"));}}
-	var currentHome = await ReadHomeStateAsync();
-	if (currentHome != State.Snapshot.Home) {throw new IOException(Localizer.GetMessage("Главный экран изменился во время установки. Переключение отменено."));}
+	if (Journal.Snapshot.ChecksFactoryHomes) {
+	var homes = await ListFactoryHomesAsync(Journal.Snapshot);
+	if (!homes.Contains(Journal.Snapshot.Home)) {throw new IOException(Localizer.GetMessage("Factory.SavedMissing"));}}
+	var currentHome = await ReadCurrentHomeAsync();
+	if (currentHome != Journal.Snapshot.Home) {throw new IOException(Localizer.GetMessage("Главный экран изменился во время установки. Переключение отменено."));}
 	await WakeDeviceAsync();
-	await ResetDeviceAsync();
+	await StartLanberaHomeAsync();
 	var windowDump = await RunAdbAsync(new[] { "dumpsys", "window" });
 	if (!Regex.IsMatch(windowDump, "mCurrentFocus=.*info\\.lanbera\\.home/info\\.lanbera\\.home\\.MainActivity")) {throw new IOException(Localizer.GetMessage("LANBERA Home не появился на экране."));}
-	State.Phase = "switching";
-	State.Save(Status);
+	Journal.Phase = "switching";
+	Journal.Save(JournalPath);
 	logger(Localizer.GetMessage("Переключаю главный экран. Журнал восстановления сохранён."));
-	var profile = State.Snapshot;
+	var profile = Journal.Snapshot;
 	await CallHandoverAsync("prepare-rollback", new[] { "--extra", "home:s:" + profile.Home, "--extra", "state:i:" + profile.State, "--extra", "recovery:i:" + profile.RecoveryState });
 	if (!profile.KeepsStockPackages && (!profile.NativeUgoos || profile.IsX3)) {
 	await RunAdbAsync(new[] { "pm", "disable-user", "--user", "0", profile.Home.Split('/')[0] });
 	}
 	if (!profile.KeepsStockPackages && !profile.NativeUgoos && profile.RecoveryState >= 0 && profile.RecoveryState <= 1) {await RunAdbAsync(new[] { "pm", "disable-user", "--user", "0", "com.google.android.tungsten.setupwraith" });}
 	await RunAdbAsync(new[] { "cmd", "package", "set-home-activity", "--user", "0", "info.lanbera.home/.MainActivity" });
-	if (await ReadHomeStateAsync() != "info.lanbera.home/.MainActivity") {
+	if (await ReadCurrentHomeAsync() != "info.lanbera.home/.MainActivity") {
 	throw new IOException(Localizer.GetMessage("Новый HOME не закрепился."));
 	}
 	var nonce = Guid.NewGuid().ToString("N");
-	if (Enabled) {await CallHandoverAsync("begin", new[] { "--arg", nonce, "--extra", "autoKeep:b:true" });} else {await CallHandoverAsync("begin", new[] { "--arg", nonce });}
-	await ResetDeviceAsync();
-	if (Enabled) { logger(Localizer.GetMessage("Handover.AutoKeep")); }
+	if (AutoKeepHome) {await CallHandoverAsync("begin", new[] { "--arg", nonce, "--extra", "autoKeep:b:true" });} else {await CallHandoverAsync("begin", new[] { "--arg", nonce });}
+	await StartLanberaHomeAsync();
+	if (AutoKeepHome) { logger(Localizer.GetMessage("Handover.AutoKeep")); }
 	else { logger(Localizer.GetMessage("На телевизоре нажмите «Оставить» в течение 60 секунд. Без подтверждения будет возвращён штатный HOME.")); }
 	var deadline = DateTime.UtcNow.AddSeconds(55);
 	while (DateTime.UtcNow < deadline) {

@@ -5,13 +5,13 @@ using System.Threading.Tasks;
 
 namespace DeviceSetup {
 	public sealed partial class AdbController {
-		internal async Task ConfigureAsync(DeviceProfile info, bool forceCheck = true) {
+		internal async Task VerifyUgoos14Async(DeviceProfile info, bool forceCheck = true) {
 			DeviceProfile o = await GetDeviceAsync();
 			info.RequireSameDevice(o);
 			if (!o.IsUgoos14 ||
-				await ExportHomeStateAsync("ro.build.version.release") != "14" ||
-				await ExportHomeStateAsync("ro.board.platform") != (o.IsAm9Pro ? "s6" : "s7d") ||
-				(o.IsAm9Pro && await ExportHomeStateAsync("ro.product.cpu.abi") != "arm64-v8a"))
+				await GetPropAsync("ro.build.version.release") != "14" ||
+				await GetPropAsync("ro.board.platform") != (o.IsAm9Pro ? "s6" : "s7d") ||
+				(o.IsAm9Pro && await GetPropAsync("ro.product.cpu.abi") != "arm64-v8a"))
 				throw new IOException(Localizer.GetMessage("Ugoos.Model"));
 			if (!(await adb.RunAsync(25000, "shell",
 				"timeout 20 su -c id </dev/null || echo TZ_NO_ROOT")).Contains("uid=0(")) throw new NotReadyException();
@@ -62,17 +62,17 @@ namespace DeviceSetup {
 				if (!v_.Split('\n').Any(l => l.Trim().Split(':').Any(x => x.Trim() == rootHome)))
 					throw new IOException(Localizer.GetMessage("Ugoos.Stock") + " [stock_not_system]");
 			}
-			if (!await IsSupportedAsync(o)) throw new IOException(Localizer.GetMessage("Ugoos.Stock") + " [stock_home_not_resolved]");
+			if (!await IsStockHomeResolvedAsync(o)) throw new IOException(Localizer.GetMessage("Ugoos.Stock") + " [stock_home_not_resolved]");
 			if (forceCheck && o.UgoosAtv && !await HasLeanbackLauncherAsync()) throw new IOException(Localizer.GetMessage("Ugoos.AtvStore"));
 			info.UgoosAtv = o.UgoosAtv;
 			logger(o.UgoosLabel + " · " + Localizer.GetMessage(o.UgoosAtv ? "Ugoos.BaseAtv" : "Ugoos.BaseNative"));
 		}
-		async Task WriteSetupAsync(DeviceProfile f, string address) {
+		async Task RebootAndReconnectAsync(DeviceProfile f, string address) {
 			string bootNow = (await RunAdbAsync("cat", "/proc/sys/kernel/random/boot_id")).Trim();
 			Guid before;
 			if (!Guid.TryParse(bootNow, out before)) throw new IOException("Missing boot ID");
 			logger(Localizer.GetMessage("Ugoos.Reboot"));
-			Installed = true;
+			Reconnecting = true;
 			try { await adb.RunAsync(12000, "reboot"); } catch (IOException) { }
 			DateTime deadline = DateTime.UtcNow.AddMinutes(4);
 			await Task.Delay(3000);
@@ -82,10 +82,10 @@ namespace DeviceSetup {
 					string reconnectNow = (await RunAdbAsync("cat", "/proc/sys/kernel/random/boot_id")).Trim();
 					Guid after;
 					if (Guid.TryParse(reconnectNow, out after) && after != before &&
-						await ExportHomeStateAsync("sys.boot_completed") == "1") {
+						await GetPropAsync("sys.boot_completed") == "1") {
 						DeviceProfile fPriv = await GetDeviceAsync();
 						f.RequireSameDevice(fPriv);
-						Installed = false;
+						Reconnecting = false;
 						break;
 					}
 				} catch (IOException) { }

@@ -8,11 +8,11 @@ namespace DeviceSetup
 {
  public sealed partial class AdbController
  {
-  private async Task ComponentNames(DeviceProfile profile)
+  private async Task RemoveUgoosModuleAsync(DeviceProfile profile)
   {
-   await ConfigureAsync(profile, false);
+   await VerifyUgoos14Async(profile, false);
    VerifyBaseSnapshot(profile);
-   await ResetAsync(profile);
+   await RestoreStockLauncherAsync(profile);
    AdbClient client = adb as AdbClient;
    if (client == null || string.IsNullOrEmpty(client.Serial))
    {
@@ -31,7 +31,7 @@ namespace DeviceSetup
    {
     throw new IOException(Localizer.GetMessage("Ugoos.Stock"));
    }
-   string homeSetting = await GetHomeSettingAsync(profile.StockHome);
+   string homeSetting = await StartHomeActivityAsync(profile.StockHome);
    if (!homeSetting.Contains("Status: ok"))
    {
     throw new IOException(Localizer.GetMessage("Ugoos.Stock"));
@@ -59,7 +59,7 @@ namespace DeviceSetup
     }
    }
    await BackupPrefsAsync();
-   await DisableLauncherAsync();
+   await RestoreScreensaverAsync();
    string homePath = !await IsHomeInstalledAsync() ? "" : (await RunAdbAsync(new string[]
    {
     "pm",
@@ -150,14 +150,14 @@ namespace DeviceSetup
      });
     }
    }
-   await WriteSetupAsync(profile, client.Serial);
-   await RestoreAsync(profile);
+   await RebootAndReconnectAsync(profile, client.Serial);
+   await ConfirmStockHomeAsync(profile);
    await RestorePlayStoreAsync(profile);
    await EnableAutomaticTimeAsync();
    logger(profile.UgoosLabel + " · " + Localizer.GetMessage("Ugoos.Restored"));
   }
 
-  internal async Task ClearCacheAsync(DeviceProfile profile)
+  internal async Task FixNetworkAsync(DeviceProfile profile)
   {
    if (!profile.X11 && !profile.IsUgoos14)
    {

@@ -6,9 +6,9 @@ namespace DeviceSetup
 {
     public sealed partial class AdbController
     {
-        private async System.Threading.Tasks.Task RunPackageAsync(string package, string action, string activity, string failureMessage)
+        private async System.Threading.Tasks.Task InstallAndResolveActionAsync(string package, string action, string activity, string failureMessage)
         {
-            await this.ApplyPlanAsync(Enumerable.Single<ApkInfo>(this.shell.Manifest.components, (ApkInfo A) => A.packageName == package));
+            await this.InstallApkAsync(Enumerable.Single<ApkInfo>(this.kit.Manifest.components, (ApkInfo A) => A.packageName == package));
             string[] source = (await this.RunAdbAsync(new string[]
             {
                 "cmd",
@@ -35,7 +35,7 @@ namespace DeviceSetup
             throw new IOException(Localizer.GetMessage(failureMessage));
         }
 
-        private async System.Threading.Tasks.Task SyncAsync(DeviceProfile config)
+        private async System.Threading.Tasks.Task WaitForRemoteBindingAsync(DeviceProfile config)
         {
             await this.AllowAppOpAsync("info.lanbera.home", "SYSTEM_ALERT_WINDOW");
             await this.AllowAppOpAsync("info.lanbera.g2svision", "SYSTEM_ALERT_WINDOW");
@@ -57,11 +57,11 @@ namespace DeviceSetup
             throw new IOException(Localizer.GetMessage("Android не привязал службы пульта. Проверьте специальные возможности и повторите установку."));
         }
 
-        internal async System.Threading.Tasks.Task StartAsync()
+        internal async System.Threading.Tasks.Task ConfigureRemotePanelsAsync()
         {
-            await this.RunPackageAsync("info.lanbera.g2svision", "info.lanbera.g2svision.TOGGLE_PANEL", "MoviePanelEntryActivity", "Ugoos.VisionPanel");
+            await this.InstallAndResolveActionAsync("info.lanbera.g2svision", "info.lanbera.g2svision.TOGGLE_PANEL", "MoviePanelEntryActivity", "Ugoos.VisionPanel");
             await this.AllowAppOpAsync("info.lanbera.g2svision", "SYSTEM_ALERT_WINDOW");
-            await this.RunPackageAsync("ua.tvsearch.app", "ua.tvsearch.app.action.START_VOICE", "MainActivity", "Ugoos.Stesh");
+            await this.InstallAndResolveActionAsync("ua.tvsearch.app", "ua.tvsearch.app.action.START_VOICE", "MainActivity", "Ugoos.Stesh");
             await this.RunAdbAsync(new string[]
             {
                 "appops",
@@ -69,7 +69,7 @@ namespace DeviceSetup
             });
         }
 
-        private async System.Threading.Tasks.Task ApplyPropAsync(DeviceProfile config, string homeScreen)
+        private async System.Threading.Tasks.Task CaptureBaseSnapshotAsync(DeviceProfile config, string homeScreen)
         {
             string directory = Path.GetDirectoryName(this.GetStateFilePath(config));
             Directory.CreateDirectory(directory);

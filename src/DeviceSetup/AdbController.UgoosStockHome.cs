@@ -10,11 +10,11 @@ namespace DeviceSetup
 {
 	public sealed partial class AdbController
 	{
-		internal async Task RestoreAsync(DeviceProfile initialInfo)
+		internal async Task ConfirmStockHomeAsync(DeviceProfile initialInfo)
 		{
 			DeviceProfile info = await GetDeviceAsync();
 			initialInfo.RequireSameDevice(info);
-			await ConfigureAsync(info, false);
+			await VerifyUgoos14Async(info, false);
 			if (info.UgoosAtv != initialInfo.UgoosAtv)
 			{
 				throw new IOException(Localizer.GetMessage("Ugoos.BaseUnknown"));
@@ -24,14 +24,14 @@ namespace DeviceSetup
 				throw new IOException(Localizer.GetMessage("Ugoos.Failed"));
 			}
 			string stockHome = info.StockHome;
-			if (!await IsSupportedAsync(info))
+			if (!await IsStockHomeResolvedAsync(info))
 			{
 				throw new IOException(Localizer.GetMessage("Ugoos.Stock"));
 			}
-			if (await ReadHomeStateAsync() != stockHome)
+			if (await ReadCurrentHomeAsync() != stockHome)
 			{
 				string result = await RunAdbAsync(new string[5] { "pm", "set-home-activity", "--user", "0", stockHome });
-				if (result.Trim() != "Success" || await ReadHomeStateAsync() != stockHome)
+				if (result.Trim() != "Success" || await ReadCurrentHomeAsync() != stockHome)
 				{
 					throw new IOException(Localizer.GetMessage("Ugoos.Stock"));
 				}
@@ -39,7 +39,7 @@ namespace DeviceSetup
 			string windowOutput = await RunAdbAsync(new string[2] { "dumpsys", "window" });
 			if (Regex.IsMatch(windowOutput, "(?m)^\\s*mCurrentFocus=[^\\r\\n]*[./]ResolverActivity[\\s}]"))
 			{
-				string status = await GetHomeSettingAsync(stockHome);
+				string status = await StartHomeActivityAsync(stockHome);
 				if (!status.Contains("Status: ok"))
 				{
 					throw new IOException(Localizer.GetMessage("Ugoos.Stock"));
@@ -60,13 +60,13 @@ namespace DeviceSetup
 					await Task.Delay(300);
 				}
 			}
-			if (await ReadHomeStateAsync() != stockHome)
+			if (await ReadCurrentHomeAsync() != stockHome)
 			{
 				throw new IOException(Localizer.GetMessage("Ugoos.Failed"));
 			}
 		}
 
-		internal async Task DisableLauncherAsync()
+		internal async Task RestoreScreensaverAsync()
 		{
 			string snapshotXml = (await adb.RunAsync(15000, new string[2]
 			{

@@ -10,7 +10,7 @@ namespace DeviceSetup
 {
 	public sealed partial class AdbController
 	{
-		private readonly PayloadInstaller shell;
+		private readonly PayloadInstaller kit;
 
 		private readonly string stateDirectory;
 
@@ -21,22 +21,22 @@ namespace DeviceSetup
 		private IRemoteCall currentAdb;
 
 		/// <summary>The box's recovery journal, once loaded or started.</summary>
-		internal RecoveryJournal State;
+		internal RecoveryJournal Journal;
 
 		/// <summary>Path of the journal file.</summary>
-		internal string Status;
+		internal string JournalPath;
 
 		/// <summary>True while a reboot or reconnect is under way.</summary>
-		internal bool Installed;
+		internal bool Reconnecting;
 
 		/// <summary>Auto-keep the new HOME (--auto-keep-home).</summary>
-		internal bool Enabled;
+		internal bool AutoKeepHome;
 
-		public AdbController(IRemoteCall adb, PayloadInstaller shell, string stateDirectory, Action<string> logger, IOperationRunner options)
+		public AdbController(IRemoteCall adb, PayloadInstaller kit, string stateDirectory, Action<string> logger, IOperationRunner options)
 		{
 			this.adb = adb;
 			this.currentAdb = adb;
-			this.shell = shell;
+			this.kit = kit;
 			this.stateDirectory = stateDirectory;
 			this.logger = logger;
 			// Without a runner of its own the purchase check still runs, with no prompts.
@@ -76,7 +76,7 @@ namespace DeviceSetup
 		}
 
 		/// <summary>The package's enabled state for user 0: 0 default, 1 enabled, 2-4 disabled, -1 not installed.</summary>
-		internal async Task<int> ReadDeviceIntAsync(string package)
+		internal async Task<int> ReadPackageStateAsync(string package)
 		{
 			string dump = await RunAdbAsync("dumpsys", "package", package);
 			if (!dump.Contains("Package [" + package + "]"))
@@ -123,7 +123,7 @@ namespace DeviceSetup
 			return 0;
 		}
 
-		private Task<string> GetHomeSettingAsync(string component)
+		private Task<string> StartHomeActivityAsync(string component)
 		{
 			return RunAdbAsync("am", "start", "-W", "-a", "android.intent.action.MAIN", "-c", "android.intent.category.HOME", "-n", component);
 		}
@@ -133,9 +133,9 @@ namespace DeviceSetup
 			return RunAdbAsync("input", "keyevent", "KEYCODE_WAKEUP");
 		}
 
-		private Task<string> ResetDeviceAsync()
+		private Task<string> StartLanberaHomeAsync()
 		{
-			return GetHomeSettingAsync(DeviceRules.HomeActivityComponent);
+			return StartHomeActivityAsync(DeviceRules.HomeActivityComponent);
 		}
 
 		private Task DelayAsync(int milliseconds)
@@ -176,16 +176,16 @@ namespace DeviceSetup
 		}
 
 		/// <summary>UGOOS Android 14 through the Magisk module: the install that the module removal undoes.</summary>
-		private async Task ApplyFlagAsync(DeviceProfile profile, string address)
+		private async Task InstallUgoosModuleAsync(DeviceProfile profile, string address)
 		{
-			await ConfigureAsync(profile);
-			await ApplyPropAsync(profile, await ReadHomeStateAsync());
+			await VerifyUgoos14Async(profile);
+			await CaptureBaseSnapshotAsync(profile, await ReadCurrentHomeAsync());
 			await options.ExecuteAsync(adb, logger);
 			profile.RequireSameDevice(await GetDeviceAsync());
 			await InstallTvPlayStoreAsync(profile);
-			await Strings(profile);
+			await DisableStockLauncherAsync(profile);
 			logger(Localizer.GetMessage("Ugoos.Stage"));
-			string module = shell.ResolvePayloadPath("ugoos14.zip");
+			string module = kit.ResolvePayloadPath("ugoos14.zip");
 			string remote = "/data/local/tmp/lanbera-ugoos14-" + Guid.NewGuid().ToString("N") + ".zip";
 			await adb.RunAsync(120000, "push", module, remote);
 			try
@@ -196,15 +196,15 @@ namespace DeviceSetup
 			{
 				await adb.RunAsync(15000, "shell", "rm", "-f", remote);
 			}
-			await WriteSetupAsync(profile, address);
-			if (await TryApplyAsync(true, false))
+			await RebootAndReconnectAsync(profile, address);
+			if (await StagePrefsArchiveAsync(true, false))
 			{
 				await RestorePrefsAsync();
 			}
-			await StartAsync();
-			await SyncAsync(profile);
+			await ConfigureRemotePanelsAsync();
+			await WaitForRemoteBindingAsync(profile);
 			await RunAdbAsync("cmd", "package", "set-home-activity", "--user", "0", DeviceRules.HomeActivityComponent);
-			if (await ReadHomeStateAsync() != DeviceRules.HomeActivityComponent)
+			if (await ReadCurrentHomeAsync() != DeviceRules.HomeActivityComponent)
 			{
 				throw new IOException(Localizer.GetMessage("Новый HOME не закрепился."));
 			}

@@ -256,7 +256,7 @@ namespace DeviceSetup {
                     }catch(NotReadyException ex){Log(ex.Message);if(restore||!ConfirmUgoosModule(device,true))return;continue;}
                     catch(BlockedAccessException ex){ShowBlockedAccess(ex);return;}
                     catch(Exception ex){failure=ex;}
-                    if(!await ConnectionChecker.IsOfflineAsync(this.adb,failure,installer!=null&&installer.Installed))throw failure;
+                    if(!await ConnectionChecker.IsOfflineAsync(this.adb,failure,installer!=null&&installer.Reconnecting))throw failure;
                     Log(Localizer.GetMessage("Операция не завершена: ")+failure.Message);Log(Localizer.GetMessage("Reconnect.Hint"));
                     string newAddress=ReconnectDialog.ShowReconnect(this,pairedAddress,restore);
                     if(newAddress==null){Log(Localizer.GetMessage("Reconnect.Paused"));break;}

@@ -68,7 +68,7 @@ namespace DeviceSetup {
      backend = new DeviceActivator(client, null, retry => { if (retry) throw new PurchaseDeniedException(); return Task.FromResult(code); }, true, false);
     }
     AdbController controller = new AdbController(adb, pack, root, line, backend);
-    controller.Enabled = Array.IndexOf(args, "--auto-keep-home") >= 0;
+    controller.AutoKeepHome = Array.IndexOf(args, "--auto-keep-home") >= 0;
     if (args[0] == "--diagnose") {
      DeviceProfile v = await controller.DetectDeviceAsync(); line(v.DisplayName + " / " + v.Product + " / " + v.Hardware + " / " + v.Home);
     } else if (args[0] == "--check-purchase") {
