@@ -117,7 +117,7 @@ namespace DeviceSetup {
             logger(Localizer.GetMessage("Устанавливаю ") + request.label + "…");
             string installOutput = await WaitForResultAsync(
                 adb.RunAsync(180000, new string[] { "install", "--user", "0", "-r", installApkPath }),
-                new Func<Task<string>>(GetFocusedWindowAsync),
+                GetFocusedWindowAsync,
                 logger,
                 request.label,
                 2500);

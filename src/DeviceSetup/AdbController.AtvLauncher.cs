@@ -21,23 +21,21 @@ namespace DeviceSetup
         {
             if (!profile.UgoosAtv)
             {
-                string text = this.GetBackupDirectory(profile);
-                bool flag = File.Exists(Path.Combine(text, "sha256.txt"));
-                if (flag)
+                string backupDirectory = this.GetBackupDirectory(profile);
+                if (File.Exists(Path.Combine(backupDirectory, "sha256.txt")))
                 {
-                    string[] array = AdbController.ReadBackupHashes(text);
+                    string[] apks = AdbController.ReadBackupHashes(backupDirectory);
                     string installOutput = await this.adb.RunAsync(240000, Enumerable.Concat<string>(new string[]
                     {
-                        (array.Length == 1) ? "install" : "install-multiple",
+                        (apks.Length == 1) ? "install" : "install-multiple",
                         "-r",
                         "-d"
-                    }, array).ToArray<string>());
-                    bool flag2 = !installOutput.Contains("Success");
-                    if (flag2)
+                    }, apks).ToArray<string>());
+                    if (!installOutput.Contains("Success"))
                     {
                         throw new IOException("Play Store: " + installOutput);
                     }
-                    string[] collection = (await this.RunAdbAsync(new string[]
+                    string[] playPaths = (await this.RunAdbAsync(new string[]
                     {
                         "pm",
                         "path",
@@ -46,23 +44,21 @@ namespace DeviceSetup
                     {
                         '\n'
                     }, StringSplitOptions.RemoveEmptyEntries);
-                    List<string> expectedPlayPaths = new List<string>();
-                    foreach (string line in collection)
+                    List<string> restoredChecksums = new List<string>();
+                    foreach (string line in playPaths)
                     {
                         Match match = Regex.Match(line.Trim(), "^package:(/[A-Za-z0-9_~=/+.\\-]+\\.apk)$");
-                        bool flag3 = !match.Success;
-                        if (flag3)
+                        if (!match.Success)
                         {
                             throw new IOException("Unexpected restored Play path");
                         }
-                        expectedPlayPaths.Add(await this.ComputeChecksumAsync(match.Groups[1].Value));
+                        restoredChecksums.Add(await this.ComputeChecksumAsync(match.Groups[1].Value));
                     }
-                    bool flag5 = !expectedPlayPaths.OrderBy((string checksum) => checksum).SequenceEqual(array.Select(new Func<string, string>(PayloadInstaller.ComputeFileSha256)).OrderBy((string checksum) => checksum));
-                    if (flag5)
+                    if (!restoredChecksums.OrderBy((string checksum) => checksum).SequenceEqual(apks.Select(PayloadInstaller.ComputeFileSha256).OrderBy((string checksum) => checksum)))
                     {
                         throw new IOException("Restored Play checksums differ");
                     }
-                    File.Move(Path.Combine(text, "sha256.txt"), Path.Combine(text, "restored-" + Guid.NewGuid().ToString("N") + ".txt"));
+                    File.Move(Path.Combine(backupDirectory, "sha256.txt"), Path.Combine(backupDirectory, "restored-" + Guid.NewGuid().ToString("N") + ".txt"));
                 }
             }
         }

@@ -84,7 +84,7 @@ namespace DeviceSetup
 
 		private async Task<bool> HasLeanbackLauncherAsync()
 		{
-			string text = await this.RunAdbAsync(new string[]
+			string output = await this.RunAdbAsync(new string[]
 			{
 				"cmd",
 				"package",
@@ -99,11 +99,11 @@ namespace DeviceSetup
 				"-p",
 				"com.android.vending"
 			});
-			string[] array = text.Split(new char[]
+			string[] lines = output.Split(new char[]
 			{
 				'\n'
 			});
-			return array.Any(AdbController.IsPlayStorePath);
+			return lines.Any(AdbController.IsPlayStorePath);
 		}
 
 		private async Task PullPlayApksAsync(DeviceProfile profile)

@@ -9,21 +9,20 @@ namespace DeviceSetup
 	{
 		internal async Task<DeviceProfile> GetDeviceAsync()
 		{
-			DeviceProfile info = new DeviceProfile();
-			info.Brand = await GetPropAsync("ro.product.brand");
-			info.Model = await GetPropAsync("ro.product.model");
-			info.Product = await GetPropAsync("ro.product.name");
-			info.Hardware = await GetPropAsync("ro.product.device");
-			info.Serial = await GetPropAsync("ro.serialno");
-			info.Fingerprint = await GetPropAsync("ro.build.fingerprint");
-			info.User = 0;
-			DeviceProfile device = info;
-			bool isTargetModel = device.Brand == "Model" && device.Model == "Model-X2";
-			if (isTargetModel)
+			DeviceProfile device = new DeviceProfile();
+			device.Brand = await GetPropAsync("ro.product.brand");
+			device.Model = await GetPropAsync("ro.product.model");
+			device.Product = await GetPropAsync("ro.product.name");
+			device.Hardware = await GetPropAsync("ro.product.device");
+			device.Serial = await GetPropAsync("ro.serialno");
+			device.Fingerprint = await GetPropAsync("ro.build.fingerprint");
+			device.User = 0;
+			bool isX2Cube = device.Brand == "Model" && device.Model == "Model-X2";
+			if (isX2Cube)
 			{
 				device.Platform = await GetPropAsync("ro.board.platform");
 			}
-			if (isTargetModel || (device.Brand == "TOX" && device.Model == "TOX1"))
+			if (isX2Cube || (device.Brand == "TOX" && device.Model == "TOX1"))
 			{
 				device.Manufacturer = await GetPropAsync("ro.product.manufacturer");
 				device.Board = await GetPropAsync("ro.product.board");
@@ -40,12 +39,12 @@ namespace DeviceSetup
 			if (device.IsTanixW2)
 			{
 				currentAdb = adb;
-				string name = (await RunAdbAsync(new string[] { "id", "-u" })).Trim();
-				if (name != "0" && name != "2000")
+				string uid = (await RunAdbAsync(new string[] { "id", "-u" })).Trim();
+				if (uid != "0" && uid != "2000")
 				{
 					throw new IOException(Localizer.GetMessage("W2.Shell"));
 				}
-				currentAdb = ((name == "0") ? new ShellRootProxy(adb) : adb);
+				currentAdb = ((uid == "0") ? new ShellRootProxy(adb) : adb);
 			}
 			else
 			{
@@ -79,7 +78,7 @@ namespace DeviceSetup
 				"android.intent.category.HOME"
 			});
 			string[] candidates = output.Split(new char[] { '\n' })
-				.Select(line => TrimValue(line))
+				.Select(line => TrimLine(line))
 				.Where(line => IsValidComponent(line))
 				.ToArray();
 			if (candidates.Length != 1)
@@ -113,17 +112,17 @@ namespace DeviceSetup
 				"--user",
 				"0"
 			});
-			string[] packages = resolveOutput.Split(new char[] { '\n' })
+			string[] homes = resolveOutput.Split(new char[] { '\n' })
 				.Select(line => NormalizeComponent(line))
 				.ToArray();
-			string[] launchers = packagesOutput.Split(new char[] { '\n' })
-				.Select(line => TrimInput(line))
+			string[] systemPackages = packagesOutput.Split(new char[] { '\n' })
+				.Select(line => TrimLine(line))
 				.ToArray();
 			if (info.IsX98S500)
 			{
-				return packages
+				return homes
 					.Where(component => DeviceRules.IsRestorableComponent(component))
-					.Where(component => launchers.Contains("package:" + component.Split(new char[] { '/' })[0]))
+					.Where(component => systemPackages.Contains("package:" + component.Split(new char[] { '/' })[0]))
 					.Distinct()
 					.ToArray();
 			}
@@ -137,7 +136,7 @@ namespace DeviceSetup
 				candidates = DeviceProfile.Tox1Launchers;
 			}
 			return candidates
-				.Where(component => packages.Contains(component) && launchers.Contains("package:" + component.Split(new char[] { '/' })[0]))
+				.Where(component => homes.Contains(component) && systemPackages.Contains("package:" + component.Split(new char[] { '/' })[0]))
 				.ToArray();
 		}
 	}

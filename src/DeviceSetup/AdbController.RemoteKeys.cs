@@ -12,7 +12,7 @@ namespace DeviceSetup {
 			for (int attempt = 0; attempt < 15; attempt++) {
 				if (homeOnly) {
 					string desktopStatus = await CallHandoverAsync("desktop-status", new string[0]);
-					string[] args = (await RunAdbAsync(new string[]
+					string[] services = (await RunAdbAsync(new string[]
 					{
 						"settings",
 						"get",
@@ -22,7 +22,7 @@ namespace DeviceSetup {
 					{
 						':'
 					});
-					if (ExtractField(desktopStatus, "remoteBound") == "true" && args.Contains("info.lanbera.home/info.lanbera.g2modifier.RemoteKeysService") && !args.Contains("info.lanbera.g2svision/info.lanbera.g2svision.MoviePanelKeysService") && !args.Contains("info.lanbera.g2svision/.MoviePanelKeysService")) {
+					if (ExtractField(desktopStatus, "remoteBound") == "true" && services.Contains("info.lanbera.home/info.lanbera.g2modifier.RemoteKeysService") && !services.Contains("info.lanbera.g2svision/info.lanbera.g2svision.MoviePanelKeysService") && !services.Contains("info.lanbera.g2svision/.MoviePanelKeysService")) {
 						return;
 					}
 				}
@@ -63,14 +63,7 @@ namespace DeviceSetup {
 			if (packageState != this.Journal.Snapshot.State) {
 				throw new IOException("Stock HOME state changed while recovering chooser");
 			}
-			string[] array = new string[6];
-			array[0] = "cmd";
-			array[1] = "package";
-			array[2] = "set-home-activity";
-			array[3] = "--user";
-			array[4] = "0";
-			array[5] = this.Journal.Snapshot.Home;
-			await RunAdbAsync(array);
+			await RunAdbAsync("cmd", "package", "set-home-activity", "--user", "0", this.Journal.Snapshot.Home);
 			string restoredHome = await ReadCurrentHomeAsync();
 			if (restoredHome != this.Journal.Snapshot.Home) {
 				throw new IOException("Stock HOME chooser recovery failed");

@@ -7,14 +7,12 @@ using System.Threading.Tasks;
 namespace DeviceSetup {
   public sealed partial class AdbController {
     private async Task EnableAccessibilityAsync(DeviceProfile device, bool homeOnly, bool secureLookup) {
-      string[] array;
+      string[] command;
       if (!secureLookup) {
-        array = new string[1] { "settings" };
+        command = new string[1] { "settings" };
       } else {
-        string[] obj = new string[3] { "settings", "--user", "0" };
-        array = obj;
+        command = new string[3] { "settings", "--user", "0" };
       }
-      string[] command = array;
       await UpdateSecureSettingAsync(device, command, "enabled_accessibility_services", (string rawValue) => (!secureLookup) ? DeviceRules.ApplyComponentFilter(rawValue, homeOnly) : DeviceRules.AppendComponent(rawValue, "info.lanbera.home/info.lanbera.g2modifier.RemoteKeysService"));
       await UpdateSecureSettingAsync(device, command, "accessibility_enabled", EnabledValue);
     }
@@ -99,8 +97,7 @@ namespace DeviceSetup {
     private async Task AllowAppOpAsync(string packageName, string appOp) {
       await RunAdbAsync(new string[5] { "appops", "set", packageName, appOp, "allow" });
       string output = await RunAdbAsync(new string[4] { "appops", "get", packageName, appOp });
-      bool flag = DeviceRules.IsPermissionAllowed(output, appOp);
-      if (!flag) {
+      if (!DeviceRules.IsPermissionAllowed(output, appOp)) {
         throw new IOException(Localizer.GetMessage("Android запретил ") + appOp + Localizer.GetMessage(" для ") + packageName);
       }
     }
@@ -112,8 +109,7 @@ namespace DeviceSetup {
       }
       await RunAdbAsync(new string[7] { "appops", "set", "--user", "0", "info.lanbera.home", "GET_USAGE_STATS", access });
       await RunAdbAsync(new string[2] { "appops", "write-settings" });
-      string raw = await ReadUsageModeAsync();
-      if (raw != access) {
+      if (await ReadUsageModeAsync() != access) {
         throw new IOException(Localizer.GetMessage("W2.UsageAccess"));
       }
     }

@@ -69,11 +69,6 @@ namespace DeviceSetup
 			return component == "info.lanbera.home/info.lanbera.home.HomeDreamService" || component == "info.lanbera.home/.HomeDreamService";
 		}
 
-		private static string TrimValue(string value)
-		{
-			return value.Trim();
-		}
-
 		private static bool IsValidComponent(string value)
 		{
 			return Regex.IsMatch(value, "^[A-Za-z][A-Za-z0-9_.]*/[A-Za-z0-9_.$]+$");
@@ -82,11 +77,6 @@ namespace DeviceSetup
 		private static string NormalizeComponent(string value)
 		{
 			return DeviceRules.NormalizeComponent(value.Trim());
-		}
-
-		private static string TrimInput(string value)
-		{
-			return value.Trim();
 		}
 
 		private static bool IsTvLauncherPackage(string line)
@@ -153,39 +143,14 @@ namespace DeviceSetup
 			});
 		}
 
-		private static string TrimOutput(string output)
-		{
-			return output.Trim();
-		}
-
-		private static bool IsNotPackageName(string line)
-		{
-			return !Regex.IsMatch(line, "^package:[A-Za-z0-9_.]+$");
-		}
-
 		private static bool IsPlayStorePath(string line)
 		{
 			return line.Trim().StartsWith("com.android.vending/", StringComparison.Ordinal);
 		}
 
-		private static string PassThrough(string value)
-		{
-			return value;
-		}
-
-		private static string PassThroughText(string value)
-		{
-			return value;
-		}
-
 		private static bool IsUlauncherCodePath(string line)
 		{
 			return line.Trim() == "codePath=/system_ext/priv-app/ULauncher";
-		}
-
-		private static string TrimField(string value)
-		{
-			return value.Trim();
 		}
 
 		private static bool IsExportedEnabled(string line)
@@ -245,10 +210,8 @@ namespace DeviceSetup
 							Awaiter = default(TaskAwaiter<string>);
 							State = -1;
 						}
-						string result2 = taskAwaiter.GetResult();
+						Output = taskAwaiter.GetResult();
 						taskAwaiter = default(TaskAwaiter<string>);
-						string b = result2;
-						Output = b;
 					}
 					catch (IOException inner)
 					{
@@ -316,9 +279,8 @@ namespace DeviceSetup
 						Awaiter = default(TaskAwaiter<string>);
 						State = -1;
 					}
-					string result2 = taskAwaiter.GetResult();
+					result = taskAwaiter.GetResult().Trim();
 					taskAwaiter = default(TaskAwaiter<string>);
-					result = result2.Trim();
 				}
 				catch (Exception exception)
 				{
@@ -377,9 +339,8 @@ namespace DeviceSetup
 						Awaiter = default(TaskAwaiter<string>);
 						State = -1;
 					}
-					string result = taskAwaiter.GetResult();
+					this.Version = taskAwaiter.GetResult();
 					taskAwaiter = default(TaskAwaiter<string>);
-					this.Version = result;
 					if (this.Version != "250926144031")
 					{
 						if (this.Version.Length == 0)

@@ -6,20 +6,20 @@ using System.Threading.Tasks;
 namespace DeviceSetup {
 	public sealed partial class AdbController {
 		internal async Task VerifyUgoos14Async(DeviceProfile info, bool forceCheck = true) {
-			DeviceProfile o = await GetDeviceAsync();
-			info.RequireSameDevice(o);
-			if (!o.IsUgoos14 ||
+			DeviceProfile device = await GetDeviceAsync();
+			info.RequireSameDevice(device);
+			if (!device.IsUgoos14 ||
 				await GetPropAsync("ro.build.version.release") != "14" ||
-				await GetPropAsync("ro.board.platform") != (o.IsAm9Pro ? "s6" : "s7d") ||
-				(o.IsAm9Pro && await GetPropAsync("ro.product.cpu.abi") != "arm64-v8a"))
+				await GetPropAsync("ro.board.platform") != (device.IsAm9Pro ? "s6" : "s7d") ||
+				(device.IsAm9Pro && await GetPropAsync("ro.product.cpu.abi") != "arm64-v8a"))
 				throw new IOException(Localizer.GetMessage("Ugoos.Model"));
 			if (!(await adb.RunAsync(25000, "shell",
 				"timeout 20 su -c id </dev/null || echo TZ_NO_ROOT")).Contains("uid=0(")) throw new NotReadyException();
-			string v = await adb.RunAsync(15000, "shell",
+			string magiskVersion = await adb.RunAsync(15000, "shell",
 				"timeout 10 su -c 'magisk -V' </dev/null || echo TZ_NO_MAGISK");
-			int vv;
-			if (!int.TryParse(v.Trim(), out vv) || vv < 26000) throw new NotReadyException();
-			string baseRaw = await adb.RunAsync(25000, "shell", "timeout 20 su -c '" +
+			int version;
+			if (!int.TryParse(magiskVersion.Trim(), out version) || version < 26000) throw new NotReadyException();
+			string baseProbe = await adb.RunAsync(25000, "shell", "timeout 20 su -c '" +
 				"echo TZ_BASE_V1;\n" +
 				"for d in /data/adb/modules_update/*; do\n" +
 				" [ -d \"$d\" ] || continue;\n" +
@@ -44,33 +44,29 @@ namespace DeviceSetup {
 				" echo native;\n" +
 				"fi;\n" +
 				"echo TZ_BASE_END".Replace("\r", "") + "' </dev/null");
-			string v_ = baseRaw;
-			o.UgoosAtv = ProbeValidator.ValidateProbeOutput(v_);
-			if (o.UgoosAtv && !o.IsX5m) throw new IOException(Localizer.GetMessage("Ugoos.BaseUnknown"));
-			string rootHome = o.StockHome.Split('/')[0];
-			if (!o.UgoosAtv && (o.IsSk4 || o.IsX5m)) {
-				string rootPackages = await RunAdbAsync("pm", "list", "packages", "-s", "--user", "0", rootHome);
-				v_ = rootPackages;
-				string pkg = await RunAdbAsync("dumpsys", "package", rootHome);
-				string pkgRaw = pkg;
-				if (!v_.Split('\n').Any(l => l.Trim().Split(':').Any(x => x.Trim() == rootHome)) ||
-					!pkgRaw.Split('\n').Any(IsUlauncherCodePath))
+			device.UgoosAtv = ProbeValidator.ValidateProbeOutput(baseProbe);
+			if (device.UgoosAtv && !device.IsX5m) throw new IOException(Localizer.GetMessage("Ugoos.BaseUnknown"));
+			string stockPackage = device.StockHome.Split('/')[0];
+			if (!device.UgoosAtv && (device.IsSk4 || device.IsX5m)) {
+				string systemPackages = await RunAdbAsync("pm", "list", "packages", "-s", "--user", "0", stockPackage);
+				string packageDump = await RunAdbAsync("dumpsys", "package", stockPackage);
+				if (!systemPackages.Split('\n').Any(l => l.Trim().Split(':').Any(x => x.Trim() == stockPackage)) ||
+					!packageDump.Split('\n').Any(IsUlauncherCodePath))
 					throw new IOException(Localizer.GetMessage("Ugoos.Stock"));
 			} else {
-				string stockPackages = await RunAdbAsync("pm", "list", "packages", "-s", "--user", "0", rootHome);
-				v_ = stockPackages;
-				if (!v_.Split('\n').Any(l => l.Trim().Split(':').Any(x => x.Trim() == rootHome)))
+				string systemPackages = await RunAdbAsync("pm", "list", "packages", "-s", "--user", "0", stockPackage);
+				if (!systemPackages.Split('\n').Any(l => l.Trim().Split(':').Any(x => x.Trim() == stockPackage)))
 					throw new IOException(Localizer.GetMessage("Ugoos.Stock") + " [stock_not_system]");
 			}
-			if (!await IsStockHomeResolvedAsync(o)) throw new IOException(Localizer.GetMessage("Ugoos.Stock") + " [stock_home_not_resolved]");
-			if (forceCheck && o.UgoosAtv && !await HasLeanbackLauncherAsync()) throw new IOException(Localizer.GetMessage("Ugoos.AtvStore"));
-			info.UgoosAtv = o.UgoosAtv;
-			logger(o.UgoosLabel + " · " + Localizer.GetMessage(o.UgoosAtv ? "Ugoos.BaseAtv" : "Ugoos.BaseNative"));
+			if (!await IsStockHomeResolvedAsync(device)) throw new IOException(Localizer.GetMessage("Ugoos.Stock") + " [stock_home_not_resolved]");
+			if (forceCheck && device.UgoosAtv && !await HasLeanbackLauncherAsync()) throw new IOException(Localizer.GetMessage("Ugoos.AtvStore"));
+			info.UgoosAtv = device.UgoosAtv;
+			logger(device.UgoosLabel + " · " + Localizer.GetMessage(device.UgoosAtv ? "Ugoos.BaseAtv" : "Ugoos.BaseNative"));
 		}
-		async Task RebootAndReconnectAsync(DeviceProfile f, string address) {
-			string bootNow = (await RunAdbAsync("cat", "/proc/sys/kernel/random/boot_id")).Trim();
+		async Task RebootAndReconnectAsync(DeviceProfile profile, string address) {
+			string bootId = (await RunAdbAsync("cat", "/proc/sys/kernel/random/boot_id")).Trim();
 			Guid before;
-			if (!Guid.TryParse(bootNow, out before)) throw new IOException("Missing boot ID");
+			if (!Guid.TryParse(bootId, out before)) throw new IOException("Missing boot ID");
 			logger(Localizer.GetMessage("Ugoos.Reboot"));
 			Reconnecting = true;
 			try { await adb.RunAsync(12000, "reboot"); } catch (IOException) { }
@@ -79,12 +75,11 @@ namespace DeviceSetup {
 			while (true) {
 				try {
 					await adb.RunAsync(7000, "connect", address);
-					string reconnectNow = (await RunAdbAsync("cat", "/proc/sys/kernel/random/boot_id")).Trim();
+					string bootIdNow = (await RunAdbAsync("cat", "/proc/sys/kernel/random/boot_id")).Trim();
 					Guid after;
-					if (Guid.TryParse(reconnectNow, out after) && after != before &&
+					if (Guid.TryParse(bootIdNow, out after) && after != before &&
 						await GetPropAsync("sys.boot_completed") == "1") {
-						DeviceProfile fPriv = await GetDeviceAsync();
-						f.RequireSameDevice(fPriv);
+						profile.RequireSameDevice(await GetDeviceAsync());
 						Reconnecting = false;
 						break;
 					}

@@ -8,7 +8,7 @@ namespace DeviceSetup
     {
         private async System.Threading.Tasks.Task InstallAndResolveActionAsync(string package, string action, string activity, string failureMessage)
         {
-            await this.InstallApkAsync(Enumerable.Single<ApkInfo>(this.kit.Manifest.components, (ApkInfo A) => A.packageName == package));
+            await this.InstallApkAsync(Enumerable.Single<ApkInfo>(this.kit.Manifest.components, (ApkInfo apk) => apk.packageName == package));
             string[] source = (await this.RunAdbAsync(new string[]
             {
                 "cmd",
@@ -24,7 +24,7 @@ namespace DeviceSetup
             {
                 '\n'
             });
-            string[] lines = Enumerable.ToArray<string>(Enumerable.Select<string, string>(source, AdbController.TrimField));
+            string[] lines = Enumerable.ToArray<string>(Enumerable.Select<string, string>(source, AdbController.TrimLine));
             if (Enumerable.Contains<string>(lines, "name=" + package + "." + activity) && Enumerable.Contains<string>(lines, "packageName=" + package))
             {
                 if (Enumerable.Any<string>(lines, AdbController.IsExportedEnabled))
@@ -47,8 +47,8 @@ namespace DeviceSetup
             await this.EnableAccessibilityAsync(config, true, true);
             for (int attempt = 0; attempt < 15; attempt++)
             {
-                string text = await this.CallHandoverAsync("desktop-status", new string[0]);
-                if (AdbController.ExtractField(text, "remoteBound") == "true")
+                string status = await this.CallHandoverAsync("desktop-status", new string[0]);
+                if (AdbController.ExtractField(status, "remoteBound") == "true")
                 {
                     return;
                 }
@@ -73,10 +73,10 @@ namespace DeviceSetup
         {
             string directory = Path.GetDirectoryName(this.GetStateFilePath(config));
             Directory.CreateDirectory(directory);
-            string text = Path.Combine(directory, "ugoos-base-before.json");
-            if (File.Exists(text))
+            string snapshotPath = Path.Combine(directory, "ugoos-base-before.json");
+            if (File.Exists(snapshotPath))
             {
-                RecoveryJournal saved = RecoveryJournal.Load(text);
+                RecoveryJournal saved = RecoveryJournal.Load(snapshotPath);
                 saved.Snapshot.RequireSameDevice(config);
                 if (saved.Snapshot.UgoosAtv != config.UgoosAtv)
                 {
@@ -91,7 +91,7 @@ namespace DeviceSetup
                 journal.Snapshot = config;
                 journal.Phase = "ugoos-base-snapshot";
                 journal.StartedUtc = DateTime.UtcNow.ToString("o");
-                string text2 = (await this.RunAdbAsync(new string[]
+                journal.PreviousServices = (await this.RunAdbAsync(new string[]
                 {
                     "settings",
                     "--user",
@@ -100,8 +100,7 @@ namespace DeviceSetup
                     "secure",
                     "enabled_accessibility_services"
                 })).Trim();
-                journal.PreviousServices = text2;
-                journal.Save(text);
+                journal.Save(snapshotPath);
             }
         }
     }

@@ -123,10 +123,10 @@ namespace DeviceSetup
 				}
 				if (keyParts[1] == "screensaver_components" || keyParts[1] == "screensaver_default_component")
 				{
-					string text = restoredValue ?? currentValue;
-					if (text.Split(new char[1] { ',' }).Any(IsHomeDreamService))
+					string components = restoredValue ?? currentValue;
+					if (components.Split(new char[1] { ',' }).Any(IsHomeDreamService))
 					{
-						string remaining = string.Join(",", text.Split(new char[1] { ',' }).Where(IsNotHomeDreamService));
+						string remaining = string.Join(",", components.Split(new char[1] { ',' }).Where(IsNotHomeDreamService));
 						restoredValue = remaining.Length == 0 ? "null" : remaining;
 						if (keyParts[1] == "screensaver_default_component" && restoredValue == "null")
 						{
