@@ -60,7 +60,7 @@ namespace DeviceSetup
             try { if (CommandCompleted != null) CommandCompleted(args, exitCode, elapsedMs, stdout, stderr); }
             catch { }
         }
-        public AdbClient(string e) { exe = e; }
+        public AdbClient(string exe) { this.exe = exe; }
 
         public async Task<string> RunAsync(int timeoutMs, params string[] args)
         {
@@ -168,10 +168,10 @@ namespace DeviceSetup
                 return false;
             return devicesOutput.Split('\n').Any(line =>
             {
-                string[] t = line.Split((char[]) null, StringSplitOptions.RemoveEmptyEntries);
-                return t.Length >= 5 && t[0] == serial && t[1] == "device"
-                    && t.Contains("model:W2") && t.Contains("product:p281")
-                    && t.Contains("device:p281");
+                string[] fields = line.Split((char[]) null, StringSplitOptions.RemoveEmptyEntries);
+                return fields.Length >= 5 && fields[0] == serial && fields[1] == "device"
+                    && fields.Contains("model:W2") && fields.Contains("product:p281")
+                    && fields.Contains("device:p281");
             });
         }
 

@@ -6,7 +6,7 @@ namespace DeviceSetup {
 	{
 		internal const string BlockedPageUrl = "https://devicevendor.example/tv-box-guard/uk.html";
 
-		internal BlockedAccessException(string s) : base(Localizer.GetMessage("Guard.Blocked") + " " + s + Environment.NewLine + "https://devicevendor.example/tv-box-guard/uk.html")
+		internal BlockedAccessException(string reason) : base(Localizer.GetMessage("Guard.Blocked") + " " + reason + Environment.NewLine + BlockedPageUrl)
 		{
 		}
 

@@ -428,11 +428,11 @@ namespace DeviceSetup
 			}
 		}
 
-		public void RequireSameDevice(DeviceProfile s)
+		public void RequireSameDevice(DeviceProfile other)
 		{
 			RequireSupportedDevice();
-			s.RequireSupportedDevice();
-			if (Serial != s.Serial || Product != s.Product || Hardware != s.Hardware)
+			other.RequireSupportedDevice();
+			if (Serial != other.Serial || Product != other.Product || Hardware != other.Hardware)
 			{
 				throw new InvalidOperationException(Localizer.GetMessage("Это другой бокс. Журнал восстановления ему не подходит."));
 			}

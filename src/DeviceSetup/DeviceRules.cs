@@ -67,12 +67,12 @@ namespace DeviceSetup {
   /// <summary>Accept only an unambiguous private IPv4 address and the Android debug ports.</summary>
   public static string ParseAdbEndpoint(string address) {
    string text = (address ?? "").Trim();
-   string[] p;
+   string[] parts;
    IPAddress endpoint;
-   if ((p = text.Split(':')).Length > 2 || p.Length == 2 && p[1] != "5555" && p[1] != "1325" || !IPAddress.TryParse(p[0], out endpoint) || endpoint.AddressFamily != AddressFamily.InterNetwork || endpoint.ToString() != p[0]) throw new ArgumentException(Localizer.GetMessage("Укажите локальный IPv4 адрес бокса, например 192.168.1.100. Порт ADB — 5555, для X11 — 1325."));
-   byte[] w = endpoint.GetAddressBytes();
-   if (w[0] != 10 && (w[0] != 172 || w[1] < 16 || w[1] > 31) && (w[0] != 192 || w[1] != 168) || w[3] == 255) throw new ArgumentException(Localizer.GetMessage("Нужен адрес бокса в вашей локальной сети."));
-   return endpoint + ":" + (p.Length == 2 ? p[1] : "5555");
+   if ((parts = text.Split(':')).Length > 2 || parts.Length == 2 && parts[1] != "5555" && parts[1] != "1325" || !IPAddress.TryParse(parts[0], out endpoint) || endpoint.AddressFamily != AddressFamily.InterNetwork || endpoint.ToString() != parts[0]) throw new ArgumentException(Localizer.GetMessage("Укажите локальный IPv4 адрес бокса, например 192.168.1.100. Порт ADB — 5555, для X11 — 1325."));
+   byte[] bytes = endpoint.GetAddressBytes();
+   if (bytes[0] != 10 && (bytes[0] != 172 || bytes[1] < 16 || bytes[1] > 31) && (bytes[0] != 192 || bytes[1] != 168) || bytes[3] == 255) throw new ArgumentException(Localizer.GetMessage("Нужен адрес бокса в вашей локальной сети."));
+   return endpoint + ":" + (parts.Length == 2 ? parts[1] : "5555");
   }
 
   /// <summary>Adds the home service, and the panel service unless only the home service is wanted.</summary>

@@ -38,7 +38,7 @@ public sealed class DiagnosticsReporter {
             }
         }
     }
-    public DiagnosticsReporter(string s) { logPath = s; version = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion ?? "0.0.0.0"; }
+    public DiagnosticsReporter(string path) { logPath = path; version = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion ?? "0.0.0.0"; }
     public static string RedactSensitive(string s) {
         s = s ?? "";
         s = Regex.Replace(s, @"https?://\S+", "[url]", RegexOptions.IgnoreCase);
@@ -86,27 +86,27 @@ public sealed class DiagnosticsReporter {
         return match.Groups["prefix"].Value + string.Join("/", parts) + "/net/wlan0";
     }
     static string SanitizeScriptToken(string s) { return Regex.IsMatch(s, "^[a-z-]+$") ? s : "[script]"; }
-    public void LogCommand(string[] s, int t, long u, string v, string w) {
-        if ((s.Length == 3 || s.Length == 4 && s[2] == "-f") && s[0] == "shell" && s[1] == "readlink" && s[s.Length - 1] == "/sys/class/net/wlan0") { Record("adb", string.Join(" ", s), t, u, t == 0 ? SanitizeWlanPath(v) : SummarizeErrors(v), SummarizeErrors(w)); return; }
-        if (s.Length == 3 && s[0] == "shell" && ((s[1] == "cat" && (s[2] == "/sys/class/net/wlan0/address" || s[2] == "/sys/class/net/wlan0/addr_assign_type")) || (s[1] == "getprop" && s[2] == "ro.boot.wifimac") || (s[1] == "dumpsys" && s[2] == "wifi"))) { Record("adb", string.Join(" ", s), t, u, t == 0 ? "[response omitted]" : SummarizeErrors(v), SummarizeErrors(w)); return; }
-        if (s.Length == 3 && s[0] == "shell" && s[1] == "getprop" && s[2] == "ro.build.version.incremental") { var value = (v ?? "").Trim(); Record("adb", string.Join(" ", s), t, u, Regex.IsMatch(value, "\\A[0-9]{0,12}\\z") ? value : SummarizeErrors(value), SummarizeErrors(w)); return; }
-        if (s.Length >= 9 && s[0] == "shell" && s[1] == "su" && s[2] == "2000" && s[3] == "content" && s[4] == "call" && s[5] == "--uri" && s[6] == "content://info.lanbera.home.handover") s = new[] { "shell" }.Concat(s.Skip(3)).ToArray();
-        if (s.Length >= 7 && s[0] == "shell" && s[1] == "content" && s[2] == "call" && s[3] == "--uri" && s[4] == "content://info.lanbera.home.handover" && s[5] == "--method" && HandoverMethods.Contains(s[6])) { Record("adb", "shell content call " + s[6], t, u, SummarizeBundle(v), SummarizeErrors(w)); return; }
-        var safe = IsAllowedCommand(s);
-        var cmd = safe ? string.Join(" ", s) : string.Join(" ", s.Take(s.Length > 1 && s[0] == "shell" ? 2 : 1).Select(delegate(string value) { return SanitizeScriptToken(value); }));
-        Record("adb", cmd, t, u, safe ? v : SummarizeErrors(v), SummarizeErrors(w));
+    public void LogCommand(string[] args, int exitCode, long elapsedMs, string stdout, string stderr) {
+        if ((args.Length == 3 || args.Length == 4 && args[2] == "-f") && args[0] == "shell" && args[1] == "readlink" && args[args.Length - 1] == "/sys/class/net/wlan0") { Record("adb", string.Join(" ", args), exitCode, elapsedMs, exitCode == 0 ? SanitizeWlanPath(stdout) : SummarizeErrors(stdout), SummarizeErrors(stderr)); return; }
+        if (args.Length == 3 && args[0] == "shell" && ((args[1] == "cat" && (args[2] == "/sys/class/net/wlan0/address" || args[2] == "/sys/class/net/wlan0/addr_assign_type")) || (args[1] == "getprop" && args[2] == "ro.boot.wifimac") || (args[1] == "dumpsys" && args[2] == "wifi"))) { Record("adb", string.Join(" ", args), exitCode, elapsedMs, exitCode == 0 ? "[response omitted]" : SummarizeErrors(stdout), SummarizeErrors(stderr)); return; }
+        if (args.Length == 3 && args[0] == "shell" && args[1] == "getprop" && args[2] == "ro.build.version.incremental") { var value = (stdout ?? "").Trim(); Record("adb", string.Join(" ", args), exitCode, elapsedMs, Regex.IsMatch(value, "\\A[0-9]{0,12}\\z") ? value : SummarizeErrors(value), SummarizeErrors(stderr)); return; }
+        if (args.Length >= 9 && args[0] == "shell" && args[1] == "su" && args[2] == "2000" && args[3] == "content" && args[4] == "call" && args[5] == "--uri" && args[6] == "content://info.lanbera.home.handover") args = new[] { "shell" }.Concat(args.Skip(3)).ToArray();
+        if (args.Length >= 7 && args[0] == "shell" && args[1] == "content" && args[2] == "call" && args[3] == "--uri" && args[4] == "content://info.lanbera.home.handover" && args[5] == "--method" && HandoverMethods.Contains(args[6])) { Record("adb", "shell content call " + args[6], exitCode, elapsedMs, SummarizeBundle(stdout), SummarizeErrors(stderr)); return; }
+        var safe = IsAllowedCommand(args);
+        var cmd = safe ? string.Join(" ", args) : string.Join(" ", args.Take(args.Length > 1 && args[0] == "shell" ? 2 : 1).Select(delegate(string value) { return SanitizeScriptToken(value); }));
+        Record("adb", cmd, exitCode, elapsedMs, safe ? stdout : SummarizeErrors(stdout), SummarizeErrors(stderr));
     }
-    public void LogFailure(Exception s) {
-        var m = Regex.Match(s.Message ?? "", @"\[(?:mibox9_(?:profile|topology|firmware|boot|wifi|permanent|address)|w2_stock_home|stock_not_system|stock_setup_incomplete|stock_home_not_resolved|unexpected_default_home|x11_firmware_missing|x11_firmware_unreadable|x11_firmware_unverified 20[0-9]{2}-[0-9]{2}-[0-9]{2}T[0-9]{2}:[0-9]{2}:[0-9]{2})\]");
+    public void LogFailure(Exception error) {
+        var m = Regex.Match(error.Message ?? "", @"\[(?:mibox9_(?:profile|topology|firmware|boot|wifi|permanent|address)|w2_stock_home|stock_not_system|stock_setup_incomplete|stock_home_not_resolved|unexpected_default_home|x11_firmware_missing|x11_firmware_unreadable|x11_firmware_unverified 20[0-9]{2}-[0-9]{2}-[0-9]{2}T[0-9]{2}:[0-9]{2}:[0-9]{2})\]");
         var marker = m.Value;
-        if (marker.Length == 0 && (s.Message ?? "").Contains("[unexpected_default_home: ")) marker = "[unexpected_default_home]";
-        Record("failure", s.GetType().Name, 0, 0, marker, "");
+        if (marker.Length == 0 && (error.Message ?? "").Contains("[unexpected_default_home: ")) marker = "[unexpected_default_home]";
+        Record("failure", error.GetType().Name, 0, 0, marker, "");
     }
-    public void LogStageResult(string s, int t, long u) { Record("stage", s, t, u, "", ""); }
-    public void LogStage(string s) { Record("stage", s, 0, 0, "", ""); }
-    void Record(string s, string t, int u, long v, string w, string x) {
+    public void LogStageResult(string stage, int statusCode, long elapsedMs) { Record("stage", stage, statusCode, elapsedMs, "", ""); }
+    public void LogStage(string stage) { Record("stage", stage, 0, 0, "", ""); }
+    void Record(string kind, string command, int exitCode, long elapsedMs, string stdout, string stderr) {
         lock (sync) {
-            var e = new Dictionary<string, object> { { "time", DateTime.UtcNow.ToString("o") }, { "kind", s }, { "command", RedactSensitive(t) }, { "exit", u }, { "ms", v }, { "stdout", RedactSensitive(w) }, { "stderr", RedactSensitive(x) } };
+            var e = new Dictionary<string, object> { { "time", DateTime.UtcNow.ToString("o") }, { "kind", kind }, { "command", RedactSensitive(command) }, { "exit", exitCode }, { "ms", elapsedMs }, { "stdout", RedactSensitive(stdout) }, { "stderr", RedactSensitive(stderr) } };
             events.Add(e); if (events.Count > 250) events.RemoveAt(0);
             try { File.WriteAllText(logPath, SerializeLog(), new UTF8Encoding(false)); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }

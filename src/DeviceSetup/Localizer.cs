@@ -8,16 +8,16 @@ namespace DeviceSetup {
         public static string CurrentLanguage = ResolveLanguage(null, CultureInfo.CurrentUICulture.TwoLetterISOLanguageName);
         static string languageFilePath;
 
-        public static string ResolveLanguage(string s, string t) {
-            return IsSupportedLanguage(s) ? s : (IsSupportedLanguage(t) ? t : "en");
+        public static string ResolveLanguage(string language, string fallback) {
+            return IsSupportedLanguage(language) ? language : (IsSupportedLanguage(fallback) ? fallback : "en");
         }
 
-        static bool IsSupportedLanguage(string s) {
-            return s == "uk" || s == "en" || s == "ru";
+        static bool IsSupportedLanguage(string language) {
+            return language == "uk" || language == "en" || language == "ru";
         }
 
-        public static void LoadLanguage(string s) {
-            languageFilePath = Path.Combine(s, "language.txt");
+        public static void LoadLanguage(string directory) {
+            languageFilePath = Path.Combine(directory, "language.txt");
             try {
                 CurrentLanguage = ResolveLanguage(File.Exists(languageFilePath) ? File.ReadAllText(languageFilePath).Trim() : null, CultureInfo.CurrentUICulture.TwoLetterISOLanguageName);
             } catch (IOException) {
@@ -25,8 +25,8 @@ namespace DeviceSetup {
             }
         }
 
-        public static void SaveLanguage(string s) {
-            CurrentLanguage = ResolveLanguage(s, "en");
+        public static void SaveLanguage(string language) {
+            CurrentLanguage = ResolveLanguage(language, "en");
             if (languageFilePath == null) {
                 return;
             }
@@ -253,13 +253,13 @@ namespace DeviceSetup {
             { "Не удалось записать лог на ПК. Проверьте свободное место.\r\n", new[]{"Не удалось записать лог на ПК. Проверьте свободное место.\r\n", "Не вдалося записати журнал на ПК. Перевірте вільне місце.\r\n", "Could not write the PC log. Check free space.\r\n"} },
         };
 
-        public static bool HasMessage(string s) {
-            return messages.ContainsKey(s);
+        public static bool HasMessage(string key) {
+            return messages.ContainsKey(key);
         }
 
-        public static string GetMessage(string s) {
-            string[] t;
-            return messages.TryGetValue(s, out t) ? t[CurrentLanguage == "uk" ? 1 : CurrentLanguage == "ru" ? 0 : 2] : s;
+        public static string GetMessage(string key) {
+            string[] translations;
+            return messages.TryGetValue(key, out translations) ? translations[CurrentLanguage == "uk" ? 1 : CurrentLanguage == "ru" ? 0 : 2] : key;
         }
     }
 }

@@ -25,28 +25,28 @@ namespace DeviceSetup
 
 		public bool W2UsageGrantPending;
 
-		public static RecoveryJournal Load(string s)
+		public static RecoveryJournal Load(string path)
 		{
-			return new JavaScriptSerializer().Deserialize<RecoveryJournal>(File.ReadAllText(s));
+			return new JavaScriptSerializer().Deserialize<RecoveryJournal>(File.ReadAllText(path));
 		}
 
-		public void Save(string s)
+		public void Save(string path)
 		{
-			Directory.CreateDirectory(Path.GetDirectoryName(s));
-			string text = s + ".new";
-			using (FileStream fileStream = new FileStream(text, FileMode.Create, FileAccess.Write, FileShare.None))
+			Directory.CreateDirectory(Path.GetDirectoryName(path));
+			string tempPath = path + ".new";
+			using (FileStream fileStream = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None))
 			{
 				byte[] bytes = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(this));
 				fileStream.Write(bytes, 0, bytes.Length);
 				fileStream.Flush(flushToDisk: true);
 			}
-			if (File.Exists(s))
+			if (File.Exists(path))
 			{
-				File.Replace(text, s, s + ".bak");
+				File.Replace(tempPath, path, path + ".bak");
 			}
 			else
 			{
-				File.Move(text, s);
+				File.Move(tempPath, path);
 			}
 		}
 	}

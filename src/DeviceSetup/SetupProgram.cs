@@ -70,7 +70,7 @@ namespace DeviceSetup {
     AdbController controller = new AdbController(adb, pack, root, line, backend);
     controller.AutoKeepHome = Array.IndexOf(args, "--auto-keep-home") >= 0;
     if (args[0] == "--diagnose") {
-     DeviceProfile v = await controller.DetectDeviceAsync(); line(v.DisplayName + " / " + v.Product + " / " + v.Hardware + " / " + v.Home);
+     DeviceProfile device = await controller.DetectDeviceAsync(); line(device.DisplayName + " / " + device.Product + " / " + device.Hardware + " / " + device.Home);
     } else if (args[0] == "--check-purchase") {
      await controller.GetDeviceAsync();
      var client = new PurchaseClient { TraceHandler = diag.LogStageResult };
