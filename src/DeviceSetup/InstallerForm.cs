@@ -39,7 +39,6 @@ namespace DeviceSetup {
         private string purchaseAddress;
 
         public InstallerForm(string directory) {
-            // === ГЛАВНОЕ ОКНО (GUI) ===
             this.baseDirectory=directory;
             Directory.CreateDirectory(Path.Combine(baseDirectory,"logs"));
             logPath=Path.Combine(baseDirectory,"logs",DateTime.UtcNow.ToString("yyyyMMdd-HHmmss")+".log");
@@ -102,7 +101,6 @@ namespace DeviceSetup {
             this.Shown+=async delegate{await StartupAsync();};
         }
 
-        // === ПОДГОТОВКА РЕСУРСОВ ===
         private async Task StartupAsync(){
             SetBusy(true);
             try{
@@ -114,7 +112,6 @@ namespace DeviceSetup {
             if(this.kit!=null)await this.FindDevicesAsync();
         }
 
-        // === ПОИСК БОКСА ===
         private async Task FindDevicesAsync(){
             SetBusy(true);
             try{
@@ -125,14 +122,12 @@ namespace DeviceSetup {
             catch(Exception ex){diagnostics.LogFailure(ex);Log(ex.Message);}finally{SetBusy(false);}
         }
 
-        // === УПРАВЛЕНИЕ ИНТЕРФЕЙСОМ ===
         private void SetBusy(bool value){
             this.busy=value;
             this.reportButton.Enabled=!value;this.guardButton.Enabled=!value&&this.kit!=null;this.findButton.Enabled=this.installButton.Enabled=this.restoreButton.Enabled=this.activateButton.Enabled=this.phonePurchaseButton.Enabled=!value&&this.kit!=null;
             this.addressBox.Enabled=this.languageBox.Enabled=!value;progressBar.MarqueeAnimationSpeed=value?25:0;
         }
 
-        // === ИНТЕРФЕЙС ОПЕРАЦИИ ===
         private void Log(string message){
             if(this.InvokeRequired){this.BeginInvoke(new Action<string>(this.Log),message);return;}
             message=Localizer.GetMessage(message);string line=DateTime.Now.ToString("HH:mm:ss")+"  "+message;logBox.AppendText(line+Environment.NewLine);
@@ -151,7 +146,6 @@ namespace DeviceSetup {
             finally{SetBusy(false);}
         }
 
-        // === GUARD ===
         private async Task GuardScanAsync(){
             if(this.busy)return;
             string address;
@@ -178,7 +172,6 @@ namespace DeviceSetup {
             }
         }
 
-        // === ПОДПИСКА ===
         private async Task PurchaseAsync(bool isActivation){
             diagnostics.LogStage(isActivation?"activation":"purchase_phone");
             string code=isActivation?PurchaseDialogs.RequestActivationCode(this,false):PurchaseDialogs.PromptPhoneNumber(this);
@@ -229,7 +222,6 @@ namespace DeviceSetup {
             }
         }
 
-        // === УСТАНОВКА ИЛИ ВОССТАНОВЛЕНИЕ ===
         private async Task InstallAsync(bool restore){
             diagnostics.LogStage(restore?"restore":"install");
             string pairedAddress;
@@ -296,7 +288,6 @@ namespace DeviceSetup {
         }
 
         private PayloadInstaller LoadKit() {
-            // === ВСПОМОГАТЕЛЬНЫЕ МЕТОДЫ ===
             return PayloadInstaller.Install(this.baseDirectory);
         }
         private Task<string> RequestActivationCodeAsync(bool retry){return Task.FromResult(PurchaseDialogs.RequestActivationCode(this,retry));}

@@ -59,8 +59,8 @@ namespace DeviceSetup {
     };
     await adb.ConnectAsync(args[1], line);
     IOperationRunner backend = null; if (args[0] == "--install" && Array.IndexOf(args, "--activation-stdin") >= 0) {
-     /// The activation code is not a command-line secret: callers provide it on
-     /// the child's standard input, away from process listings.
+     // The activation code is not a command-line secret: callers provide it on
+     // the child's standard input, away from process listings.
      if (!Console.IsInputRedirected) throw new ArgumentException("Activation code must be provided through redirected stdin");
      string code = Console.ReadLine();
      if (string.IsNullOrWhiteSpace(code)) throw new ArgumentException("Missing activation code");
