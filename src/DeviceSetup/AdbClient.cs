@@ -206,7 +206,7 @@ namespace DeviceSetup
                     {
                         probe.Serial = serial;
                         string fingerprint = await probe.RunAsync(4000, "shell", "getprop", "ro.build.fingerprint");
-                        if (fingerprint.Trim() == "Google/p281/p281:11/RD2A.211001.002/eng.server.20230316.173149:userdebug/test-keys")
+                        if (fingerprint.Trim() == DeviceRules.BuildFingerprint)
                         {
                             string deviceSerial = await probe.RunAsync(4000, "shell", "getprop", "ro.serialno");
                             if (deviceSerial.Trim() == serial)

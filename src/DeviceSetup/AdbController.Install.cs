@@ -92,7 +92,7 @@ namespace DeviceSetup
             }
             await RecoverStockHomeChooserAsync(startInfo);
             currentInfo = await DetectDeviceAsync();
-            alreadyHome = currentInfo.Home == "info.lanbera.home/.MainActivity";
+            alreadyHome = currentInfo.Home == DeviceRules.HomeActivityComponent;
             factoryHomes = null;
             if (currentInfo.ChecksFactoryHomes)
             {
@@ -195,7 +195,7 @@ namespace DeviceSetup
                 await EnableAccessibilityAsync(currentInfo, homeServiceOnly, false);
                 await WaitForRemoteKeysAsync(homeServiceOnly);
                 if (alreadyHome) { logger(Localizer.GetMessage("Лаунчер обновлён; исходный журнал восстановления сохранён.")); await StartLanberaHomeAsync(); } else await SwitchHomeAsync();
-                if (await ReadCurrentHomeAsync() != "info.lanbera.home/.MainActivity") throw new IOException(Localizer.GetMessage("Android не сохранил LANBERA Home главным экраном."));
+                if (await ReadCurrentHomeAsync() != DeviceRules.HomeActivityComponent) throw new IOException(Localizer.GetMessage("Android не сохранил LANBERA Home главным экраном."));
                 await WaitForRemoteKeysAsync(homeServiceOnly);
                 status = await CallHandoverAsync("desktop-status", new String[0]);
                 remoteReady = currentInfo.IsTanixW2 ? ExtractField(status, "overlay") == "true" && ExtractField(status, "remoteBound") == "true" && ExtractField(status, "activated") == "true" : ExtractField(status, "watcher") == "true";

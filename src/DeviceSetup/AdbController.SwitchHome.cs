@@ -29,8 +29,8 @@ public sealed partial class AdbController {
 	await RunAdbAsync(new[] { "pm", "disable-user", "--user", "0", profile.Home.Split('/')[0] });
 	}
 	if (!profile.KeepsStockPackages && !profile.NativeUgoos && profile.RecoveryState >= 0 && profile.RecoveryState <= 1) {await RunAdbAsync(new[] { "pm", "disable-user", "--user", "0", "com.google.android.tungsten.setupwraith" });}
-	await RunAdbAsync(new[] { "cmd", "package", "set-home-activity", "--user", "0", "info.lanbera.home/.MainActivity" });
-	if (await ReadCurrentHomeAsync() != "info.lanbera.home/.MainActivity") {
+	await RunAdbAsync(new[] { "cmd", "package", "set-home-activity", "--user", "0", DeviceRules.HomeActivityComponent });
+	if (await ReadCurrentHomeAsync() != DeviceRules.HomeActivityComponent) {
 	throw new IOException(Localizer.GetMessage("Новый HOME не закрепился."));
 	}
 	var nonce = Guid.NewGuid().ToString("N");

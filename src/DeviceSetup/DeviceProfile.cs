@@ -201,7 +201,7 @@ namespace DeviceSetup
 			{
 				if (User == 0 && Sdk == 30 && Brand == "Google" && Model == "W2" && Product == "p281" && Hardware == "p281")
 				{
-					return Fingerprint == "Google/p281/p281:11/RD2A.211001.002/eng.server.20230316.173149:userdebug/test-keys";
+					return Fingerprint == DeviceRules.BuildFingerprint;
 				}
 				return false;
 			}

@@ -23,7 +23,7 @@ namespace DeviceSetup {
         private static readonly Dictionary<string, string> apkHashes = new Dictionary<string, string>(StringComparer.Ordinal);
         private static readonly Dictionary<string, string[]> uiStrings = new Dictionary<string, string[]>();
         private static readonly string cachePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TvBoxGuard", "current.tzg");
-        private static long revision = 2026110401L;
+        private static long revision = MinRevision;
         private const long MinRevision = 2026110401L;
         private const int MaxDatabaseBytes = 4194304;
         private const string RulesUrl = "https://rules.example/tv-box-guard/rules/current.tzg";
@@ -182,7 +182,7 @@ internal static string RunAudit(string adb,string endpoint,string logDirectory,A
         Log($"TV Box Guard 1.0.4 · {revision} · {deviceSerial}");
         var deviceLine=SplitLines(ListDevices()).FirstOrDefault(line => Regex.IsMatch(line, "^" + Regex.Escape(deviceSerial) + @"\s+device\s")); var transport=Regex.Match(deviceLine??"","\\btransport_id:([0-9]+)\\b");
         if(!transport.Success)throw new IOException(Localizer.GetMessage("Guard.Incomplete")); transportId=transport.Groups[1].Value; buildFingerprint=RequireOutput(RunShell("getprop ro.build.fingerprint")); if(buildFingerprint.Length==0)throw new IOException(Localizer.GetMessage("Guard.Incomplete"));
-        if(expectedSerial!=null&&(buildFingerprint!="Google/p281/p281:11/RD2A.211001.002/eng.server.20230316.173149:userdebug/test-keys"||RequireOutput(RunShell("getprop ro.serialno"))!=expectedSerial))throw new IOException(Localizer.GetMessage("Guard.Incomplete"));
+        if(expectedSerial!=null&&(buildFingerprint!=DeviceRules.BuildFingerprint||RequireOutput(RunShell("getprop ro.serialno"))!=expectedSerial))throw new IOException(Localizer.GetMessage("Guard.Incomplete"));
 if(profile!=null&&(buildFingerprint!=profile.Fingerprint||RequireOutput(RunShell("getprop ro.serialno"))!=profile.Serial))throw new IOException(Localizer.GetMessage("Guard.Incomplete"));
 if(onStage!=null)onStage("guard_scan");
 Scan(); cancellation.ThrowIfCancellationRequested();
