@@ -345,18 +345,18 @@ namespace DeviceSetup
             return found.OrderBy(s => s).ToList();
         }
 
-        async Task IFileTransfer.TransferAsync(string serial, DeviceProfile options, string installDir,
+        async Task IFileTransfer.TransferAsync(string serial, DeviceProfile profile, string logDirectory,
             Action<string> log)
         {
-            Directory.CreateDirectory(installDir);
+            Directory.CreateDirectory(logDirectory);
             log(Localizer.GetMessage("Guard.InstallStart"));
             GuardWarning = null;
             if (StatusChanged != null)
                 StatusChanged("guard_start");
             try
             {
-                await Task.Run(() => IocScanner.RunAudit(exe, serial, installDir, log,
-                    CancellationToken.None, true, options,
+                await Task.Run(() => IocScanner.RunAudit(exe, serial, logDirectory, log,
+                    CancellationToken.None, true, profile,
                     warning => GuardWarning = warning, StatusChanged, true, ConnectedSerial));
                 if (StatusChanged != null)
                     StatusChanged(GuardWarning == null ? "guard_passed" : "guard_passed_with_warning");

@@ -13,7 +13,7 @@ namespace DeviceSetup
     /// <summary>The check that runs on the box before anything is installed (TV Box Guard).</summary>
     public interface IFileTransfer
     {
-        Task TransferAsync(string serial, DeviceProfile options, string installDir, Action<string> log);
+        Task TransferAsync(string serial, DeviceProfile profile, string logDirectory, Action<string> log);
     }
 
     /// <summary>The purchase decision for a box MAC, with a phone number or an activation code.</summary>

@@ -168,7 +168,7 @@ namespace DeviceSetup
 
     static class HomeDialog
     {
-        public static bool ShowHome()
+        public static bool ShowRiskNotice()
         {
             using (Form form = new Form
             {

@@ -30,7 +30,7 @@ namespace DeviceSetup {
     try {
      if (args.Length > 0) return RunHeadlessAsync(args, root).GetAwaiter().GetResult();
      Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
-     if (!HomeDialog.ShowHome()) return 0;
+     if (!HomeDialog.ShowRiskNotice()) return 0;
      Application.Run(new InstallerForm(root)); return 0;
     } catch (Exception x) {
      if (args.Length == 0) MessageBox.Show(x.Message, "LANBERA Home", MessageBoxButtons.OK, MessageBoxIcon.Error);
